@@ -1,6 +1,6 @@
 using System;
 
-namespace TwitterClientApp.Plugin
+namespace MISAZO.BouyomiChanApp
 {
   public interface IPlugin
   {
