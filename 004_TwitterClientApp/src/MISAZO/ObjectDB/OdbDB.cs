@@ -141,8 +141,8 @@ namespace MISAZO.ObjectDB
 		//最近使ったものを容量分だけ強参照で保持
 		private int _CacheBytes;
 		private long _LruBytes;
-		private LinkedList<OdbItemHandle> _Lru = new LinkedList<OdbItemHandle>();
-		private Dictionary<long, LinkedListNode<OdbItemHandle>> _LruNodes = new Dictionary<long, LinkedListNode<OdbItemHandle>>();
+		private LinkedList<KeyValuePair<OdbItemHandle, int>> _Lru = new LinkedList<KeyValuePair<OdbItemHandle, int>>();
+		private Dictionary<long, LinkedListNode<KeyValuePair<OdbItemHandle, int>>> _LruNodes = new Dictionary<long, LinkedListNode<KeyValuePair<OdbItemHandle, int>>>();
 		//WriteLaterの予約
 		private Dictionary<long, OdbItemHandle> _WriteLater = new Dictionary<long, OdbItemHandle>();
 
@@ -155,7 +155,7 @@ namespace MISAZO.ObjectDB
 		{
 			_FileName = fileName;
 			_CacheBytes = cacheBytes;
-			_Stream = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, 65536);
+			_Stream = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, 4096);
 			if (_Stream.Length == 0)
 			{
 				_AbortCount = -1;
@@ -504,7 +504,7 @@ namespace MISAZO.ObjectDB
 
 		private void Touch(OdbItemHandle handle)
 		{
-			LinkedListNode<OdbItemHandle> node;
+			LinkedListNode<KeyValuePair<OdbItemHandle, int>> node;
 			if (_LruNodes.TryGetValue(handle.Position, out node))
 			{
 				if (node != _Lru.First)
@@ -514,14 +514,15 @@ namespace MISAZO.ObjectDB
 				}
 				return;
 			}
-			_LruNodes.Add(handle.Position, _Lru.AddFirst(handle));
-			_LruBytes += handle._Length + 8;
+			int size = handle._Length + 8;
+			_LruNodes.Add(handle.Position, _Lru.AddFirst(new KeyValuePair<OdbItemHandle, int>(handle, size)));
+			_LruBytes += size;
 			while (_LruBytes > _CacheBytes && _Lru.Count > 1)
 			{
-				LinkedListNode<OdbItemHandle> last = _Lru.Last;
+				KeyValuePair<OdbItemHandle, int> last = _Lru.Last.Value;
 				_Lru.RemoveLast();
-				_LruNodes.Remove(last.Value.Position);
-				_LruBytes -= last.Value._Length + 8;
+				_LruNodes.Remove(last.Key.Position);
+				_LruBytes -= last.Value;
 			}
 		}
 
