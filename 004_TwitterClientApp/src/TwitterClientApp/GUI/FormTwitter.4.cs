@@ -358,7 +358,7 @@ namespace TwitterClientApp.GUI
         sAdditionalTagId = "urladd" + Interlocked.Increment(ref _ParallelDelayTagId);
       }
 
-      Dlg<string, string, string> func = (url, title, text2) =>
+      Dlg<string, string, string, string> func = (url, title, text2) =>
       {
         if (text2 == url) { text2 = null; }
         TwitterClient.UrlAddition2 addition = null;
