@@ -1,6 +1,5 @@
 using System;
 using MISAZO.Utility;
-using TwitterClientApp.Lib;
 
 namespace TwitterClientApp.Model
 {

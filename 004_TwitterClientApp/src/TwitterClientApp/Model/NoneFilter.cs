@@ -1,5 +1,4 @@
 using MISAZO.Utility;
-using TwitterClientApp.Lib;
 
 namespace TwitterClientApp.Model
 {

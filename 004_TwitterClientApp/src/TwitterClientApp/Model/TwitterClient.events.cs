@@ -5,9 +5,7 @@ using System.Security.Cryptography;
 using System.Web;
 using System.Windows.Forms;
 using MISAZO.Controls;
-using MISAZO.XmlSerializerUtility;
 using MISAZO.BouyomiChanApp;
-using TwitterClientApp.Model.Config;
 using System.Runtime.CompilerServices;
 
 namespace TwitterClientApp.Model
