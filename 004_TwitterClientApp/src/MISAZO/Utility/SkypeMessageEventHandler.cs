@@ -1,0 +1,7 @@
+namespace MISAZO.Utility
+{
+	/// <summary>
+	/// SkypeController.Receivedのハンドラ
+	/// </summary>
+	public delegate void SkypeMessageEventHandler(object sender, SkypeMessageEventArgs e);
+}
