@@ -15,7 +15,7 @@ using MISAZO.CustomForms;
 using MISAZO.Utility;
 using MISAZO.Controls;
 using MISAZO.BouyomiChanApp.Win32;
-using MISAZO.Controls.AlertRollForm;
+using static MISAZO.Controls.AlertRollForm;
 
 using TwitterClientApp.Model;
 using TwitterClientApp.Properties;

@@ -11,7 +11,7 @@ using TwitterClientApp.Model;
 using TwitterClientApp.Properties;
 using MISAZO.Controls.GridViewEx;
 using MISAZO.ObjectDB;
-using MISAZO.Controls.AlertRollForm;
+using static MISAZO.Controls.AlertRollForm;
 
 namespace TwitterClientApp.GUI
 {
