@@ -12,7 +12,7 @@ namespace MISAZO.Utility
 	public abstract class WebNicoBase
 	{
 		// ログインページ
-		public const string LoginPage = "https://secure.nicovideo.jp/secure/login?site=niconico";
+		private const string LoginPage = "https://secure.nicovideo.jp/secure/login?site=niconico";
 
 		protected bool _Loggedin;
 		protected Parser _Parser = new Parser();
