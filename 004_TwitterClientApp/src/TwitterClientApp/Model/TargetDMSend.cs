@@ -21,8 +21,12 @@ namespace TwitterClientApp.Model
 		{
 		}
 
-		public TargetDMSend(bool advancedMode, int timerCheckSpan, int openPoint, int talkPoint)
-			: base(advancedMode, false, true, timerCheckSpan, openPoint, talkPoint)
+		/// <summary>
+		/// 最初の引数はタイマー取得するか(画面の固定ノードは false で作られ、初回取り込みの後で
+		/// ホームTL・自分関連・DMだけ true にされる: FormTwitter.9.cs)
+		/// </summary>
+		public TargetDMSend(bool timerCheck, int timerCheckSpan, int openPoint, int talkPoint)
+			: base(false, false, timerCheck, timerCheckSpan, openPoint, talkPoint)
 		{
 		}
 

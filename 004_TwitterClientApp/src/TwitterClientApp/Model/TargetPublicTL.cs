@@ -5,12 +5,12 @@ using MISAZO.Utility;
 namespace TwitterClientApp.Model
 {
 	/// <summary>
-	/// パブリックタイムライン(全体の最新のツイート)。既定の得点は-1(読み上げず既読にする)。タイマーで取得し、ツイートをAllPublicTLに入れる
+	/// パブリックタイムライン(全体の最新のツイート)。タイマーで取得し、ツイートをAllPublicTLに入れる
 	/// </summary>
 	public class TargetPublicTL : TargetStatus
 	{
-		public static int DefaultOpenPointValue = -1;
-		public static int DefaultTalkPointValue = -1;
+		public static int DefaultOpenPointValue = 0;
+		public static int DefaultTalkPointValue = 0;
 
 		public override bool IsStreamingCheck { get { return false; } }
 		public override bool IsTimerCheck { get { return true; } }
@@ -22,8 +22,12 @@ namespace TwitterClientApp.Model
 		{
 		}
 
-		public TargetPublicTL(bool advancedMode, int timerCheckSpan, int openPoint, int talkPoint)
-			: base(advancedMode, false, true, timerCheckSpan, openPoint, talkPoint)
+		/// <summary>
+		/// 最初の引数はタイマー取得するか(画面の固定ノードは false で作られ、初回取り込みの後で
+		/// ホームTL・自分関連・DMだけ true にされる: FormTwitter.9.cs)
+		/// </summary>
+		public TargetPublicTL(bool timerCheck, int timerCheckSpan, int openPoint, int talkPoint)
+			: base(false, false, timerCheck, timerCheckSpan, openPoint, talkPoint)
 		{
 		}
 
