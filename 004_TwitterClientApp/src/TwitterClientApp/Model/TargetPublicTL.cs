@@ -1,0 +1,59 @@
+using System;
+using MISAZO.ObjectDB;
+using MISAZO.Utility;
+
+namespace TwitterClientApp.Model
+{
+	/// <summary>
+	/// パブリックタイムライン(全体の最新のツイート)。タイマーで取得し、ツイートをAllPublicTLに入れる
+	/// </summary>
+	public class TargetPublicTL : TargetStatus
+	{
+		public static int DefaultOpenPointValue = 0;
+		public static int DefaultTalkPointValue = 0;
+
+		public override bool IsStreamingCheck { get { return false; } }
+		public override bool IsTimerCheck { get { return true; } }
+		public override int DefaultOpenPoint { get { return DefaultOpenPointValue; } }
+		public override int DefaultTalkPoint { get { return DefaultTalkPointValue; } }
+
+		public TargetPublicTL()
+			: base()
+		{
+		}
+
+		/// <summary>
+		/// 最初の引数はタイマー取得するか(画面の固定ノードは false で作られ、初回取り込みの後で
+		/// ホームTL・自分関連・DMだけ true にされる: FormTwitter.9.cs)
+		/// </summary>
+		public TargetPublicTL(bool timerCheck, int timerCheckSpan, int openPoint, int talkPoint)
+			: base(false, false, timerCheck, timerCheckSpan, openPoint, talkPoint)
+		{
+		}
+
+		public override OdbSearchTreeLongKey<OdbStatus> GetItems()
+		{
+			return _Client.AllPublicTL;
+		}
+
+		public override string ToString()
+		{
+			return "TargetPublicTL";
+		}
+
+		protected override object CheckGet()
+		{
+			if (_Client.CheckApiRimitNormal("パブリックTL"))
+			{
+				return _Client.Twitter.GetPublicTimeline();
+			}
+			return null;
+		}
+
+		protected internal override void OnStatusAdded(OdbStatusAddedEventArgs arg)
+		{
+			AddToItems(_Client.AllPublicTL, arg.Status);
+			base.OnStatusAdded(arg);
+		}
+	}
+}
