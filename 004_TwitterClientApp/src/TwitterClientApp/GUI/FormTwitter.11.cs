@@ -6,6 +6,7 @@ using System.Threading;
 using System.ComponentModel;
 using MISAZO.Utility;
 using MISAZO.BouyomiChanApp;
+using MISAZO.XmlSerializerSetting;
 using TwitterClientApp.Model;
 
 namespace TwitterClientApp.GUI

@@ -765,7 +765,7 @@ namespace TwitterClientApp.GUI
 						else
 							_Form.dataGridView.Rows.Insert( 0, row );
 
-						_Form.dataGridView.UpdateCellValue( (int)DgvColumns.ContentInImage, row.Index );
+						_Form.dataGridView.UpdateCellValue( (int)Columns.画像, row.Index );
 
 						// SizeFited is set only after the row is in the grid and its image cell
 						// has been refreshed.
@@ -939,7 +939,7 @@ namespace TwitterClientApp.GUI
 					else
 						_Form.dataGridView.Rows.Insert( 0, row );
 
-					_Form.dataGridView.UpdateCellValue( (int)DgvColumns.ContentInImage, row.Index );
+					_Form.dataGridView.UpdateCellValue( (int)Columns.画像, row.Index );
 
 					item.SizeFited = true;
 				}

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Collections.Generic;
 using System.Web;
 using System.Reflection;
-using MISAZO.Windows.Forms;
 using MISAZO.Utility;
 using TwitterClientApp.Plugin;
 using TwitterClientApp.Model;

@@ -11,10 +11,9 @@ using System.Diagnostics;
 
 using MISAZO.BouyomiChanApp;
 using MISAZO.XmlSerializerSetting;
-using MISAZO.CustomForms;
 using MISAZO.Utility;
 using MISAZO.Controls;
-using MISAZO.BouyomiChanApp.Win32;
+using MISAZO.IEController;
 using static MISAZO.Controls.AlertRollForm;
 
 using TwitterClientApp.Model;

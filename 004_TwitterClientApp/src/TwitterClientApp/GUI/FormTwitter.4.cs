@@ -369,7 +369,7 @@ namespace TwitterClientApp.GUI
           text2 = url;
           url = TwitterClient.FixedShortenedUrl(url, addition);
           if(url==null){url="";}
-          const string template = @"<img id='{0}' alt='loading' style='border:solid 1px red;' width='" + a1 + "' height='"+a1+"'"
+          string template = @"<img id='{0}' alt='loading' style='border:solid 1px red;' width='" + a1 + "' height='"+a1+"'"
             + @" src='data:image/gif;base64,R0lGODlhFAAUAIAAAP///21t/CH/C05FVFNDQVBFMi4wAwEAAAAh/hpDcmVhdGVkIHdpdGggYWpheGxvYWQuaW5mbwAh+QQJCgABACwAAAAAFAAUAAAChoSPqct9AJyMWnLCpoyyqj6cVwEaYZqkmppsKnptp3qOjMEabvFbuP03v8+J9HáizKfIy+jokhAJ+Ji4AjugolkYt4Kxt7sVSzqcTNk4nkGj5/MbrepAnXI5HV2DJcfy/oAEpoX0g0Pkl6ColrjSMzXZ2AjkGBSoqVkJmqm5gJnYWVlZ+TlJ6ilpmroqmgrT+Xq6+EcomputayuWatSWr+nl7mSn7+BRraeZrPCqDDIAAA7' />"
             + @" <img style='border:solid 1px red' width='" + ay + "' height='" + a1 + "' src='{1}' />&nbsp;";
           string additional = string.Format(template, sAdditionalTagId, url);

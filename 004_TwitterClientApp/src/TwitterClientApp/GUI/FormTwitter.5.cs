@@ -537,14 +537,6 @@ namespace TwitterClientApp.GUI
             }
         }
 
-        internal class GetFriendsAndFollowersResult
-        {
-            public bool GetFollowersOk = false;
-            public bool GetFriendsOk = false;
-            public bool CheckDifference = false;
-            public bool Changed = false;
-        }
-
         internal GetFriendsAndFollowersResult GetFriendsAndFollowers(Form form, bool checkDifference)
         {
             GetFriendsAndFollowersResult ret = new GetFriendsAndFollowersResult();

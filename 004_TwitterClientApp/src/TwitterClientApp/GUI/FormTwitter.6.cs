@@ -9,7 +9,6 @@ using MISAZO.Utility;
 using MISAZO.Controls;
 using TwitterClientApp.Model;
 using TwitterClientApp.Properties;
-using MISAZO.Controls.GridViewEx;
 using MISAZO.ObjectDB;
 using static MISAZO.Controls.AlertRollForm;
 

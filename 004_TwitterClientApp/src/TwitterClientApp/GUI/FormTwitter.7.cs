@@ -13,7 +13,6 @@ using TwitterClientApp.Plugin;
 using MISAZO.BouyomiChanApp;
 using System.Xml.Serialization;
 using MISAZO.Controls;
-using MISAZO.CustomProperty;
 using MISAZO.Utility;
 using TwitterClientApp.Model;
 namespace TwitterClientApp.GUI

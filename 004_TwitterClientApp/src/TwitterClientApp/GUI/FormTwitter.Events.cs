@@ -7,13 +7,11 @@ using System.Threading;
 using System.Web;
 using System.Windows.Forms;
 using AxSHDocVw;
-using BouyomiChanApp;
 using MISAZO.BouyomiChanApp;
 using MISAZO.Controls;
 using MISAZO.Utility;
 using MISAZO.XmlSerializerSetting;
 using TwitterClientApp;
-using TwitterClientApp.GUI.Dlg;
 using TwitterClientApp.Model;
 
 namespace TwitterClientApp.GUI

@@ -6,7 +6,7 @@ using System.Threading;
 using System.Windows.Forms;
 using MISAZO.Controls;
 using MISAZO.Utility;
-using MISAZO.Utility.Base;
+using static MISAZO.Utility.Base;
 using TwitterClientApp.Model;
 
 namespace TwitterClientApp.GUI
@@ -739,7 +739,6 @@ img.rt_img {
         private System.Windows.Forms.ToolStripMenuItem ToolStripMenuItem指定したツイートを表示;
         private System.Windows.Forms.ToolStripMenuItem ToolStripMenuItem指定したユーザを表示;
         private System.Windows.Forms.ToolStripMenuItem ToolStripMenuItemこのユーザーのフォローしてるされてる一覧を表示する;
-        private IContainer components;
     }
 
     #endregion

@@ -8,13 +8,9 @@ using System.Threading;
 using System.Web;
 using System.Windows.Forms;
 using AxSHDocVw;
-using BouyomiChan;
 using MISAZO.BouyomiChanApp;
 using MISAZO.Controls;
 using MISAZO.Utility;
-using MISAZO.XmlSerializerRemoteLess;
-using TwitterClientApp.Client;
-using TwitterClientApp.GUI.Proc;
 using TwitterClientApp.Model;
 using HTA = System.Collections.Generic.Dictionary<System.String, System.Object>;
 

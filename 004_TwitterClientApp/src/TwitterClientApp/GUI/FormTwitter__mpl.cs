@@ -8,15 +8,12 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Web;
 using System.Media;
-using BouyomiChanApp;
 using MISAZO.BouyomiChanApp;
 using MISAZO.Utility;
 using MISAZO.IEController;
 using MISAZO.Controls;
 using TwitterClientApp.Model;
-using MISAZO.CustomControl;
 using TwitterClientApp.GUI;
-using TabsVResult = MISAZO.CustomControl.BalloonControl.TabsVResult;
 using MISAZO.XmlSerializerSetting;
 
 namespace TwitterClientApp.GUI

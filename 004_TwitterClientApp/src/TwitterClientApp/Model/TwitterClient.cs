@@ -17,7 +17,7 @@ using Timer = System.Threading.Timer;
 
 namespace TwitterClientApp.Model
 {
-    public class TwitterClient : IDisposable
+    public partial class TwitterClient : IDisposable
     {
         //ツイートキャッシュの暗号キー、ファイル名は変更しないでください。
         internal static readonly string _KeyString = Obfuscater.DecryptToString("oQyORHO380cKsFGxrce7k6rUxJT7ydA/jPQEjT6DIu51gzSYscyGoFV/5yeghWpfEWcq0kGy3mh1Cih3+/LAmsRyVRMmgK7G", "dёsц☆☆");
