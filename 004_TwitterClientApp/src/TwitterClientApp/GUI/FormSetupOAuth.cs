@@ -82,17 +82,17 @@ namespace TwitterClientApp.GUI
 			this.ClientSize = new Size(480, 220);
 
 			Label label1 = new Label();
-			label1.Text = "Twitterの情報を取得するには許可が必要です。\n1.ボタンを押すとブラウザでTwitterを表示しますので、そちらで許可の操作を行ってください。";
+			label1.Text = "Twitterの情報を取得するには許可が必要です。\n1.ボタンを押すとブラウザでTwitterを表示しますので、\n　そちらで許可の操作を行ってください。";
 			label1.Location = new Point(12, 12);
-			label1.Size = new Size(456, 32);
+			label1.Size = new Size(456, 40);
 			buttonOpen = new Button();
 			buttonOpen.Text = "1.ブラウザでTwitterの許可ページを開く";
-			buttonOpen.Location = new Point(12, 48);
+			buttonOpen.Location = new Point(12, 52);
 			buttonOpen.Size = new Size(260, 24);
 			buttonOpen.Click += new EventHandler(buttonOpen_Click);
 			textBoxUrl = new TextBox();
 			textBoxUrl.ReadOnly = true;
-			textBoxUrl.Location = new Point(12, 78);
+			textBoxUrl.Location = new Point(12, 82);
 			textBoxUrl.Width = 456;
 			Label label2 = new Label();
 			label2.Text = "2.暗証番号(PIN)";
