@@ -41,7 +41,7 @@ namespace NicoServer
 		public Server(string dataPath, string certDir)
 		{
 			if (dataPath == null)
-				dataPath = Path.Combine(Path.GetDirectoryName(typeof(Server).Assembly.Location), "nico-data.json");
+				dataPath = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Server).Assembly.CodeBase).LocalPath), "nico-data.json");
 			var data = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(dataPath, Encoding.UTF8));
 			long now = UnixNow();
 			foreach (Dictionary<string, object> a in (object[])data["accounts"]) _Accounts.Add(a);
@@ -284,7 +284,7 @@ namespace NicoServer
 		public static int Main(string[] args)
 		{
 			int port = 8081;
-			string data = null, certs = Path.Combine(Path.GetDirectoryName(typeof(Server).Assembly.Location), "certs");
+			string data = null, certs = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Server).Assembly.CodeBase).LocalPath), "certs");
 			for (int i = 0; i + 1 < args.Length; i += 2)
 			{
 				switch (args[i])

@@ -63,7 +63,7 @@ namespace TwitterServer
 		public Server(string seedPath, string certDir)
 		{
 			if (seedPath == null)
-				seedPath = Path.Combine(Path.GetDirectoryName(typeof(Server).Assembly.Location), "twitter-seed.json");
+				seedPath = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Server).Assembly.CodeBase).LocalPath), "twitter-seed.json");
 			var seed = (Dictionary<string, object>)new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(File.ReadAllText(seedPath, Encoding.UTF8));
 			DateTime now = DateTime.UtcNow;
 			foreach (var c in Items(seed, "consumers")) _Consumers[Str(c, "key")] = Str(c, "secret");
@@ -1052,7 +1052,7 @@ namespace TwitterServer
 		public static int Main(string[] args)
 		{
 			int port = 8080;
-			string seed = null, certs = Path.Combine(Path.GetDirectoryName(typeof(Server).Assembly.Location), "certs");
+			string seed = null, certs = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Server).Assembly.CodeBase).LocalPath), "certs");
 			for (int i = 0; i + 1 < args.Length; i += 2)
 			{
 				switch (args[i])
