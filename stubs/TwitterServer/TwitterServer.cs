@@ -616,18 +616,19 @@ namespace TwitterServer
 			return JsonResponse(200, Page(req, statuses, s => s.Id, defaultCount, countKey).Select(s => StatusJson(s, caller)).ToList());
 		}
 
-		/// <summary>Cursor pages: cursor -1 is the first; next_cursor 0 marks the last page.</summary>
+		/// <summary>Cursor pages: cursor -1 is the first; a positive cursor is where the page starts, a negative one -(start + 1)
+		/// (so previous_cursor of the second page is -1 again); next_cursor / previous_cursor 0: no such page.</summary>
 		private HttpResponse Cursored(HttpRequest req, string name, List<object> all)
 		{
 			long cursor;
-			if (!long.TryParse(req["cursor"], out cursor) || cursor == -1) cursor = 0;
-			int start = (int)Math.Max(0, Math.Min(Math.Abs(cursor), all.Count));
-			var page = all.Skip(start).Take(_PageSize).ToList();
+			if (!long.TryParse(req["cursor"], out cursor)) cursor = -1;
+			int start = (int)Math.Min(cursor < 0 ? -cursor - 1 : cursor, all.Count);
 			long next = start + _PageSize < all.Count ? start + _PageSize : 0;
+			long prev = start == 0 ? 0 : -(Math.Max(0, start - _PageSize) + 1);
 			return JsonResponse(200, new J
 			{
-				{ name, page }, { "next_cursor", next }, { "next_cursor_str", next.ToString() },
-				{ "previous_cursor", start == 0 ? 0 : -start }, { "previous_cursor_str", (start == 0 ? 0 : -start).ToString() },
+				{ name, all.Skip(start).Take(_PageSize).ToList() }, { "next_cursor", next }, { "next_cursor_str", next.ToString() },
+				{ "previous_cursor", prev }, { "previous_cursor_str", prev.ToString() },
 			});
 		}
 		#endregion
