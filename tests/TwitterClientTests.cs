@@ -111,13 +111,15 @@ namespace Tests
 				new TargetHomeTL(true, 60, 0, 0), new TargetMe(true, 60, 99, 99), new TargetList(false, "@misa_test/friends", true, 60, 0, 0),
 				new TargetDMRecv(true, 60, 1, 1), new TargetDMSend(true, 60, -1, 0), new TargetPublicTL(true, 60, 0, 0),
 			};
+			var done = new ConcurrentDictionary<object, bool>();
 			foreach (Target t in timed)
 			{
 				t.TimerCheckPrev = DateTime.Now.AddSeconds(-59);	// due in 1 s
+				t.CheckUpdateFinished += (s, e) => done[s] = true;
 				Add(t);
 			}
 			_Client.UpdateTimer.Pause = false;
-			WaitFor(() => timed.All(t => t.TimerCheckSinceId > 0), "every timer target's first fetch");
+			WaitFor(() => done.Count == timed.Count, "every timer target's first fetch");
 			var home = (TargetHomeTL)timed[0]; var me = (TargetMe)timed[1]; var list = (TargetList)timed[2];
 			var recv = (TargetDMRecv)timed[3]; var sent = (TargetDMSend)timed[4]; var pub = (TargetPublicTL)timed[5];
 
@@ -152,6 +154,7 @@ namespace Tests
 		{
 			var alice = Add(new TargetUser(false, 1002, true, false, 60, 1, 1, -1, -1, -1, -1));
 			var weather = Add(new TargetKeyword(false, TargetKeyword.Kind.Simple, "weather", "weather", "weather", "", true, false, 60, 1, 1));
+			Add(new TargetGeo(false, new RectangleF(135.4f, 34.6f, 0.2f, 0.2f), true, 1, 1));	// the stream asks for its box too
 			TwitterClient.BeginStreamingResult result = null;
 			_Client.BeginStreaming(r => result = r);
 			WaitFor(() => result != null, "the stream to connect");
