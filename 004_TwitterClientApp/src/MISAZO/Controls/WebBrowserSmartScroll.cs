@@ -100,8 +100,7 @@ namespace MISAZO.Controls
 			set
 			{
 				_AutoScrollRectVisible = value;
-				Padding = new Padding(value ? 1 : 0, value ? 1 : 0, value ? 1 : 0, (value ? 1 : 0) + _HeightMargin);
-				Invalidate();
+				UpdatePadding();
 			}
 		}
 
@@ -113,7 +112,7 @@ namespace MISAZO.Controls
 			set
 			{
 				_HeightMargin = value;
-				AutoScrollRectVisible = _AutoScrollRectVisible;
+				UpdatePadding();
 			}
 		}
 
@@ -174,6 +173,14 @@ namespace MISAZO.Controls
 				_Browser.DocumentComplete += write;
 				_Browser.Navigate("about:blank");
 			}
+		}
+
+		/// <summary>枠の分と下の余白の分だけブラウザを内側に置く</summary>
+		private void UpdatePadding()
+		{
+			int frame = _AutoScrollRectVisible ? 1 : 0;
+			Padding = new Padding(frame, frame, frame, frame + _HeightMargin);
+			Invalidate();
 		}
 
 		protected override void Dispose(bool disposing)
