@@ -64,7 +64,7 @@ namespace TwitterClientApp.GUI
 		public string SearchLang { get { return (string)comboBoxSearchLang.SelectedItem; } }
 
 		public FormTwitter.ViewProviderTarget ViewProvider { get { return _ViewProvider; } }
-		public string Title { get { return "キーワード " + textBoxKeyword.Text.Trim(); } }
+		public string Title { get { return Keyword.Length == 0 ? "キーワード" : Keyword; } }
 		public string Description { get { return "キーワードを含むツイートが抽出されます。\r\n正規表現の場合は取得済みのツイートからのみ抽出されます。"; } }
 		public string PointDescriptionA { get { return "キーワードを含むツイートに対する処理"; } }
 		public string PointDescriptionB { get { return null; } }

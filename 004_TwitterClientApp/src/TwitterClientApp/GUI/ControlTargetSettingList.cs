@@ -46,7 +46,7 @@ namespace TwitterClientApp.GUI
 		public string ListId { get { return _ListId; } }
 
 		public FormTwitter.ViewProviderTarget ViewProvider { get { return _ViewProvider; } }
-		public string Title { get { return "リスト " + textBoxListId.Text.Trim(); } }
+		public string Title { get { return textBoxListId.Text.Trim().Length == 0 ? "リスト" : textBoxListId.Text.Trim(); } }
 		public string Description { get { return "指定したリストのツイートが抽出されます。\r\nタイマーにより定期的に取得できます。"; } }
 		public string PointDescriptionA { get { return "リストのツイートに対する処理"; } }
 		public string PointDescriptionB { get { return null; } }

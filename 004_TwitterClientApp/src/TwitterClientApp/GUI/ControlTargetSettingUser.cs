@@ -46,7 +46,7 @@ namespace TwitterClientApp.GUI
 		public long UserId { get { return _UserId; } }
 
 		public FormTwitter.ViewProviderTarget ViewProvider { get { return _ViewProvider; } }
-		public string Title { get { return "ユーザー " + textBoxScreenName.Text.Trim(); } }
+		public string Title { get { return textBoxScreenName.Text.Trim().Length == 0 ? "ユーザー" : textBoxScreenName.Text.Trim(); } }
 		public string Description { get { return "指定したユーザーのツイートが抽出されます。\r\nユーザー宛のツイートと自分関連のツイートも別に抽出されます。"; } }
 		public string PointDescriptionA { get { return "ユーザーのツイートに対する処理"; } }
 		public string PointDescriptionB { get { return "知らないユーザー宛のツイートに対する処理"; } }
