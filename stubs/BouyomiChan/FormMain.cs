@@ -1,0 +1,130 @@
+// Stand-in for the main window of the text-to-speech program BouyomiChan: it hosts the Plugin_*.dll
+// plug-ins, speaks through TalkQueue, and plays the Windows clipboard viewer chain for them (Mono).
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using MISAZO.XmlSerializerSetting;
+
+namespace MISAZO.BouyomiChanApp
+{
+	public class FormMain : Form
+	{
+		public TextBox textBoxSource;
+		public ToolStrip toolStrip;
+		public ListBox listBoxLog;
+		public ToolStripMenuItem menuPlugins;
+		public readonly List<IPlugin> Plugins = new List<IPlugin>();
+		public readonly TalkQueue Talk;
+		private readonly string _Folder, _Pattern;
+		private readonly Timer _ClipboardTimer = new Timer();
+		private string _ClipboardText;
+
+		public FormMain() : this(AppDomain.CurrentDomain.BaseDirectory, "Plugin_*.dll") { }
+
+		/// <summary>The host loads the plug-ins matching pattern in folder when it is shown.</summary>
+		public FormMain(string folder, string pattern)
+		{
+			_Folder = folder;
+			_Pattern = pattern;
+			Text = "BouyomiChan (stand-in)";
+			ClientSize = new Size(520, 360);
+			MenuStrip menu = new MenuStrip();
+			menuPlugins = new ToolStripMenuItem("プラグイン");
+			menu.Items.Add(menuPlugins);
+			toolStrip = new ToolStrip();
+			toolStrip.Items.Add("再生", null, delegate { Pub.AddTalkTask(textBoxSource.Text); });
+			toolStrip.Items.Add("停止", null, delegate { Pub.ClearTalkTasks(); });
+			textBoxSource = new TextBox();
+			textBoxSource.Dock = DockStyle.Top;
+			listBoxLog = new ListBox();
+			listBoxLog.Dock = DockStyle.Fill;
+			listBoxLog.IntegralHeight = false;
+			Controls.Add(listBoxLog);
+			Controls.Add(textBoxSource);
+			Controls.Add(toolStrip);
+			Controls.Add(menu);
+			MainMenuStrip = menu;
+			Talk = new TalkQueue(Spoken);
+			Pub.FormMain = this;
+			_ClipboardTimer.Interval = 100;
+			_ClipboardTimer.Tick += delegate { CheckClipboard(); };
+		}
+
+		protected override void OnLoad(EventArgs e)
+		{
+			base.OnLoad(e);
+			string[] files = Directory.GetFiles(_Folder, _Pattern);
+			Array.Sort(files);
+			foreach (string path in files) {
+				try {
+					foreach (Type t in Assembly.LoadFrom(path).GetExportedTypes()) {
+						if (!t.IsClass || t.IsAbstract || !typeof(IPlugin).IsAssignableFrom(t)) continue;
+						IPlugin plugin = (IPlugin)Activator.CreateInstance(t);
+						plugin.Begin();
+						Plugins.Add(plugin);
+						menuPlugins.DropDownItems.Add(plugin.Name, null, delegate { OpenSetting(plugin); });
+						Console.WriteLine("plugin: " + plugin.Name + " " + plugin.Version + " (" + Path.GetFileName(path) + ")");
+					}
+				} catch (Exception ex) {
+					Console.Error.WriteLine("plugin failed: " + path + ": " + ex);
+				}
+			}
+			_ClipboardText = Clipboard.GetText();
+			_ClipboardTimer.Start();
+		}
+
+		protected override void OnFormClosed(FormClosedEventArgs e)
+		{
+			_ClipboardTimer.Stop();
+			foreach (IPlugin plugin in Plugins) plugin.End();
+			Talk.Close();
+			base.OnFormClosed(e);
+		}
+
+		public void OpenSetting(IPlugin plugin)
+		{
+			if (plugin.SettingFormData == null) return;
+			using (SettingForm form = new SettingForm(plugin.SettingFormData)) form.ShowDialog(this);
+		}
+
+		private void Spoken(int id, string text)
+		{
+			string line = text.Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ');
+			Console.WriteLine("talk " + id + ": " + line);
+			try {
+				BeginInvoke((MethodInvoker)delegate { listBoxLog.Items.Add(line); });
+			} catch (InvalidOperationException) {
+				// the window is already gone
+			}
+		}
+
+		// The clipboard viewer chain: a changed clipboard text is announced to this window as
+		// WM_DRAWCLIPBOARD, through Mono's internal XplatUI.SendMessage.
+		private const int WM_DRAWCLIPBOARD = 0x0308;
+		private static readonly Type _MsgType = typeof(Form).Assembly.GetType("System.Windows.Forms.Msg");
+		private static readonly MethodInfo _SendMessage = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUI").GetMethod("SendMessage",
+			BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[] { typeof(IntPtr), _MsgType, typeof(IntPtr), typeof(IntPtr) }, null);
+
+		/// <summary>Called by the timer (and by tests, to poll at once).</summary>
+		public void CheckClipboard()
+		{
+			string text = Clipboard.GetText();
+			if (text != _ClipboardText) {
+				_ClipboardText = text;
+				_SendMessage.Invoke(null, new object[] { Handle, Enum.ToObject(_MsgType, WM_DRAWCLIPBOARD), IntPtr.Zero, IntPtr.Zero });
+			}
+		}
+	}
+
+	static class Program
+	{
+		[STAThread]
+		static void Main()
+		{
+			Application.Run(new FormMain());
+		}
+	}
+}
