@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 host=out/host
 # Plug-in projects whose DLL goes into the host's folder (add one when it builds).
-plugins=(build/Plugin_Clipboard/Plugin_Clipboard.csproj)
+plugins=(build/Plugin_Clipboard/Plugin_Clipboard.csproj build/Plugin_Twitter/Plugin_Twitter.csproj)
 
 mkdir -p "$host"
 for proj in stubs/BouyomiChan/BouyomiChan.csproj "${plugins[@]}"; do
@@ -14,7 +14,23 @@ for proj in stubs/BouyomiChan/BouyomiChan.csproj "${plugins[@]}"; do
   cp "$(dirname "$proj")"/bin/Debug/net48/*.{dll,exe,config} "$host"/ 2>/dev/null || true
 done
 
+# Plugin_Twitter talks to Twitter through http_proxy: unless one is set, the Twitter stand-in
+# (stubs/TwitterServer) is started on a free loopback port, its CA trusted for Mono, and pointed at.
+if [ -z "${http_proxy:-}" ]; then
+  dotnet build -nologo -v q -clp:NoSummary stubs/TwitterServer/TwitterServer.csproj
+  log=out/twitter-server.log
+  mono stubs/TwitterServer/bin/Debug/net48/TwitterServer.exe --port 0 --certs out/certs < /dev/null > "$log" 2>&1 &
+  server=$!
+  trap 'kill $server 2>/dev/null' EXIT
+  for _ in $(seq 100); do grep -q "proxy on 127.0.0.1:" "$log" && break; sleep 0.1; done
+  port=$(sed -n 's/.*proxy on 127\.0\.0\.1:\([0-9]*\).*/\1/p' "$log" | head -1)
+  cert-sync --quiet --user out/certs/ca.crt > /dev/null 2>&1 || true
+  export http_proxy=http://127.0.0.1:$port
+  echo "Twitter stand-in on $http_proxy (log: $log)"
+fi
+
 export MONO_IOMAP=all
 if [ -z "${DISPLAY:-}" ]; then run=(xvfb-run -a); else run=(); fi
 echo "starting $host/BouyomiChan.exe"
-exec "${run[@]}" mono "$host/BouyomiChan.exe" "$@"
+# run in the host's folder: Plugin_Twitter keeps its data (Plugin_Twitter_Data) in the working folder
+(cd "$host" && "${run[@]}" mono BouyomiChan.exe "$@")
