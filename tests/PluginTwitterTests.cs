@@ -72,7 +72,7 @@ namespace Tests
 					FormTwitter form = Application.OpenForms.OfType<FormTwitter>().SingleOrDefault();
 					switch (name) {
 						case "plugins": return string.Join(",", host.Plugins.Select(p => p.Name));
-						case "form": return form == null ? null : form.Visible + " " + form.Text + " " + (form.SettingFormData == host.Plugins[0].SettingFormData);
+						case "form": return form.Visible + " " + form.Text + " " + (form.SettingFormData == host.Plugins.Single(p => p.Name == "Twitter").SettingFormData);
 						case "hide": form.Hide(); return "hidden";
 						case "button": host.toolStrip.Items.OfType<ToolStripButton>().Last().PerformClick(); return form.Visible.ToString();
 						case "reload":	// the home timeline chosen in the tree and fetched by hand (the view's reload button)
@@ -105,7 +105,8 @@ namespace Tests
 			thread.Start();
 			try
 			{
-				WaitFor(() => Probe.Ask(domain, "plugins") == "Twitter", "the host to load Plugin_Twitter");
+				// (the host loads every Plugin_*.dll in its folder: Plugin_Clipboard is there too)
+				WaitFor(() => (Probe.Ask(domain, "plugins") ?? "").Split(',').Contains("Twitter"), "the host to load Plugin_Twitter");
 				Assert.Equal("True Twitter - 棒読みちゃん [misa_test] True", Probe.Ask(domain, "form"));
 				// the plug-in's button on the host's toolbar brings the window back after it was hidden
 				Probe.Ask(domain, "hide");
