@@ -65,9 +65,13 @@ namespace TwitterClientApp
 			if (_Separator != null) { Pub.ToolStrip.Items.Remove(_Separator); _Separator.Dispose(); _Separator = null; }
 			if (_Button != null) { Pub.ToolStrip.Items.Remove(_Button); _Button.Dispose(); _Button = null; }
 			// CloseExで閉じるとFormClosedでTerminate(設定の保存、クライアントの終了)が行われる
+			// （アプリケーションの終了などで既に閉じられていれば何もしない）
 			if (_FormTwitter != null)
 			{
-				_FormTwitter.CloseEx();
+				if (!_FormTwitter.IsDisposed)
+				{
+					_FormTwitter.CloseEx();
+				}
 				_FormTwitter = null;
 			}
 		}
