@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using MISAZO.BouyomiChanApp;
@@ -13,9 +16,9 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// The host stand-in loads Plugin_Twitter.dll from its folder; the plug-in opens FormTwitter signed in as the seed's
-	/// misa_test (settings file beside the DLL), against stubs/TwitterServer on loopback; closing the host ends the plug-in,
-	/// which saves the window's settings.
+	/// The host stand-in loads Plugin_Twitter.dll from its folder and the plug-in opens FormTwitter, against
+	/// stubs/TwitterServer on loopback (http_proxy). The host is an exe of its own (its AssemblyTitle names the
+	/// application): it runs as the entry assembly of a domain of its own, based in the test's output folder.
 	/// </summary>
 	public class PluginTwitterTests : IDisposable
 	{
@@ -23,6 +26,8 @@ namespace Tests
 		static readonly string SettingFile = Path.Combine(Dir, "Plugin_Twitter.setting");
 		readonly TwitterServer.Server _Server;
 		readonly string _Certs = Path.Combine(Path.GetTempPath(), "h8tw-" + Guid.NewGuid().ToString("N"));
+		AppDomain _Host;
+		Thread _Thread;
 
 		public PluginTwitterTests()
 		{
@@ -31,20 +36,13 @@ namespace Tests
 			// the host's domain finds the stand-in the way the start command points the program at it
 			Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + _Server.Port);
 			if (Directory.Exists(DifferenceModel.DataPath)) Directory.Delete(DifferenceModel.DataPath, true);
-			var setting = new FormTwitter.FormTwitterSetting();
-			setting.Client = new TwitterClient.TwitterClientSetting
-			{
-				AccessTokenKey = Enc("1001-standinAccessToken"), AccessTokenSecret = Enc("standinAccessSecretMisa"),
-				ScreenName = Enc("misa_test"), UserId = Enc("1001"),
-			};
-			setting.Client.PrvVersion = TwitterClient.Version;
-			setting.CheckFriendsAndFollows = false;
-			setting.Save(SettingFile);
+			File.Delete(SettingFile);
 		}
 
 		public void Dispose()
 		{
 			Environment.SetEnvironmentVariable("http_proxy", null);
+			ServicePointManager.ServerCertificateValidationCallback = null;
 			_Server.Stop();
 			try { Directory.Delete(_Certs, true); } catch { }
 			File.Delete(SettingFile);
@@ -58,7 +56,28 @@ namespace Tests
 				Assert.True(sw.ElapsedMilliseconds < 30000, "timed out waiting for " + what);
 		}
 
-		/// <summary>Runs in the host's domain: reads a value on the host's UI thread into the domain's data.</summary>
+		/// <summary>https (CONNECT) to the stand-in: its CA is trusted</summary>
+		static void TrustStandIn() { ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => e == System.Net.Security.SslPolicyErrors.None || c.Issuer.Contains("Stand-in CA"); }
+
+		void StartHost()
+		{
+			_Host = AppDomain.CreateDomain("host", null, new AppDomainSetup { ApplicationBase = Dir, ShadowCopyFiles = "false" });
+			_Host.DoCallBack(TrustStandIn);
+			_Thread = new Thread(() => _Host.ExecuteAssembly(Path.Combine(Dir, "BouyomiChan.exe")));
+			_Thread.SetApartmentState(ApartmentState.STA);
+			_Thread.Start();
+		}
+
+		void CloseHost()
+		{
+			Ask("close");
+			Assert.True(_Thread.Join(20000), "host did not close");
+			AppDomain.Unload(_Host);
+		}
+
+		string Ask(string name) { return Probe.Ask(_Host, name); }
+
+		/// <summary>Runs in the host's domain: does one step on the host's UI thread and hands back a text.</summary>
 		[Serializable]
 		sealed class Probe
 		{
@@ -70,6 +89,7 @@ namespace Tests
 				if (host == null || !host.IsHandleCreated) return null;
 				return (string)host.Invoke((Func<string>)delegate {
 					FormTwitter form = Application.OpenForms.OfType<FormTwitter>().SingleOrDefault();
+					FormSetupOAuth oauth = Application.OpenForms.OfType<FormSetupOAuth>().SingleOrDefault();
 					switch (name) {
 						case "plugins": return string.Join(",", host.Plugins.Select(p => p.Name));
 						case "form": return form.Visible + " " + form.Text + " " + (form.SettingFormData == host.Plugins.Single(p => p.Name == "Twitter").SettingFormData);
@@ -80,7 +100,23 @@ namespace Tests
 							home.TreeView.SelectedNode = home;
 							All(form).OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripButton>()).Single(b => b.Name == "toolStripButtonViewReload").PerformClick();
 							return form.ViewProviders.OfType<FormTwitter.ViewProviderHomeTL>().Single().NodeText + " " + All(form).OfType<DataGridView>().Single().Rows.Count;
+						case "authorize":	// the first step of the permission dialog: the authorize page it shows
+							if (oauth == null) return null;
+							All(oauth).OfType<Button>().First(b => b.Text.StartsWith("1.")).PerformClick();
+							return All(oauth).OfType<TextBox>().First(t => t.ReadOnly).Text;
+						case "no":	// the first start's questions (import follows, sample targets) answered No
+							Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
+							if (box == null) return null;
+							box.DialogResult = DialogResult.No;
+							return box.Text;
+						case "signedin": return form.Text + " " + form.Client.Twitter.OAuth.Authorized;
 						case "close": host.Close(); return "closed";
+					}
+					if (name.StartsWith("pin "))
+					{
+						All(oauth).OfType<TextBox>().First(t => !t.ReadOnly).Text = name.Substring(4);
+						All(oauth).OfType<Button>().First(b => b.Text == "OK").PerformClick();
+						return oauth.DialogResult.ToString();
 					}
 					return null;
 				});
@@ -97,38 +133,74 @@ namespace Tests
 		[Fact]
 		public void HostLoadsPluginFormTwitterOpensFetchesAndSavesAtEnd()
 		{
-			// the host is an exe of its own (its AssemblyTitle names the application): it runs as the entry assembly of a
-			// domain of its own, with its folder (the test's output folder, with Plugin_Twitter.dll) as the base
-			AppDomain domain = AppDomain.CreateDomain("host", null, new AppDomainSetup { ApplicationBase = Dir, ShadowCopyFiles = "false" });
-			var thread = new Thread(() => domain.ExecuteAssembly(Path.Combine(Dir, "BouyomiChan.exe")));
-			thread.SetApartmentState(ApartmentState.STA);
-			thread.Start();
+			var setting = new FormTwitter.FormTwitterSetting();
+			setting.Client = new TwitterClient.TwitterClientSetting
+			{
+				AccessTokenKey = Enc("1001-standinAccessToken"), AccessTokenSecret = Enc("standinAccessSecretMisa"),
+				ScreenName = Enc("misa_test"), UserId = Enc("1001"), PrvVersion = TwitterClient.Version,
+			};
+			setting.CheckFriendsAndFollows = false;
+			setting.Save(SettingFile);
+			StartHost();
 			try
 			{
 				// (the host loads every Plugin_*.dll in its folder: Plugin_Clipboard is there too)
-				WaitFor(() => (Probe.Ask(domain, "plugins") ?? "").Split(',').Contains("Twitter"), "the host to load Plugin_Twitter");
-				Assert.Equal("True Twitter - 棒読みちゃん [misa_test] True", Probe.Ask(domain, "form"));
+				WaitFor(() => (Ask("plugins") ?? "").Split(',').Contains("Twitter"), "the host to load Plugin_Twitter");
+				Assert.Equal("True Twitter - 棒読みちゃん [misa_test] True", Ask("form"));
 				// the plug-in's button on the host's toolbar brings the window back after it was hidden
-				Probe.Ask(domain, "hide");
-				Assert.Equal("True", Probe.Ask(domain, "button"));
+				Ask("hide");
+				Assert.Equal("True", Ask("button"));
 				// the home timeline fetched from the stand-in: its statuses are listed, the first is opened (read) and the
 				// node counts the rest as unread
-				string[] home = Probe.Ask(domain, "reload").Split(' ');
+				string[] home = Ask("reload").Split(' ');
 				Assert.Equal("ホームTL", home[0]);
 				Assert.True(int.Parse(home[2]) > 1, "rows: " + home[2]);
 				Assert.Equal("(" + (int.Parse(home[2]) - 1) + ")", home[1]);
 			}
 			finally
 			{
-				Probe.Ask(domain, "close");
-				Assert.True(thread.Join(20000), "host did not close");
-				AppDomain.Unload(domain);
+				CloseHost();
 			}
 			// the plug-in's End closed the window, which saved its settings (tree, window bounds) beside the DLL
 			var saved = new FormTwitter.FormTwitterSetting();
 			saved.Load(SettingFile);
 			Assert.NotNull(saved.Form);
 			Assert.Contains(saved.TreeItems.Nodes, n => n is FormTwitter.SettingTreeTopic);
+		}
+
+		[Fact]
+		public void FirstStartSignsInWithThePinFromTheAuthorizePage()
+		{
+			StartHost();
+			try
+			{
+				string url = null;
+				WaitFor(() => (url = Ask("authorize")) != null, "the permission dialog");
+				// the user signs in on the authorize page the dialog shows and reads the PIN there
+				TrustStandIn();
+				var req = (HttpWebRequest)WebRequest.Create(url);
+				req.Proxy = new WebProxy("http://127.0.0.1:" + _Server.Port);
+				req.Method = "POST";
+				req.ContentType = "application/x-www-form-urlencoded";
+				byte[] body = Encoding.UTF8.GetBytes("oauth_token=" + Regex.Match(url, "oauth_token=([^&]+)").Groups[1].Value
+					+ "&session%5Busername_or_email%5D=misa_test&session%5Bpassword%5D=misa-pass");
+				using (Stream s = req.GetRequestStream()) s.Write(body, 0, body.Length);
+				string page;
+				using (var r = new StreamReader(req.GetResponse().GetResponseStream())) page = r.ReadToEnd();
+				Assert.Equal("OK", Ask("pin " + Regex.Match(page, @"oauth_pin"">\s*(\d+)").Groups[1].Value));
+				WaitFor(() => Ask("no") == "完了", "the first start's setup to finish");
+				WaitFor(() => (Ask("plugins") ?? "").Split(',').Contains("Twitter"), "the plug-in's Begin to return");
+				Assert.Equal("Twitter - 棒読みちゃん [misa_test] True", Ask("signedin"));
+			}
+			finally
+			{
+				CloseHost();
+			}
+			// the access token is kept for the next start
+			var saved = new FormTwitter.FormTwitterSetting();
+			saved.Load(SettingFile);
+			Assert.Equal("misa_test", Obfuscater.DecryptToString(saved.Client.ScreenName, TwitterClient._KeyString));
+			Assert.StartsWith("1001-", Obfuscater.DecryptToString(saved.Client.AccessTokenKey, TwitterClient._KeyString));
 		}
 	}
 }
