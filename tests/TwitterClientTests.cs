@@ -29,6 +29,7 @@ namespace Tests
 		readonly string _Certs = Path.Combine(Path.GetTempPath(), "h6tw-" + Guid.NewGuid().ToString("N"));
 		readonly IWebProxy _OldProxy = WebRequest.DefaultWebProxy;
 		readonly Control _Invoke = new Control();
+		FormMain _Host;
 		readonly List<Target> _Targets = new List<Target>();
 		readonly ConcurrentDictionary<long, int[]> _Points = new ConcurrentDictionary<long, int[]>();
 		TwitterClient _Client;
@@ -38,7 +39,7 @@ namespace Tests
 			_Server = new TwitterServer.Server(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "twitter-seed.json"), _Certs);
 			_Server.Start(0);
 			WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + _Server.Port);
-			if (Pub.FormMain == null) new FormMain(_Certs, "none");	// the host's talk queue
+			_Host = new FormMain(_Certs, "none");	// becomes Pub's host: its talk queue
 			if (Directory.Exists(DifferenceModel.DataPath)) Directory.Delete(DifferenceModel.DataPath, true);
 			Open(new TwitterClient.TwitterClientSetting
 			{
@@ -50,6 +51,8 @@ namespace Tests
 		public void Dispose()
 		{
 			Close();
+			_Host.Talk.Close();
+			_Host.Dispose();
 			WebRequest.DefaultWebProxy = _OldProxy;
 			_Server.Stop();
 			try { Directory.Delete(_Certs, true); } catch { }
