@@ -20,7 +20,7 @@ namespace Tests
 		public static readonly string Dir = Path.GetDirectoryName(typeof(FormMain).Assembly.Location);
 		public static readonly string SettingFile = Path.Combine(Dir, "Plugin_Clipboard.setting");
 		public FormMain Form;
-		// One UI thread for every host of the test run: Mono's X11 clipboard is bound to the thread that first used it.
+		// One UI thread with a message loop runs every host of the test run.
 		static readonly Control Dispatcher = StartUiThread();
 
 		static Control StartUiThread()
@@ -46,15 +46,16 @@ namespace Tests
 			Form = Ui(() => { var f = new FormMain(Dir, "Plugin_Clipboard.dll"); f.Show(); return f; });
 			Assert.Single(Form.Plugins);
 		}
-		/// <summary>Runs f on the host's UI thread (bounded wait).</summary>
-		public T Ui<T>(Func<T> f)
+		public T Ui<T>(Func<T> f) { return OnUi(f); }
+		public void Ui(Action a) { OnUi(() => { a(); return 0; }); }
+		/// <summary>Runs f on the hosts' UI thread (bounded wait).</summary>
+		public static T OnUi<T>(Func<T> f)
 		{
 			if (!Dispatcher.InvokeRequired) return f();
 			var r = Dispatcher.BeginInvoke(f);
 			Assert.True(r.AsyncWaitHandle.WaitOne(15000), "host UI thread does not answer");
 			return (T)Dispatcher.EndInvoke(r);
 		}
-		public void Ui(Action a) { Ui(() => { a(); return 0; }); }
 		public IPlugin Plugin { get { return Form.Plugins[0]; } }
 		public ClipboardSettings Settings { get { return (ClipboardSettings)Plugin.SettingFormData.Setting; } }
 		public ToolStripButton Button { get { return Ui(() => Form.toolStrip.Items.OfType<ToolStripButton>().Last()); } }
@@ -83,21 +84,30 @@ namespace Tests
 		/// <summary>Opens the plug-in's settings from the host's menu, sets properties and presses OK or Cancel.</summary>
 		public void EditSettings(bool ok, params (string name, object value)[] values)
 		{
-			Dispatcher.BeginInvoke((MethodInvoker)(() => Form.menuPlugins.DropDownItems[0].PerformClick()));
+			InSettingForm(() => Form.menuPlugins.DropDownItems[0].PerformClick(), form => {
+				var page = All(form).OfType<PropertyGrid>().Single().SelectedObject;
+				foreach (var v in values) TypeDescriptor.GetProperties(page)[v.name].SetValue(page, v.value);
+				Press(form, ok);
+			});
+		}
+		/// <summary>Runs open on the UI thread (it shows a SettingForm as a dialog), then act on the form there; waits for it to close.</summary>
+		public static void InSettingForm(Action open, Action<SettingForm> act)
+		{
+			Dispatcher.BeginInvoke(open);
 			var sw = Stopwatch.StartNew();
 			SettingForm form = null;
-			while ((form = Ui(() => Application.OpenForms.OfType<SettingForm>().FirstOrDefault(f => f.Visible))) == null) {
+			while ((form = OnUi(() => Application.OpenForms.OfType<SettingForm>().FirstOrDefault(f => f.Visible))) == null) {
 				Assert.True(sw.ElapsedMilliseconds < 10000, "settings form did not open");
 				Thread.Sleep(50);
 			}
-			Ui(() => {
-				var page = All(form).OfType<PropertyGrid>().Single().SelectedObject;
-				foreach (var v in values) TypeDescriptor.GetProperties(page)[v.name].SetValue(page, v.value);
-				All(form).OfType<Button>().Single(b => b.DialogResult == (ok ? DialogResult.OK : DialogResult.Cancel)).PerformClick();
-			});
-			while (Ui(() => form.Visible)) Thread.Sleep(50);
+			OnUi(() => { act(form); return 0; });
+			while (OnUi(() => form.Visible)) {
+				Assert.True(sw.ElapsedMilliseconds < 20000, "settings form did not close");
+				Thread.Sleep(50);
+			}
 		}
-		static Control[] All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray(); }
+		public static void Press(Form form, bool ok) { All(form).OfType<Button>().Single(b => b.DialogResult == (ok ? DialogResult.OK : DialogResult.Cancel)).PerformClick(); }
+		public static Control[] All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray(); }
 
 		public void Dispose()
 		{
