@@ -14,46 +14,15 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// MISAZO.Controls / XmlSerializerSetting extras under Mono + Xvfb. Every form is made on one STA thread
-	/// that runs a message loop; the test thread hands work to it and waits with timeouts.
+	/// MISAZO.Controls / XmlSerializerSetting extras under Mono + Xvfb. Every form is made on the one STA UI
+	/// thread of the test run; the test thread hands work to it and waits with timeouts.
 	/// </summary>
 	public class ControlsTests
 	{
-		static Control _Ui;
-
-		static ControlsTests()
-		{
-			var ready = new ManualResetEvent(false);
-			Exception err = null;
-			Control ui = null; // the thread must not touch this class's statics while its type initializer runs
-			var t = new Thread(() =>
-			{
-				try
-				{
-					ui = new Control();
-					ui.CreateControl();
-					var h = ui.Handle;
-				}
-				catch (Exception ex) { err = ex; }
-				ready.Set();
-				Application.Run();
-			});
-			t.SetApartmentState(ApartmentState.STA);
-			t.IsBackground = true;
-			t.Start();
-			Assert.True(ready.WaitOne(20000));
-			if (err != null) throw err;
-			_Ui = ui;
-		}
-
-		static T Ui<T>(Func<T> f)
-		{
-			var ar = _Ui.BeginInvoke(f);
-			Assert.True(ar.AsyncWaitHandle.WaitOne(20000), "UI thread timed out");
-			return (T)_Ui.EndInvoke(ar);
-		}
-
-		static void Ui(Action a) { Ui<object>(() => { a(); return null; }); }
+		// forms live on the one UI thread of the test run (Host's, in ClipboardTests.cs)
+		static readonly SynchronizationContext _Post = Host.OnUi(() => new WindowsFormsSynchronizationContext());
+		static T Ui<T>(Func<T> f) { return Host.OnUi(f); }
+		static void Ui(Action a) { Host.OnUi(() => { a(); return 0; }); }
 
 		static void WaitFor(Func<bool> cond, string what)
 		{
@@ -171,30 +140,36 @@ namespace Tests
 		{
 			public KindConverter(Type type) : base(type) { AddTable(Kind.AllUrl, "全てのURL"); AddTable(Kind.NotUse, "利用しない"); }
 		}
-		public class Holder { public Kind Use { get; set; } = Kind.NotUse; }
+		public class Page : ISettingPropertyGrid
+		{
+			public string GetName() { return "page"; }
+			public Kind Use { get; set; } = Kind.NotUse;
+		}
+		class Data : ISettingFormData
+		{
+			public Page PBase = new Page();
+			public string Title { get { return "t"; } }
+			public bool ExpandAll { get { return true; } }
+			public SettingsBase Setting { get; } = new SettingsBase();
+		}
 
 		[Fact]
-		public void PropertyGridShowsEnumByItsText()
+		public void SettingFormShowsEnumByItsText()
 		{
-			Ui(() =>
+			var data = new Data();
+			Host.InSettingForm(() => { using (var f = new SettingForm(data)) f.ShowDialog(); }, form =>
 			{
-				using (var f = new Form())
-				{
-					var holder = new Holder();
-					var grid = new PropertyGrid { Dock = DockStyle.Fill, SelectedObject = holder };
-					f.Controls.Add(grid);
-					f.Show();
-					GridItem item = grid.SelectedGridItem;
-					while (item.Parent != null) item = item.Parent;
-					var use = item.GridItems.Cast<GridItem>().SelectMany(g => g.GridItems.Cast<GridItem>().Concat(new[] { g })).First(g => g.Label == "Use");
-					var conv = use.PropertyDescriptor.Converter;
-					Assert.IsType<KindConverter>(conv);
-					Assert.Equal("利用しない", conv.ConvertToString(use.Value));
-					use.PropertyDescriptor.SetValue(holder, conv.ConvertFromString("全てのURL"));
-					Assert.Equal(Kind.AllUrl, holder.Use);
-					Assert.Equal(new object[] { Kind.AllUrl, Kind.NotUse }, conv.GetStandardValues().Cast<object>().ToArray());
-				}
+				var grid = Host.All(form).OfType<PropertyGrid>().Single();
+				GridItem item = grid.SelectedGridItem;
+				while (item.Parent != null) item = item.Parent;
+				var use = item.GridItems.Cast<GridItem>().SelectMany(g => g.GridItems.Cast<GridItem>().Concat(new[] { g })).First(g => g.Label == "Use");
+				var conv = use.PropertyDescriptor.Converter;
+				Assert.Equal("利用しない", conv.ConvertToString(use.Value));
+				Assert.Equal(new[] { "全てのURL", "利用しない" }, conv.GetStandardValues().Cast<object>().Select(conv.ConvertToString).ToArray());
+				use.PropertyDescriptor.SetValue(data.PBase, conv.ConvertFromString("全てのURL"));
+				Host.Press(form, true);
 			});
+			Assert.Equal(Kind.AllUrl, data.PBase.Use);
 		}
 
 		[Fact]
@@ -203,7 +178,7 @@ namespace Tests
 			foreach (int delay in new[] { 300, 0 }) // disposed while shown / before it is shown
 			{
 				var done = new ManualResetEvent(false);
-				_Ui.BeginInvoke((MethodInvoker)(() =>
+				_Post.Post(_ =>
 				{
 					using (var frm = new PleaseWaitBox("t", "x", PleaseWaitBoxMode.Cancel))
 					{
@@ -213,7 +188,7 @@ namespace Tests
 						frm.ShowDialog(null);
 					}
 					done.Set();
-				}));
+				}, null);
 				Assert.True(done.WaitOne(20000), "ShowDialog did not return, delay " + delay);
 			}
 		}
@@ -241,7 +216,7 @@ namespace Tests
 			{
 				string got = "unset";
 				var done = new ManualResetEvent(false);
-				_Ui.BeginInvoke((MethodInvoker)(() => { got = InputBox.Show("t", "p", "def"); done.Set(); }));
+				_Post.Post(_ => { got = InputBox.Show("t", "p", "def"); done.Set(); }, null);
 				WaitFor(() => Application.OpenForms.OfType<InputBox>().Any(f => f.Visible), "input box open");
 				Ui(() =>
 				{
