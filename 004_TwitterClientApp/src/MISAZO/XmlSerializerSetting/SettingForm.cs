@@ -65,8 +65,8 @@ namespace MISAZO.XmlSerializerSetting
 			buttonCancel.Anchor = AnchorStyles.Top | AnchorStyles.Right;
 			buttonCancel.Location = new Point(640 - 85, 8);
 			Panel panelButtons = new Panel();
+			panelButtons.Size = new Size(640, 40);
 			panelButtons.Dock = DockStyle.Bottom;
-			panelButtons.Height = 40;
 			panelButtons.Controls.Add(buttonOK);
 			panelButtons.Controls.Add(buttonCancel);
 			this.CancelButton = buttonCancel;
