@@ -14,6 +14,7 @@ for proj in stubs/BouyomiChan/BouyomiChan.csproj "${plugins[@]}"; do
   cp "$(dirname "$proj")"/bin/Debug/net48/*.{dll,exe,config} "$host"/ 2>/dev/null || true
 done
 
+# Stand-in servers (started here, reached through http_proxy) go before the host starts.
 export MONO_IOMAP=all
 if [ -z "${DISPLAY:-}" ]; then run=(xvfb-run -a); else run=(); fi
 echo "starting $host/BouyomiChan.exe"
