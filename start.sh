@@ -14,6 +14,7 @@ for proj in stubs/BouyomiChan/BouyomiChan.csproj "${plugins[@]}"; do
   cp "$(dirname "$proj")"/bin/Debug/net48/*.{dll,exe,config} "$host"/ 2>/dev/null || true
 done
 
+# Stand-in servers (started here, reached through http_proxy) go before the host starts.
 # Plugin_Twitter talks to Twitter through http_proxy: unless one is set, the Twitter stand-in
 # (stubs/TwitterServer) is started on a free loopback port, its CA trusted for Mono, and pointed at.
 if [ -z "${http_proxy:-}" ]; then
