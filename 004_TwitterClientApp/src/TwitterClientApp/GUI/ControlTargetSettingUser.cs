@@ -55,6 +55,13 @@ namespace TwitterClientApp.GUI
 		public void Initialize(FormTargetSetting owner)
 		{
 			_Owner = owner;
+			// 名前がまだ分からない取得対象は、取得済みのユーザー情報から名前を出す
+			OdbUser ou;
+			if (_ViewProvider != null && ((TargetUser)_ViewProvider.Target).ScreenName == null
+				&& owner.FormTwitter.Client.UserDic.TryGetValue(_UserId, out ou))
+			{
+				textBoxScreenName.Text = ou.ScreenName;
+			}
 		}
 
 		/// <summary>
