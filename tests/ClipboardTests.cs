@@ -70,7 +70,12 @@ namespace Tests
 			xclip.StandardInput.Write(text);
 			xclip.StandardInput.Close();
 			Assert.True(xclip.WaitForExit(5000), "xclip did not start");
-			if (poll) Ui(() => Form.CheckClipboard());
+			// The new owner may not answer the first read: poll until the host has seen the text.
+			var sw = Stopwatch.StartNew();
+			while (poll && Ui(() => { Form.CheckClipboard(); return Clipboard.GetText(); }) != text) {
+				Assert.True(sw.ElapsedMilliseconds < 5000, "clipboard does not hold: " + text);
+				Thread.Sleep(20);
+			}
 		}
 		public void WaitSpoken(string text)
 		{
