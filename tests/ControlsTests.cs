@@ -63,8 +63,10 @@ namespace Tests
 				FormAlignment.SetFormLocation(host, FormLocation.Center);
 				ControlBlinker.BlinkBackGround(box, Color.GreenYellow);
 				foreach (var f in forms) { f.Show(); f.Refresh(); }
-				FormShowWithoutActivate.Show(new LoadingCircleForm());
+				var lcf = new LoadingCircleForm();
+				FormShowWithoutActivate.Show(lcf);
 				host.Refresh();
+				lcf.Dispose();
 				foreach (var f in forms) f.Dispose();
 				host.Dispose();
 			});
@@ -104,7 +106,7 @@ namespace Tests
 		[Fact]
 		public void SmartScrollShowsHeaderedPageAndHandsOtherNavigationsOn()
 		{
-			Ui(() =>
+			var w = Ui(() =>
 			{
 				var f = new Form();
 				var web = new WebBrowserSmartScroll { Dock = DockStyle.Fill, Header = "<!-- h -->" };
@@ -112,7 +114,6 @@ namespace Tests
 				f.Show();
 				return web;
 			});
-			var w = Ui(() => (WebBrowserSmartScroll)Application.OpenForms.Cast<Form>().Last().Controls[0]);
 			string asked = null;
 			bool cancel = false;
 			Ui(() =>
