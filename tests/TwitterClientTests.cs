@@ -28,7 +28,8 @@ namespace Tests
 		readonly TwitterServer.Server _Server;
 		readonly string _Certs = Path.Combine(Path.GetTempPath(), "h6tw-" + Guid.NewGuid().ToString("N"));
 		readonly IWebProxy _OldProxy = WebRequest.DefaultWebProxy;
-		readonly Control _Invoke = new Control();
+		// WinForms objects live on the test run's one UI thread (Host), which must be the first to use WinForms under Mono
+		readonly Control _Invoke = Host.OnUi(() => new Control());
 		FormMain _Host;
 		readonly List<Target> _Targets = new List<Target>();
 		readonly ConcurrentDictionary<long, int[]> _Points = new ConcurrentDictionary<long, int[]>();
@@ -39,7 +40,7 @@ namespace Tests
 			_Server = new TwitterServer.Server(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "twitter-seed.json"), _Certs);
 			_Server.Start(0);
 			WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + _Server.Port);
-			_Host = new FormMain(_Certs, "none");	// becomes Pub's host: its talk queue
+			_Host = Host.OnUi(() => new FormMain(_Certs, "none"));	// becomes Pub's host: its talk queue
 			if (Directory.Exists(DifferenceModel.DataPath)) Directory.Delete(DifferenceModel.DataPath, true);
 			Open(new TwitterClient.TwitterClientSetting
 			{
@@ -52,7 +53,7 @@ namespace Tests
 		{
 			Close();
 			_Host.Talk.Close();
-			_Host.Dispose();
+			Host.OnUi(() => { _Host.Dispose(); return 0; });
 			WebRequest.DefaultWebProxy = _OldProxy;
 			_Server.Stop();
 			try { Directory.Delete(_Certs, true); } catch { }
