@@ -158,7 +158,7 @@ namespace Tests
 		{
 			var alice = Add(new TargetUser(false, 1002, true, false, 60, 1, 1, -1, -1, -1, -1));
 			var weather = Add(new TargetKeyword(false, TargetKeyword.Kind.Simple, "weather", "weather", "weather", "", true, false, 60, 1, 1));
-			Add(new TargetGeo(false, new RectangleF(135.4f, 34.6f, 0.2f, 0.2f), true, 1, 1));	// the stream asks for its box too
+			var geo = Add(new TargetGeo(false, new RectangleF(135.4f, 34.6f, 0.2f, 0.2f), true, 1, 1));
 			TwitterClient.BeginStreamingResult result = null;
 			_Client.BeginStreaming(r => result = r);
 			WaitFor(() => result != null, "the stream to connect");
@@ -171,7 +171,8 @@ namespace Tests
 
 			long hello = Posted("post alice hello from the stream");
 			long snow = Posted("post frank more snow #weather");
-			WaitFor(() => { _Client.ProcessStreamingQueue(); return alice.NotReadIds.Contains(hello) && weather.NotReadIds.Contains(snow); }, "streamed statuses");
+			long osaka = Posted("postgeo erin 34.7,135.5 今日の大阪");
+			WaitFor(() => { _Client.ProcessStreamingQueue(); return alice.NotReadIds.Contains(hello) && weather.NotReadIds.Contains(snow) && geo.NotReadIds.Contains(osaka); }, "streamed statuses");
 			Assert.Contains(hello, Ids(alice.GetItems()));
 			Assert.Contains(snow, Ids(weather.GetItems()));
 

@@ -989,6 +989,13 @@ namespace TwitterServer
 								Post(st);
 								return "posted " + st.Id;
 							}
+						case "postgeo":
+							{
+								if (a.Length < 4) break;
+								var st = new Status { UserId = Who(a[1]).Id, Text = a[3], Geo = a[2].Split(',').Select(double.Parse).ToArray() };
+								Post(st);
+								return "posted " + st.Id;
+							}
 						case "reply":
 							{
 								if (a.Length < 4) break;
@@ -1039,7 +1046,7 @@ namespace TwitterServer
 				}
 				catch (Exception e) when (e is FormatException || e is ArgumentException) { return "error: " + e.Message; }
 			}
-			return "commands: post USER TEXT | reply USER STATUS_ID TEXT | retweet USER STATUS_ID | dm FROM TO TEXT | delete STATUS_ID"
+			return "commands: post USER TEXT | postgeo USER LAT,LON TEXT | reply USER STATUS_ID TEXT | retweet USER STATUS_ID | dm FROM TO TEXT | delete STATUS_ID"
 				+ " | follow USER TARGET | unfollow USER TARGET | users | recent | quit";
 		}
 
