@@ -25,7 +25,8 @@ if [ -z "${http_proxy:-}" ]; then
   trap 'kill $server 2>/dev/null' EXIT
   for _ in $(seq 100); do grep -q "proxy on 127.0.0.1:" "$log" && break; sleep 0.1; done
   port=$(sed -n 's/.*proxy on 127\.0\.0\.1:\([0-9]*\).*/\1/p' "$log" | head -1)
-  cert-sync --quiet --user out/certs/ca.crt > /dev/null 2>&1 || true
+  # cert-sync twice: when the user store holds an older stand-in CA of the same name, the first pass only drops it
+  for pass in 1 2; do cert-sync --quiet --user out/certs/ca.crt > /dev/null 2>&1 || true; done
   export http_proxy=http://127.0.0.1:$port
   echo "Twitter stand-in on $http_proxy (log: $log)"
 fi
