@@ -61,15 +61,14 @@ namespace Tests
 		public ToolStripButton Button { get { return Ui(() => Form.toolStrip.Items.OfType<ToolStripButton>().Last()); } }
 		public string[] Log { get { return Ui(() => Form.listBoxLog.Items.Cast<string>().ToArray()); } }
 
-		/// <summary>Copies text from another process (xclip; Mono cannot read text copied by another process once
-		/// this process has set the clipboard itself), then lets the host poll the clipboard at once unless told not to.</summary>
-		public void Copy(string text, bool poll = true)
+		/// <summary>Copies text from another process (xsel, which offers the text as text only), then lets the host
+		/// poll the clipboard at once unless told not to.</summary>
+		public void Copy(string text, bool poll = true, string copier = "xsel -b -i")
 		{
-			var xclip = Process.Start(new ProcessStartInfo("xclip", "-selection clipboard") {
-				UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true });
-			xclip.StandardInput.Write(text);
-			xclip.StandardInput.Close();
-			Assert.True(xclip.WaitForExit(5000), "xclip did not start");
+			var copy = Process.Start(new ProcessStartInfo("sh", "-c '" + copier + "'") { UseShellExecute = false, RedirectStandardInput = true });
+			copy.StandardInput.Write(text);
+			copy.StandardInput.Close();
+			Assert.True(copy.WaitForExit(5000), copier + " did not start");
 			// The new owner may not answer the first read: poll until the host has seen the text.
 			var sw = Stopwatch.StartNew();
 			while (poll && Ui(() => { Form.CheckClipboard(); return Clipboard.GetText(); }) != text) {
@@ -128,6 +127,40 @@ namespace Tests
 			using (var host = new Host()) {
 				host.Copy("copied by another process", poll: false);
 				host.WaitSpoken("copied by another process");
+			}
+		}
+
+		[Fact]
+		public void PollSurvivesAClipboardMonoCannotRead()
+		{
+			using (var host = new Host()) {
+				// Once this process has copied, Mono asks a new owner for the registered System.String format too; xclip
+				// answers it with its text, which Mono cannot deserialize.
+				host.Ui(() => Clipboard.SetText("abc"));
+				host.Ui(() => host.Form.CheckClipboard());
+				host.Copy("next", poll: false, copier: "xclip -selection clipboard");
+				for (int i = 0; i < 20; i++) { host.Ui(() => host.Form.CheckClipboard()); Thread.Sleep(20); }
+				host.Copy("next");
+				host.WaitSpoken("next");
+				Assert.Equal(new[] { "abc", "next" }, host.Log);
+			}
+		}
+
+		[Fact]
+		public void OneCopyIsReadOnceWhileAnotherUiThreadPumps()
+		{
+			using (var host = new Host()) {
+				host.EditSettings(true, ("SkipSame", false));
+				// a plug-in window on a UI thread of its own (as FormTwitter's new-tweet popup)
+				Form form = null;
+				var shown = new ManualResetEventSlim();
+				new Thread(() => { form = new Form(); form.Load += delegate { shown.Set(); }; Application.Run(form); }) { IsBackground = true }.Start();
+				Assert.True(shown.Wait(10000));
+				host.Ui(() => Clipboard.SetText("@misa_test テストがんばって"));
+				for (int i = 0; i < 500; i++) host.Ui(() => host.Form.CheckClipboard());
+				host.WaitSpoken("@misa_test テストがんばって");
+				form.Invoke((Action)form.Close);
+				Assert.Single(host.Log);
 			}
 		}
 

@@ -72,7 +72,7 @@ namespace MISAZO.BouyomiChanApp
 					Console.Error.WriteLine("plugin failed: " + path + ": " + ex);
 				}
 			}
-			_ClipboardText = Clipboard.GetText();
+			lock (_XlibLock.GetValue(null)) _ClipboardText = Clipboard.GetText();
 			_ClipboardTimer.Start();
 		}
 
@@ -108,13 +108,28 @@ namespace MISAZO.BouyomiChanApp
 		private static readonly MethodInfo _SendMessage = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUI").GetMethod("SendMessage",
 			BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[] { typeof(IntPtr), _MsgType, typeof(IntPtr), typeof(IntPtr) }, null);
 
+		// Mono's X11 clipboard keeps a reading's state in shared fields, and the owner's answer goes to whichever UI
+		// thread pumps X events first (e.g. a plug-in's popup running Application.Run on its own thread): this thread
+		// then gets another format's text (the ASCII "Text", ? for each Japanese letter). The driver's Xlib lock keeps
+		// other threads off the X queue while this window reads and while the plug-ins read on WM_DRAWCLIPBOARD.
+		private static readonly FieldInfo _XlibLock = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11").GetField("XlibLock", BindingFlags.Static | BindingFlags.NonPublic);
+
 		/// <summary>Called by the timer (and by tests, to poll at once).</summary>
 		public void CheckClipboard()
 		{
-			string text = Clipboard.GetText();
-			if (text != _ClipboardText) {
-				_ClipboardText = text;
-				_SendMessage.Invoke(null, new object[] { Handle, Enum.ToObject(_MsgType, WM_DRAWCLIPBOARD), IntPtr.Zero, IntPtr.Zero });
+			lock (_XlibLock.GetValue(null)) {
+				string text;
+				try {
+					text = Clipboard.GetText();
+				} catch (Exception) {
+					// a clipboard Mono can't read (e.g. an owner that answers every format Mono asks for with its
+					// text, which Mono then tries to deserialize) is not announced
+					return;
+				}
+				if (text != _ClipboardText) {
+					_ClipboardText = text;
+					_SendMessage.Invoke(null, new object[] { Handle, Enum.ToObject(_MsgType, WM_DRAWCLIPBOARD), IntPtr.Zero, IntPtr.Zero });
+				}
 			}
 		}
 	}
