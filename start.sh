@@ -34,5 +34,7 @@ fi
 export MONO_IOMAP=all
 if [ -z "${DISPLAY:-}" ]; then run=(xvfb-run -a); else run=(); fi
 echo "starting $host/BouyomiChan.exe"
-# run in the host's folder: Plugin_Twitter keeps its data (Plugin_Twitter_Data) in the working folder
-(cd "$host" && "${run[@]}" mono BouyomiChan.exe "$@")
+# run in the host's folder: Plugin_Twitter keeps its data (Plugin_Twitter_Data) in the working folder.
+# On reboot (Pub.ExitApplication(true)) the host starts itself again and keeps the output pipe open: `cat`, and with it
+# the virtual display and the stand-in server, ends only when the last host has.
+(cd "$host" && "${run[@]}" bash -c 'set -o pipefail; mono BouyomiChan.exe "$@" | cat' bash "$@")

@@ -2,6 +2,7 @@
 // plug-ins, speaks through TalkQueue, and plays the Windows clipboard viewer chain for them (Mono).
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
@@ -137,9 +138,19 @@ namespace MISAZO.BouyomiChanApp
 	static class Program
 	{
 		[STAThread]
-		static void Main()
+		static void Main(string[] args)
 		{
 			Application.Run(new FormMain());
+			if (!Pub.Reboot) return;
+			// On reboot BouyomiChan starts itself again, in its folder and with the same arguments (under Mono through
+			// the same mono), after its plug-ins' End() has run.
+			string exe = Assembly.GetEntryAssembly().Location, arguments = string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\""));
+			ProcessStartInfo start = Type.GetType("Mono.Runtime") != null
+				? new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "\"" + exe + "\" " + arguments)
+				: new ProcessStartInfo(exe, arguments);
+			start.UseShellExecute = false;
+			start.WorkingDirectory = Path.GetDirectoryName(exe);
+			Process.Start(start);
 		}
 	}
 }

@@ -21,9 +21,12 @@ namespace MISAZO.BouyomiChanApp
 		public static bool NowPlaying { get { return FormMain.Talk.NowPlaying; } }
 		public static int TalkTaskCount { get { return FormMain.Talk.Count; } }
 		public static void BrowserOpen(string url) { Console.WriteLine("browser: " + url); }
+		/// <summary>Set by ExitApplication(true): the host starts itself again once its window has closed (Program.Main).</summary>
+		internal static bool Reboot { get; private set; }
 		public static void ExitApplication(bool reboot)
 		{
 			Console.WriteLine("exit" + (reboot ? " (reboot)" : ""));
+			Reboot = reboot;
 			FormMain.BeginInvoke((MethodInvoker)FormMain.Close);
 		}
 	}
