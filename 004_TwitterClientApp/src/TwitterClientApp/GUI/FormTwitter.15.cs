@@ -580,7 +580,7 @@ namespace TwitterClientApp.GUI
                 var gsi = m.Groups["ScreenName_Id"];
                 if (gsi.Success)
                 {
-                    var gp = m.Groups["ScreenName_PrvChr"].Value;
+                    var gp = _RegexConvertHtml.Replace(m.Groups["ScreenName_PrvChr"].Value, ConvertMatch);
                     var p2 = gsi.Value;
 
                     return gp + "<a class=\"name_link\" href=\"cmd://showuser2a@" + p2 + "\">@" + p2 + "</a>";
@@ -589,7 +589,7 @@ namespace TwitterClientApp.GUI
                 var ghi = m.Groups["HashTag_Id"];
                 if (ghi.Success)
                 {
-                    var gp = m.Groups["HashTag_PrvChr"].Value;
+                    var gp = _RegexConvertHtml.Replace(m.Groups["HashTag_PrvChr"].Value, ConvertMatch);
                     var p2 = ghi.Value;
 
                     return gp + "<a class=\"hash_link\" href=\"cmd://searchhashtag@" + p2 + "\">#" + p2 + "</a>";

@@ -424,75 +424,11 @@ namespace TwitterClientApp.GUI
         }
       };
 
-      string replaceText = _RegexConvertHtml.Replace(sText,
-          (Match m) =>
-          {
-            if (m.Groups["ScreenName"].Success)
-            {
-              var foundStr = m.Value;
-              if (existUrls != null) { existUrls.Add(foundStr); }
-              string atPrefix;
-              string screenName;
-              string postfix;
-
-              if (m.Index > 0 && m.Value.Length > 0 && m.Value[0] == '.')
-              {
-                atPrefix = "";
-                screenName = foundStr;
-                postfix = "";
-              }
-              else
-              {
-                atPrefix = "@";
-                screenName = m.Groups["ScreenName"].Value;
-                postfix = foundStr.Substring(screenName.Length + 1);
-              }
-
-              return @"<a href='cmd://showuser2a@" + screenName + @"' title='@" + screenName + @"'>" + atPrefix + screenName + @"</a>" + postfix;
-            }
-            if (m.Groups["TwitpicId"].Success)
-            {
-              string twitpicId = m.Groups["TwitpicId"].Value;
-              string twitpicW = m.Groups["TwitpicW"].Value;
-              string twitpicH = m.Groups["TwitpicH"].Value;
-              string twitpicSuffix = m.Groups["TwitpicSuffix"].Value;
-              switch (twitpicSuffix)
-              {
-                case ".":
-                  twitpicSuffix = "";
-                  break;
-                case "":
-                  twitpicSuffix = ".jpeg";
-                  break;
-              }
-              string w = twitpicW == "" ? "150" : twitpicW;
-              string h = twitpicH == "" ? "150" : twitpicH;
-              string t = m.Value.Substring(9);
-              string url = @"http://twitpic.com/" + twitpicId;
-              string src = @"http://twitpic.com/show/thumb/" + twitpicId + twitpicSuffix;
-              if (existUrls != null) { existUrls.Add(url); }
-              return @"<a href='" + url + "' target='_blank'><img id='" + twitpicId + "' width='" + w + "' height='" + h + "' src='" + src + "' alt='" + t + "' title='" + t + "' style='border:solid 0px red;' /></a>";
-            }
-            if (m.Value == " ") { return "&nbsp;"; }
-            if (m.Value == "&") { return "&amp;"; }
-            if (m.Value == "<") { return "&lt;"; }
-            if (m.Value == ">") { return "&gt;"; }
-            if (m.Value == "\"") { return "&quot;"; }
-            if (m.Value == "'") { return "&apos;"; }
-            if (m.Value[0] == 'm' || m.Value[0] == 'M' || m.Value[0] == 'h' || m.Value[0] == 'H')
-            {
-              return func(m.Value, m.Value, null);
-            }
-            if (m.Value[0] == '\r' || m.Value[0] == '\n' || m.Value[0] == '\t')
-            {
-              if (m.Value[0] == '\t') { countTab++; }
-              else { countCrLf++; }
-              return "\r\n";
-            }
-            Log.Add("UnexpectedRegex", m.Value, LogType.ERROR);
-            return m.Value;
-          }
-      );
+      var converter = new TextHtmlConverter { countCrLf = countCrLf, countTab = countTab, sbAdditional = sbAdditional, sAdditionalTagId = sAdditionalTagId,
+        Owner = this, view = view, expandShortenUrl = expandShortenUrl, browser = browser, existUrls = existUrls };
+      converter.func = converter.ConvertUrl;
+      string replaceText = _RegexConvertHtml.Replace(sText, converter.ConvertMatch);
+      countCrLf = converter.countCrLf; countTab = converter.countTab; sbAdditional = converter.sbAdditional; sAdditionalTagId = converter.sAdditionalTagId;
       if (countTab >= 2 && countCrLf >= 2)
       {
         replaceText = "<pre>" + replaceText + "</pre>";
