@@ -11,6 +11,7 @@ using MISAZO.BouyomiChanApp;
 using MISAZO.Utility;
 using TwitterClientApp.GUI;
 using TwitterClientApp.Model;
+using TwitterClientApp.Plugin;
 using Xunit;
 
 namespace Tests
@@ -111,6 +112,20 @@ namespace Tests
 							return box.Text;
 						case "signedin": return form.Text + " " + form.Client.Twitter.OAuth.Authorized;
 						case "close": host.Close(); return "closed";
+						case "html":	// the detail view's HTML of a status text (the DOM it goes into does not exist under Mono)
+							string tag, tagId;
+							return form.ConvertToHtml("#weather http://example.com/a?b=1&c=2 & <\n@alice", UrlExpandExtensionView.CurrentTweet, false, null, null, "", out tag, out tagId);
+						case "show bit.ly":	// the home timeline's row with a bit.ly link selected (shown in the detail view)
+							DataGridView grid = All(form).OfType<DataGridView>().Single();
+							grid.ClearSelection();
+							grid.Rows.Cast<DataGridViewRow>().First(r => ((string)r.Cells[(int)FormTwitter.Columns.本文].Value).Contains("bit.ly")).Selected = true;
+							return "shown";
+					}
+					if (name.StartsWith("shorten ")) return form.ShortenUrl(name.Substring(8));
+					if (name.StartsWith("expanded "))	// the short URL's expansion known locally (ShortURL.db), without asking
+					{
+						string url;
+						return form.Client.TryExpandedShortUrlLocal(name.Substring(9), out url) ? url : null;
 					}
 					if (name.StartsWith("pin "))
 					{
@@ -133,19 +148,11 @@ namespace Tests
 		[Fact]
 		public void HostLoadsPluginFormTwitterOpensFetchesAndSavesAtEnd()
 		{
-			var setting = new FormTwitter.FormTwitterSetting();
-			setting.Client = new TwitterClient.TwitterClientSetting
-			{
-				AccessTokenKey = Enc("1001-standinAccessToken"), AccessTokenSecret = Enc("standinAccessSecretMisa"),
-				ScreenName = Enc("misa_test"), UserId = Enc("1001"), PrvVersion = TwitterClient.Version,
-			};
-			setting.CheckFriendsAndFollows = false;
-			setting.Save(SettingFile);
-			StartHost();
+			StartSignedIn();
 			try
 			{
 				// (the host loads every Plugin_*.dll in its folder: Plugin_Clipboard is there too)
-				WaitFor(() => (Ask("plugins") ?? "").Split(',').Contains("Twitter"), "the host to load Plugin_Twitter");
+				Loaded();
 				Assert.Equal("True Twitter - 棒読みちゃん [misa_test] True", Ask("form"));
 				// the plug-in's button on the host's toolbar brings the window back after it was hidden
 				Ask("hide");
@@ -166,6 +173,72 @@ namespace Tests
 			saved.Load(SettingFile);
 			Assert.NotNull(saved.Form);
 			Assert.Contains(saved.TreeItems.Nodes, n => n is FormTwitter.SettingTreeTopic);
+		}
+
+		void StartSignedIn()
+		{
+			var setting = new FormTwitter.FormTwitterSetting();
+			setting.Client = new TwitterClient.TwitterClientSetting
+			{
+				AccessTokenKey = Enc("1001-standinAccessToken"), AccessTokenSecret = Enc("standinAccessSecretMisa"),
+				ScreenName = Enc("misa_test"), UserId = Enc("1001"), PrvVersion = TwitterClient.Version,
+			};
+			setting.CheckFriendsAndFollows = false;
+			setting.Save(SettingFile);
+			StartHost();
+		}
+
+		void Loaded() { WaitFor(() => (Ask("plugins") ?? "").Split(',').Contains("Twitter"), "the host to load Plugin_Twitter"); }
+
+		[Fact]
+		public void StatusTextBecomesDetailHtmlWithLinksEscapesAndBreaks()
+		{
+			StartSignedIn();
+			try
+			{
+				Loaded();
+				Assert.Equal("<a class=\"hash_link\" href=\"cmd://searchhashtag@weather\">#weather</a>&nbsp;"
+					+ "<a class=\"site_link\" href=\"http://example.com/a?b=1&amp;c=2\" target=\"_blank\" >http://example.com/a?b=1&amp;c=2</a>"
+					+ "&nbsp;&amp;&nbsp;&lt;<br><a class=\"name_link\" href=\"cmd://showuser2a@alice\">@alice</a>", Ask("html"));
+			}
+			finally
+			{
+				CloseHost();
+			}
+		}
+
+		[Fact]
+		public void ShownBitLyStatusIsExpandedAndKeptInShortUrlDb()
+		{
+			StartSignedIn();
+			string shortUrl;
+			try
+			{
+				Loaded();
+				// a long URL shortened as the window does before posting, then posted by a seed user
+				shortUrl = Ask("shorten http://example.com/a/long/page");
+				Assert.StartsWith("http://bit.ly/", shortUrl);
+				_Server.Command("post alice look " + shortUrl);
+				Ask("reload");
+				Assert.Null(Ask("expanded " + shortUrl));
+				Ask("show bit.ly");
+				WaitFor(() => Ask("expanded " + shortUrl) == "http://example.com/a/long/page", "the short URL's expansion through its redirect");
+			}
+			finally
+			{
+				CloseHost();
+			}
+			// the next start finds it in ShortURL.db
+			StartHost();
+			try
+			{
+				Loaded();
+				Assert.Equal("http://example.com/a/long/page", Ask("expanded " + shortUrl));
+			}
+			finally
+			{
+				CloseHost();
+			}
 		}
 
 		[Fact]
@@ -189,7 +262,7 @@ namespace Tests
 				using (var r = new StreamReader(req.GetResponse().GetResponseStream())) page = r.ReadToEnd();
 				Assert.Equal("OK", Ask("pin " + Regex.Match(page, @"oauth_pin"">\s*(\d+)").Groups[1].Value));
 				WaitFor(() => Ask("no") == "完了", "the first start's setup to finish");
-				WaitFor(() => (Ask("plugins") ?? "").Split(',').Contains("Twitter"), "the plug-in's Begin to return");
+				Loaded();	// the plug-in's Begin returned
 				Assert.Equal("Twitter - 棒読みちゃん [misa_test] True", Ask("signedin"));
 			}
 			finally
