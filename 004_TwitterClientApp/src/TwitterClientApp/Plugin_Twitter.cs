@@ -1,8 +1,10 @@
 using System;
+using System.IO;
 using System.Windows.Forms;
 using MISAZO.BouyomiChanApp;
 using MISAZO.XmlSerializerSetting;
 using TwitterClientApp.GUI;
+using TwitterClientApp.Plugin;
 using TwitterClientApp.Properties;
 
 namespace TwitterClientApp
@@ -47,6 +49,12 @@ namespace TwitterClientApp
 
 		public void Begin()
 		{
+			// HTMLのルートのimgフォルダに画像を置く（一覧のフォロー関係の画像とHTMLの./img/が読む）
+			Directory.CreateDirectory(Common.HtmlRoot + "img");
+			foreach (string name in new[] { "WayZero.png", "WayOneU.png", "WayOneD.png", "WayTwo.png", "Close.png" })
+				using (Stream s = typeof(Plugin_Twitter).Assembly.GetManifestResourceStream("img/" + name))
+				using (FileStream f = File.Create(Path.Combine(Common.HtmlRoot + "img", name)))
+					s.CopyTo(f);
 			_FormTwitter = new FormTwitter();
 
 			_Separator = new ToolStripSeparator();

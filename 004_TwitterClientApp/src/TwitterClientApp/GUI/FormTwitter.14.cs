@@ -1034,7 +1034,7 @@ namespace TwitterClientApp.GUI
 			{
 				try
 				{
-					img = Image.FromFile(Common.HtmlRoot + @"img\" + name);
+					img = Image.FromFile(System.IO.Path.Combine(Common.HtmlRoot, "img", name));
 				}
 				catch
 				{
