@@ -88,7 +88,8 @@ namespace Tests
 			{
 				FormMain host = Pub.FormMain;
 				if (host == null || !host.IsHandleCreated) return null;
-				return (string)host.Invoke((Func<string>)delegate {
+				// posted to the host's UI thread: under Mono, Invoke from a pool thread sometimes ran the step on that thread
+				return (string)host.EndInvoke(host.BeginInvoke((Func<string>)delegate {
 					FormTwitter form = Application.OpenForms.OfType<FormTwitter>().SingleOrDefault();
 					FormSetupOAuth oauth = Application.OpenForms.OfType<FormSetupOAuth>().SingleOrDefault();
 					switch (name) {
@@ -134,7 +135,7 @@ namespace Tests
 						return oauth.DialogResult.ToString();
 					}
 					return null;
-				});
+				}));
 			}
 			static Control[] All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray(); }
 			void Run() { AppDomain.CurrentDomain.SetData("answer", Answer(_Name)); }
