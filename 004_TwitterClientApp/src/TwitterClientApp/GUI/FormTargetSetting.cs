@@ -173,6 +173,7 @@ namespace TwitterClientApp.GUI
 						user.TalkPointReply = TalkPointC;
 					}
 				}
+				target.SettingChange();
 			}
 			DialogResult = DialogResult.OK;
 			Close();

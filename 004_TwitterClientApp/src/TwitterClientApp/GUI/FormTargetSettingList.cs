@@ -61,6 +61,7 @@ namespace TwitterClientApp.GUI
 				default:
 					return;
 			}
+			vp.Target.SettingChange();
 			try { vp.UpdateNode(); }
 			catch { }
 		}
