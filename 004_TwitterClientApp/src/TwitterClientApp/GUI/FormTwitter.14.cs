@@ -591,7 +591,7 @@ namespace TwitterClientApp.GUI
 						{
 							if (tag.ViewProvider is ViewProviderCollection)	// フィルター設定の場合
 							{
-								Nodes.Remove(node);
+								node.Remove();
 								SelectedNode.Nodes.Insert(0, node);
 								SelectedNode = node;
 								nodeSelected = true;
@@ -629,7 +629,7 @@ namespace TwitterClientApp.GUI
 										index = SelectedNode.Index + 1;
 									}
 								}
-								Nodes.Remove(node);
+								node.Remove();
 								SelectedNode.Parent.Nodes.Insert(index, node);
 								SelectedNode = node;
 								nodeSelected = true;
