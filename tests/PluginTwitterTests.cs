@@ -46,6 +46,7 @@ namespace Tests
 			_Server.Stop();
 			try { Directory.Delete(_Certs, true); } catch { }
 			File.Delete(SettingFile);
+			File.Delete(SettingFile + ".old");
 		}
 
 		static byte[] Enc(string s) { return Obfuscater.EncryptToBytes(s, TwitterClient._KeyString); }
@@ -105,9 +106,11 @@ namespace Tests
 							All(oauth).OfType<Button>().First(b => b.Text.StartsWith("1.")).PerformClick();
 							return All(oauth).OfType<TextBox>().First(t => t.ReadOnly).Text;
 						case "no":	// the first start's questions (import follows, sample targets) answered No
+						case "yes":	// ... or Yes
+						case "ok":	// the completion box
 							Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
 							if (box == null) return null;
-							box.DialogResult = DialogResult.No;
+							box.DialogResult = name == "no" ? DialogResult.No : name == "yes" ? DialogResult.Yes : DialogResult.OK;
 							return box.Text;
 						case "signedin": return form.Text + " " + form.Client.Twitter.OAuth.Authorized;
 						case "close": host.Close(); return "closed";
@@ -166,6 +169,31 @@ namespace Tests
 			saved.Load(SettingFile);
 			Assert.NotNull(saved.Form);
 			Assert.Contains(saved.TreeItems.Nodes, n => n is FormTwitter.SettingTreeTopic);
+		}
+
+		[Fact]
+		public void FirstStartSetupWithTheFollowImportRunsOnce()
+		{
+			// an earlier version's settings file: it brings the access token, and this version's setup runs as on a first start
+			new FormTwitter.Settings_Twitter
+			{
+				AccessTokenKey = Enc("1001-standinAccessToken"), AccessTokenSecret = Enc("standinAccessSecretMisa"),
+				ScreenName = Enc("misa_test"), UserId = Enc("1001"),
+			}.Save(SettingFile);
+			StartHost();
+			try
+			{
+				WaitFor(() => Ask("yes") == "初回起動時のセットアップ", "the follow import question");
+				// the import's window closes itself when done and shows the main window again: that does not start the setup a second time
+				string box = null;
+				WaitFor(() => (box = Ask("ok")) != null, "the setup's next box");
+				Assert.Equal("完了", box);
+				WaitFor(() => (Ask("plugins") ?? "").Split(',').Contains("Twitter"), "the plug-in's Begin to return");
+			}
+			finally
+			{
+				CloseHost();
+			}
 		}
 
 		[Fact]

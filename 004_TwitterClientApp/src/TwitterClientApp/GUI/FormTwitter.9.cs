@@ -30,6 +30,7 @@ namespace TwitterClientApp.GUI
 
             if (_FirstTime)
             {
+                _FirstTime = false;
                 // Pushes the first ad display 90 minutes past first start.
                 _NextAdsShowTime = DateTime.Now.AddMinutes(90.0);
 
