@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -8,6 +9,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using MISAZO.BouyomiChanApp;
+using MISAZO.Controls;
 using MISAZO.Utility;
 using TwitterClientApp.GUI;
 using TwitterClientApp.Model;
@@ -95,6 +97,15 @@ namespace Tests
 						case "plugins": return string.Join(",", host.Plugins.Select(p => p.Name));
 						case "form": return form.Visible + " " + form.Text + " " + (form.SettingFormData == host.Plugins.Single(p => p.Name == "Twitter").SettingFormData);
 						case "hide": form.Hide(); return "hidden";
+						case "popup":	// the new-tweet popup, its setting never read from a window: on the host's UI thread, at the screen's bottom right
+							Form roll = Application.OpenForms.OfType<FormTweetRoll>().Single();
+							Rectangle area = Screen.PrimaryScreen.WorkingArea;
+							return roll.InvokeRequired + " " + (roll.Right == area.Right && roll.Bottom == area.Bottom);
+						case "quickview":	// the quick view opens on the host's UI thread
+							form.OpenQuickView(200, 100, "<html></html>", false);
+							Form view = Application.OpenForms.OfType<WebBrowserSingle>().Single();
+							view.Close();
+							return view.InvokeRequired + " " + view.IsDisposed;
 						case "button": host.toolStrip.Items.OfType<ToolStripButton>().Last().PerformClick(); return form.Visible.ToString();
 						case "reload":	// the home timeline chosen in the tree and fetched by hand (the view's reload button)
 							TreeNode home = form.FixedNodes[FormTwitter.FixedIds.HomeTL];
@@ -143,6 +154,7 @@ namespace Tests
 				ScreenName = Enc("misa_test"), UserId = Enc("1001"), PrvVersion = TwitterClient.Version,
 			};
 			setting.CheckFriendsAndFollows = false;
+			setting.LatestPopup = true;
 			setting.Save(SettingFile);
 			StartHost();
 			try
@@ -150,6 +162,9 @@ namespace Tests
 				// (the host loads every Plugin_*.dll in its folder: Plugin_Clipboard is there too)
 				WaitFor(() => (Ask("plugins") ?? "").Split(',').Contains("Twitter"), "the host to load Plugin_Twitter");
 				Assert.Equal("True Twitter - 棒読みちゃん [misa_test] True", Ask("form"));
+				// under Mono a second UI thread takes the X events the main one waits for: the popup and the quick view run on the host's
+				Assert.Equal("False True", Ask("popup"));
+				Assert.Equal("False True", Ask("quickview"));
 				// the plug-in's button on the host's toolbar brings the window back after it was hidden
 				Ask("hide");
 				Assert.Equal("True", Ask("button"));

@@ -129,9 +129,6 @@ namespace MISAZO.Controls
 			webBrowserLog.AutoScrollEnabled = autoScroll;
 			AutoHideEnable = true;
 
-			Rectangle area = Screen.PrimaryScreen.WorkingArea;
-			Location = new Point(area.Right - Width, area.Bottom - Height);
-
 			webBrowserLog.Browser.DocumentComplete += webBrowserLog_Browser_DocumentComplete;
 			webBrowserLog.ShowHtml(_InitialHtml, true);
 		}
@@ -203,7 +200,6 @@ namespace MISAZO.Controls
 			this.FormBorderStyle = FormBorderStyle.SizableToolWindow;
 			this.Name = "AlertRollForm";
 			this.ShowInTaskbar = false;
-			this.StartPosition = FormStartPosition.Manual;
 			this.contextMenuStrip.ResumeLayout(false);
 			this.ResumeLayout(false);
 		}
@@ -428,6 +424,18 @@ namespace MISAZO.Controls
 			Opacity = opacity;
 			if (opacity == _TargetOpacity)
 				_FadeTimer.Stop();
+		}
+
+		protected override void OnLoad(EventArgs e)
+		{
+			// 設定で配置されていなければ(XSSForm.WriteSettingはManualにする)、派生クラスで決まった大きさで画面の右下に置く
+			if (StartPosition != FormStartPosition.Manual)
+			{
+				Rectangle area = Screen.PrimaryScreen.WorkingArea;
+				StartPosition = FormStartPosition.Manual;
+				Location = new Point(area.Right - Width, area.Bottom - Height);
+			}
+			base.OnLoad(e);
 		}
 
 		protected override void OnShown(EventArgs e)

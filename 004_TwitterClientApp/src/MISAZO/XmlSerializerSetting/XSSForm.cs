@@ -31,9 +31,12 @@ namespace MISAZO.XmlSerializerSetting
 
 		/// <summary>
 		/// 設定をフォームに反映する
+		/// ※一度もフォームから読み込んでいない設定(大きさ0)なら、フォーム自身の配置のままにする
 		/// </summary>
 		public void WriteSetting(Form form)
 		{
+			if (Width == 0 && Height == 0)
+				return;
 			form.StartPosition = FormStartPosition.Manual;
 			form.WindowState = FormWindowState.Normal;
 			form.Bounds = new Rectangle(Left, Top, Width, Height);

@@ -611,7 +611,9 @@ namespace TwitterClientApp.GUI
                 // The popup gets its own STA thread and message loop through Application.Run.
                 // Because the thread is a background thread, it does not keep the process alive.
                 // Calls back into this form go through SmartBeginInvoke.
-                Thread thread = new Thread(delegate()
+                // Monoでは2つ目のUIスレッドがX11のイベントを横取りしてこのスレッドが固まるので、このスレッドで表示する(閉じると破棄される)
+                bool mono = Type.GetType("Mono.Runtime") != null;
+                ThreadStart run = delegate()
                 {
                     ThreadExceptionEventHandler tehobj = delegate(object o, ThreadExceptionEventArgs e)
                     {
@@ -622,9 +624,10 @@ namespace TwitterClientApp.GUI
                         // The handler is added just for the life of this loop and removed in
                         // finally, so unhandled exceptions in the popup are logged.
                         Application.ThreadException += tehobj;
-                        Thread.CurrentThread.IsBackground = true;
+                        if (!mono)
+                            Thread.CurrentThread.IsBackground = true;
                         _LatestForm = new FormTweetRoll(this, "新着ツイート通知");
-                        using (_LatestForm)
+                        using (mono ? null : _LatestForm)
                         {
                             _LatestForm.Shown += delegate(object o, EventArgs e)
                             {
@@ -670,7 +673,10 @@ namespace TwitterClientApp.GUI
                             _LatestForm.Opacity = 0;
                             _LatestForm.Icon = IconUtility.FromImage(Resources.ImgNew, 16, 16);
                             _LatestForm.ShowIcon = true;
-                            Application.Run(_LatestForm);
+                            if (mono)
+                                _LatestForm.Show();
+                            else
+                                Application.Run(_LatestForm);
                         }
                     }
 
@@ -678,9 +684,13 @@ namespace TwitterClientApp.GUI
                     {
                         Application.ThreadException -= tehobj;
                     }
-                });
+                };
+                Thread thread = new Thread(run);
                 thread.SetApartmentState(ApartmentState.STA);
-                thread.Start();
+                if (mono)
+                    run();
+                else
+                    thread.Start();
 
                 // The caller waits, polling every 10 ms, until the popup thread has assigned
                 // _LatestForm, or until this form's handle no longer exists.

@@ -393,6 +393,19 @@ namespace TwitterClientApp.GUI
 
 		internal void OpenQuickView(Dlg<WebBrowserSingle> createWebBrowser)
 		{
+			// Monoでは2つ目のUIスレッドがX11のイベントを横取りしてメインスレッドが固まるので、メインウインドウのスレッドで表示する(閉じると破棄される)
+			if (Type.GetType("Mono.Runtime") != null)
+			{
+				WebBrowserSingle frm = createWebBrowser();
+				frm.Browser.BeforeNewWindow += delegate(object sender, AxSHDocVw.DWebBrowserEvents2_BeforeNavigate2Event e)
+				{
+					e.cancel = true;
+					this.BeginInvoke((MethodInvoker)delegate() { this.BeforeNavigateAction(e, frm.Browser.Browser); });
+				};
+				frm.Icon = IconUtility.FromImage(Properties.Resources.ImgMonitor, 16, 16);
+				frm.Show();
+				return;
+			}
 			Thread thread = new Thread
 			(
 				delegate()
