@@ -48,6 +48,15 @@ namespace AxSHDocVw
 				BeginInvoke((MethodInvoker)Complete);
 		}
 
+		/// <summary>
+		/// IEのウインドウはWinFormsのコントロールではないので、IEが受けたキーはフォームのKeyPreviewを通らず、
+		/// このコントロールのKeyDownなどにだけ届く
+		/// </summary>
+		protected override bool ProcessKeyMessage(ref Message m)
+		{
+			return ProcessKeyEventArgs(ref m);
+		}
+
 		protected override void OnHandleCreated(EventArgs e)
 		{
 			base.OnHandleCreated(e);

@@ -556,6 +556,9 @@ namespace TwitterClientApp.GUI
 										SelectedNode = node;
 									}
 								}
+								// MonoのTreeViewはCtrlが押されていてもUp/Downで選択を動かすので、渡さない(移したノードを選んだままにする)
+								if (Type.GetType("Mono.Runtime") != null)
+									return;
 								break;
 						}
 					}

@@ -654,6 +654,21 @@ namespace TwitterClientApp.GUI
 			treeView.MouseEnter += new EventHandler(control_MouseEnter);
 			dataGridView.MouseLeave += new EventHandler(control_MouseLeave);
 			treeView.MouseLeave += new EventHandler(control_MouseLeave);
+			if (Type.GetType("Mono.Runtime") != null)
+			{
+				// Monoはウインドウマネージャが無いとウインドウをアクティブにしない(Activateはウインドウマネージャに頼むだけ)ので、
+				// クリックしたコントロールにも、ダイアログを閉じた後のこのフォームにもキーボードのフォーカスが戻らず、キーは前にフォーカスのあった他のウインドウへ行く
+				dataGridView.MouseDown += delegate { dataGridView.Focus(); };
+				treeView.MouseDown += delegate { treeView.Focus(); };
+				EnabledChanged += delegate
+				{
+					Control active = ActiveControl;
+					while (active is ContainerControl && ((ContainerControl)active).ActiveControl != null)
+						active = ((ContainerControl)active).ActiveControl;
+					if (Enabled && active != null)
+						BeginInvoke((MethodInvoker)delegate { active.Focus(); });
+				};
+			}
 
 			webBrowser.Browser.StatusTextChange += new AxSHDocVw.DWebBrowserEvents2_StatusTextChangeEventHandler(webBrowser_Browser_StatusTextChange);
 
