@@ -106,10 +106,12 @@ namespace Tests
 							Form view = Application.OpenForms.OfType<WebBrowserSingle>().Single();
 							view.Close();
 							return view.InvokeRequired + " " + view.IsDisposed;
+						case "treefocus": return form.treeView.Focused.ToString();
 						case "button": host.toolStrip.Items.OfType<ToolStripButton>().Last().PerformClick(); return form.Visible.ToString();
 						case "reload":	// the home timeline chosen in the tree and fetched by hand (the view's reload button)
 							TreeNode home = form.FixedNodes[FormTwitter.FixedIds.HomeTL];
 							home.TreeView.SelectedNode = home;
+							home.TreeView.Focus();
 							All(form).OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripButton>()).Single(b => b.Name == "toolStripButtonViewReload").PerformClick();
 							return form.ViewProviders.OfType<FormTwitter.ViewProviderHomeTL>().Single().NodeText + " " + All(form).OfType<DataGridView>().Single().Rows.Count;
 						case "authorize":	// the first step of the permission dialog: the authorize page it shows
@@ -174,6 +176,8 @@ namespace Tests
 				Assert.Equal("ホームTL", home[0]);
 				Assert.True(int.Parse(home[2]) > 1, "rows: " + home[2]);
 				Assert.Equal("(" + (int.Parse(home[2]) - 1) + ")", home[1]);
+				// the keyboard focus is back on the tree once the reload's modal loading circle has closed
+				Assert.Equal("True", Ask("treefocus"));
 			}
 			finally
 			{
