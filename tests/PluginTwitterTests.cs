@@ -106,6 +106,14 @@ namespace Tests
 							Form view = Application.OpenForms.OfType<WebBrowserSingle>().Single();
 							view.Close();
 							return view.InvokeRequired + " " + view.IsDisposed;
+						case "markread":	// the view's mark-read button (F6): no row stays bold, and the grid draws them again
+							DataGridView grid = All(form).OfType<DataGridView>().Single();
+							int drawn = 0;
+							InvalidateEventHandler count = delegate { drawn++; };
+							grid.Invalidated += count;
+							All(form).OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripButton>()).Single(b => b.Name == "toolStripButtonViewOpen").PerformClick();
+							grid.Invalidated -= count;
+							return grid.Rows.Cast<DataGridViewRow>().Count(r => r.Cells[0].InheritedStyle.Font.Bold) + " " + (drawn > 0);
 						case "treefocus": return form.treeView.Focused.ToString();
 						case "button": host.toolStrip.Items.OfType<ToolStripButton>().Last().PerformClick(); return form.Visible.ToString();
 						case "reload":	// the home timeline chosen in the tree and fetched by hand (the view's reload button)
@@ -178,6 +186,7 @@ namespace Tests
 				Assert.Equal("(" + (int.Parse(home[2]) - 1) + ")", home[1]);
 				// the keyboard focus is back on the tree once the reload's modal loading circle has closed
 				Assert.Equal("True", Ask("treefocus"));
+				Assert.Equal("0 True", Ask("markread"));
 			}
 			finally
 			{

@@ -744,7 +744,9 @@ namespace TwitterClientApp.GUI
                 else
                     row.DefaultCellStyle = this._StyleBold;
             }
-
+            // グリッドにある行は描き直させる(MonoはDefaultCellStyleを変えても描き直さない)
+            if (row.Index >= 0)
+                dataGridView.InvalidateRow(row.Index);
         }
 
 
