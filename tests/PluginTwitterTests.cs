@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -8,6 +9,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using MISAZO.BouyomiChanApp;
+using MISAZO.Controls;
 using MISAZO.Utility;
 using TwitterClientApp.GUI;
 using TwitterClientApp.Model;
@@ -47,6 +49,7 @@ namespace Tests
 			_Server.Stop();
 			try { Directory.Delete(_Certs, true); } catch { }
 			File.Delete(SettingFile);
+			File.Delete(SettingFile + ".old");
 		}
 
 		static byte[] Enc(string s) { return Obfuscater.EncryptToBytes(s, TwitterClient._KeyString); }
@@ -96,10 +99,29 @@ namespace Tests
 						case "plugins": return string.Join(",", host.Plugins.Select(p => p.Name));
 						case "form": return form.Visible + " " + form.Text + " " + (form.SettingFormData == host.Plugins.Single(p => p.Name == "Twitter").SettingFormData);
 						case "hide": form.Hide(); return "hidden";
+						case "popup":	// the new-tweet popup, its setting never read from a window: on the host's UI thread, at the screen's bottom right
+							Form roll = Application.OpenForms.OfType<FormTweetRoll>().Single();
+							Rectangle area = Screen.PrimaryScreen.WorkingArea;
+							return roll.InvokeRequired + " " + (roll.Right == area.Right && roll.Bottom == area.Bottom);
+						case "quickview":	// the quick view opens on the host's UI thread
+							form.OpenQuickView(200, 100, "<html></html>", false);
+							Form view = Application.OpenForms.OfType<WebBrowserSingle>().Single();
+							view.Close();
+							return view.InvokeRequired + " " + view.IsDisposed;
+						case "markread":	// the view's mark-read button (F6): no row stays bold, and the grid draws them again
+							DataGridView grid = All(form).OfType<DataGridView>().Single();
+							int drawn = 0;
+							InvalidateEventHandler count = delegate { drawn++; };
+							grid.Invalidated += count;
+							All(form).OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripButton>()).Single(b => b.Name == "toolStripButtonViewOpen").PerformClick();
+							grid.Invalidated -= count;
+							return grid.Rows.Cast<DataGridViewRow>().Count(r => r.Cells[0].InheritedStyle.Font.Bold) + " " + (drawn > 0);
+						case "treefocus": return form.treeView.Focused.ToString();
 						case "button": host.toolStrip.Items.OfType<ToolStripButton>().Last().PerformClick(); return form.Visible.ToString();
 						case "reload":	// the home timeline chosen in the tree and fetched by hand (the view's reload button)
 							TreeNode home = form.FixedNodes[FormTwitter.FixedIds.HomeTL];
 							home.TreeView.SelectedNode = home;
+							home.TreeView.Focus();
 							All(form).OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripButton>()).Single(b => b.Name == "toolStripButtonViewReload").PerformClick();
 							return form.ViewProviders.OfType<FormTwitter.ViewProviderHomeTL>().Single().NodeText + " " + All(form).OfType<DataGridView>().Single().Rows.Count;
 						case "authorize":	// the first step of the permission dialog: the authorize page it shows
@@ -107,9 +129,11 @@ namespace Tests
 							All(oauth).OfType<Button>().First(b => b.Text.StartsWith("1.")).PerformClick();
 							return All(oauth).OfType<TextBox>().First(t => t.ReadOnly).Text;
 						case "no":	// the first start's questions (import follows, sample targets) answered No
+						case "yes":	// ... or Yes
+						case "ok":	// the completion box
 							Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
 							if (box == null) return null;
-							box.DialogResult = DialogResult.No;
+							box.DialogResult = name == "no" ? DialogResult.No : name == "yes" ? DialogResult.Yes : DialogResult.OK;
 							return box.Text;
 						case "signedin": return form.Text + " " + form.Client.Twitter.OAuth.Authorized;
 						case "close": host.Close(); return "closed";
@@ -117,9 +141,9 @@ namespace Tests
 							string tag, tagId;
 							return form.ConvertToHtml("#weather http://example.com/a?b=1&c=2 & <\n@alice", UrlExpandExtensionView.CurrentTweet, false, null, null, "", out tag, out tagId);
 						case "show bit.ly":	// the home timeline's row with a bit.ly link selected (shown in the detail view)
-							DataGridView grid = All(form).OfType<DataGridView>().Single();
-							grid.ClearSelection();
-							grid.Rows.Cast<DataGridViewRow>().First(r => ((string)r.Cells[(int)FormTwitter.Columns.本文].Value).Contains("bit.ly")).Selected = true;
+							DataGridView timeline = All(form).OfType<DataGridView>().Single();
+							timeline.ClearSelection();
+							timeline.Rows.Cast<DataGridViewRow>().First(r => ((string)r.Cells[(int)FormTwitter.Columns.本文].Value).Contains("bit.ly")).Selected = true;
 							return "shown";
 					}
 					if (name.StartsWith("shorten ")) return form.ShortenUrl(name.Substring(8));
@@ -149,12 +173,15 @@ namespace Tests
 		[Fact]
 		public void HostLoadsPluginFormTwitterOpensFetchesAndSavesAtEnd()
 		{
-			StartSignedIn();
+			StartSignedIn(true);
 			try
 			{
 				// (the host loads every Plugin_*.dll in its folder: Plugin_Clipboard is there too)
 				Loaded();
 				Assert.Equal("True Twitter - 棒読みちゃん [misa_test] True", Ask("form"));
+				// under Mono a second UI thread takes the X events the main one waits for: the popup and the quick view run on the host's
+				Assert.Equal("False True", Ask("popup"));
+				Assert.Equal("False True", Ask("quickview"));
 				// the plug-in's button on the host's toolbar brings the window back after it was hidden
 				Ask("hide");
 				Assert.Equal("True", Ask("button"));
@@ -164,6 +191,9 @@ namespace Tests
 				Assert.Equal("ホームTL", home[0]);
 				Assert.True(int.Parse(home[2]) > 1, "rows: " + home[2]);
 				Assert.Equal("(" + (int.Parse(home[2]) - 1) + ")", home[1]);
+				// the keyboard focus is back on the tree once the reload's modal loading circle has closed
+				Assert.Equal("True", Ask("treefocus"));
+				Assert.Equal("0 True", Ask("markread"));
 			}
 			finally
 			{
@@ -176,7 +206,7 @@ namespace Tests
 			Assert.Contains(saved.TreeItems.Nodes, n => n is FormTwitter.SettingTreeTopic);
 		}
 
-		void StartSignedIn()
+		void StartSignedIn(bool popup = false)
 		{
 			var setting = new FormTwitter.FormTwitterSetting();
 			setting.Client = new TwitterClient.TwitterClientSetting
@@ -185,6 +215,7 @@ namespace Tests
 				ScreenName = Enc("misa_test"), UserId = Enc("1001"), PrvVersion = TwitterClient.Version,
 			};
 			setting.CheckFriendsAndFollows = false;
+			setting.LatestPopup = popup;
 			setting.Save(SettingFile);
 			StartHost();
 		}
@@ -235,6 +266,31 @@ namespace Tests
 			{
 				Loaded();
 				Assert.Equal("http://example.com/a/long/page", Ask("expanded " + shortUrl));
+			}
+			finally
+			{
+				CloseHost();
+			}
+		}
+
+		[Fact]
+		public void FirstStartSetupWithTheFollowImportRunsOnce()
+		{
+			// an earlier version's settings file: it brings the access token, and this version's setup runs as on a first start
+			new FormTwitter.Settings_Twitter
+			{
+				AccessTokenKey = Enc("1001-standinAccessToken"), AccessTokenSecret = Enc("standinAccessSecretMisa"),
+				ScreenName = Enc("misa_test"), UserId = Enc("1001"),
+			}.Save(SettingFile);
+			StartHost();
+			try
+			{
+				WaitFor(() => Ask("yes") == "初回起動時のセットアップ", "the follow import question");
+				// the import's window closes itself when done and shows the main window again: that does not start the setup a second time
+				string box = null;
+				WaitFor(() => (box = Ask("ok")) != null, "the setup's next box");
+				Assert.Equal("完了", box);
+				WaitFor(() => (Ask("plugins") ?? "").Split(',').Contains("Twitter"), "the plug-in's Begin to return");
 			}
 			finally
 			{
