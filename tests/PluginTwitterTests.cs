@@ -117,6 +117,24 @@ namespace Tests
 							grid.Invalidated -= count;
 							return grid.Rows.Cast<DataGridViewRow>().Count(r => r.Cells[0].InheritedStyle.Font.Bold) + " " + (drawn > 0);
 						case "treefocus": return form.treeView.Focused.ToString();
+						case "filter":	// the shown list searched ("ツイート検索　現在表示中の一覧") for a word in full-width capitals: the rows lit up
+							ToolStrip bar = All(form).OfType<ToolStrip>().Single(t => t.Name == "toolStrip");
+							bar.Items.OfType<ToolStripComboBox>().Single(c => c.Name == "toolStripComboBoxSearch").Text = "ＲＥＡＤＩＮＧ";
+							bar.Items.OfType<ToolStripSplitButton>().Single().DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text.EndsWith("現在表示中の一覧")).PerformClick();
+							return string.Join("|", All(form).OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>()
+								.Where(r => r.InheritedStyle.BackColor == Color.Yellow).Select(r => r.Cells[(int)FormTwitter.Columns.本文].Value));
+						case "edit public":	// the public timeline's settings opened from the tree's toolbar (a modal dialog: the next ask runs inside it)
+							TreeNode pub = form.FixedNodes[FormTwitter.FixedIds.PublicTL];
+							pub.TreeView.SelectedNode = pub;
+							form.BeginInvoke((MethodInvoker)All(form).OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripButton>()).Single(b => b.Name == "toolStripButtonTreeSetting").PerformClick);
+							return "opening";
+						case "timer on":	// ... its timer switched on every 120 s, and OK: whether the update timer has the target
+							FormTargetSetting edit = Application.OpenForms.OfType<FormTargetSetting>().SingleOrDefault();
+							if (edit == null) return null;
+							All(edit).OfType<CheckBox>().Single(c => c.Text.StartsWith("タイマー")).Checked = true;
+							All(edit).OfType<NumericUpDown>().Single(n => n.Maximum == 86400).Value = 120;
+							All(edit).OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+							return form.Client.UpdateTimer.Contains(form.ViewProviders.OfType<FormTwitter.ViewProviderPublicTL>().Single().Target).ToString();
 						case "button": host.toolStrip.Items.OfType<ToolStripButton>().Last().PerformClick(); return form.Visible.ToString();
 						case "reload":	// the home timeline chosen in the tree and fetched by hand (the view's reload button)
 							TreeNode home = form.FixedNodes[FormTwitter.FixedIds.HomeTL];
@@ -194,6 +212,7 @@ namespace Tests
 				// the keyboard focus is back on the tree once the reload's modal loading circle has closed
 				Assert.Equal("True", Ask("treefocus"));
 				Assert.Equal("0 True", Ask("markread"));
+				Assert.Equal("Reading the stand-in docs", Ask("filter"));
 			}
 			finally
 			{
@@ -221,6 +240,29 @@ namespace Tests
 		}
 
 		void Loaded() { WaitFor(() => (Ask("plugins") ?? "").Split(',').Contains("Twitter"), "the host to load Plugin_Twitter"); }
+
+		[Fact]
+		public void EditedTargetTimerRunsAtOnceAndIsSaved()
+		{
+			StartSignedIn();
+			try
+			{
+				Loaded();
+				Ask("edit public");
+				string scheduled = null;
+				WaitFor(() => (scheduled = Ask("timer on")) != null, "the target's settings dialog");
+				Assert.Equal("True", scheduled);
+			}
+			finally
+			{
+				CloseHost();
+			}
+			var saved = new FormTwitter.FormTwitterSetting();
+			saved.Load(SettingFile);
+			Target target = saved.TreeItems.Nodes.SelectMany(n => n.Nodes).OfType<FormTwitter.SettingTreeTarget>().Select(n => n.Target).OfType<TargetPublicTL>().Single();
+			Assert.True(target.TimerCheck);
+			Assert.Equal(120, target.TimerCheckSpan);
+		}
 
 		[Fact]
 		public void StatusTextBecomesDetailHtmlWithLinksEscapesAndBreaks()
