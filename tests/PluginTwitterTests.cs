@@ -122,6 +122,18 @@ namespace Tests
 							grid.Rows.Cast<DataGridViewRow>().First(r => ((string)r.Cells[(int)FormTwitter.Columns.本文].Value).Contains("bit.ly")).Selected = true;
 							return "shown";
 					}
+					if (name == "test input")	// the DEBUG menu's test input: a status JSON taken in (again with the form left open)
+					{
+						FormTestInput input = Application.OpenForms.OfType<FormTestInput>().SingleOrDefault();
+						if (input == null)
+						{
+							All(form).OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripDropDownButton>()).SelectMany(b => b.DropDownItems.OfType<ToolStripMenuItem>()).Single(i => i.Text == "テストデータ入力画面表示").PerformClick();
+							input = Application.OpenForms.OfType<FormTestInput>().Single();
+							All(input).OfType<TextBox>().Single().Text = "{\"id\":39999999001,\"text\":\"test input\",\"user\":{\"id\":1002,\"screen_name\":\"alice\",\"name\":\"Alice\",\"profile_image_url\":\"http://a0.twimg.com/profile_images/1002/alice_normal.png\"}}";
+						}
+						All(input).OfType<Button>().Single().PerformClick();
+						return All(input).OfType<Label>().Last().Text;
+					}
 					if (name.StartsWith("shorten ")) return form.ShortenUrl(name.Substring(8));
 					if (name.StartsWith("expanded "))	// the short URL's expansion known locally (ShortURL.db), without asking
 					{
@@ -235,6 +247,22 @@ namespace Tests
 			{
 				Loaded();
 				Assert.Equal("http://example.com/a/long/page", Ask("expanded " + shortUrl));
+			}
+			finally
+			{
+				CloseHost();
+			}
+		}
+
+		[Fact]
+		public void DebugTestInputTakesAStatusInOnce()
+		{
+			StartSignedIn();
+			try
+			{
+				Loaded();
+				Assert.Equal("追加しました: 39999999001", Ask("test input"));
+				Assert.Equal("追加済みです: 39999999001", Ask("test input"));
 			}
 			finally
 			{

@@ -38,8 +38,8 @@ namespace TwitterClientApp.GUI
 				}
 				TwitterStatus ts = new TwitterStatus(jo);
 				OdbStatus os;
-				bool added = _Owner.Client.TryAddAndGetStatus(ts, out os, false, true, false, null);
-				labelResult.Text = (added ? "追加しました: " : "追加済みです: ") + os.Id;
+				bool existed = _Owner.Client.TryAddAndGetStatus(ts, out os, false, true, false, null);
+				labelResult.Text = (existed ? "追加済みです: " : "追加しました: ") + os.Id;
 			}
 			catch (Exception ex)
 			{
