@@ -154,7 +154,12 @@ namespace TwitterClientApp.GUI
 				Target target = _ViewProvider.Target;
 				_ViewProvider.Alias = Alias;
 				target.AdvancedMode = AdvancedMode;
-				if (target.IsStreamingCheck) { target.StreamingCheck = Streaming; }
+				if (target.IsStreamingCheck && target.StreamingCheck != Streaming)
+				{
+					target.StreamingCheck = Streaming;
+					// 接続中のストリーミングは対象を変えて再接続する
+					if (_Owner.Client.Streaming != null) { _Owner.RestartStreaming(); }
+				}
 				if (target.IsTimerCheck)
 				{
 					target.TimerCheck = Timer;
