@@ -168,7 +168,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void AbortCountCountsOpensWithoutDispose()
+		public void AbortCountCountsOpensWithoutDisposeInARow()
 		{
 			string file = Path.Combine(_Dir, "b.db"), crashed = Path.Combine(_Dir, "crashed.db");
 			using (var db = new OdbDB(file, 0, 4096)) Assert.Equal(-1, db.AbortCount);
@@ -187,7 +187,8 @@ namespace Tests
 				Assert.Equal(1, db.AbortCount);
 				Assert.Equal("x", db.GetNamedItem<Item>("x").Name);
 			}
-			using (var db = new OdbDB(crashed, 0, 4096)) Assert.Equal(1, db.AbortCount);
+			// after a clean close the previous run did not abort
+			using (var db = new OdbDB(crashed, 0, 4096)) Assert.Equal(0, db.AbortCount);
 		}
 
 		[Fact]

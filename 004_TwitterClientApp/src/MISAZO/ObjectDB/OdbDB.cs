@@ -183,6 +183,11 @@ namespace MISAZO.ObjectDB
 					//前回Disposeされずに終わった
 					_AbortCount++;
 				}
+				else
+				{
+					//前回は正常に終わった
+					_AbortCount = 0;
+				}
 				_Names = GetItem<OdbNameTable>(BitConverter.ToInt64(head, 16));
 				WriteHeader(_AbortCount, 1);
 			}
@@ -190,7 +195,7 @@ namespace MISAZO.ObjectDB
 		}
 
 		/// <summary>
-		/// 作成直後は-1、以降はDisposeされずに終わった回数
+		/// 作成直後は-1、以降は続けてDisposeされずに終わった回数(前回が正常終了なら0)
 		/// </summary>
 		public int AbortCount
 		{
