@@ -17,18 +17,21 @@ done
 # Stand-in servers (started here, reached through http_proxy) go before the host starts.
 # Plugin_Twitter talks to Twitter through http_proxy: unless one is set, the Twitter stand-in
 # (stubs/TwitterServer) is started on a free loopback port, its CA trusted for Mono, and pointed at.
+# Like the service, it outlives the host: the next start reuses it (its posts and the access tokens it
+# issued stay); it is started anew when none runs for this checkout's out/ (e.g. after rm -rf out).
 if [ -z "${http_proxy:-}" ]; then
   dotnet build -nologo -v q -clp:NoSummary stubs/TwitterServer/TwitterServer.csproj
-  log=out/twitter-server.log
-  mono stubs/TwitterServer/bin/Debug/net48/TwitterServer.exe --port 0 --certs out/certs < /dev/null > "$log" 2>&1 &
-  server=$!
-  trap 'kill $server 2>/dev/null' EXIT
-  for _ in $(seq 100); do grep -q "proxy on 127.0.0.1:" "$log" && break; sleep 0.1; done
+  log=out/twitter-server.log certs=$PWD/out/certs
+  if [ ! -f "$log" ] || ! pgrep -f -- "--certs $certs\$" > /dev/null; then
+    pkill -f -- "--certs $certs\$" || true
+    setsid mono stubs/TwitterServer/bin/Debug/net48/TwitterServer.exe --port 0 --certs "$certs" < /dev/null > "$log" 2>&1 &
+    for _ in $(seq 100); do grep -q "proxy on 127.0.0.1:" "$log" && break; sleep 0.1; done
+  fi
   port=$(sed -n 's/.*proxy on 127\.0\.0\.1:\([0-9]*\).*/\1/p' "$log" | head -1)
   # cert-sync twice: when the user store holds an older stand-in CA of the same name, the first pass only drops it
   for pass in 1 2; do cert-sync --quiet --user out/certs/ca.crt > /dev/null 2>&1 || true; done
   export http_proxy=http://127.0.0.1:$port
-  echo "Twitter stand-in on $http_proxy (log: $log)"
+  echo "Twitter stand-in on $http_proxy (log: $log; stop it with: pkill -f -- '--certs $certs\$')"
 fi
 
 export MONO_IOMAP=all
@@ -36,5 +39,5 @@ if [ -z "${DISPLAY:-}" ]; then run=(xvfb-run -a); else run=(); fi
 echo "starting $host/BouyomiChan.exe"
 # run in the host's folder: Plugin_Twitter keeps its data (Plugin_Twitter_Data) in the working folder.
 # On reboot (Pub.ExitApplication(true)) the host starts itself again and keeps the output pipe open: `cat`, and with it
-# the virtual display and the stand-in server, ends only when the last host has.
+# the virtual display, ends only when the last host has.
 (cd "$host" && "${run[@]}" bash -c 'set -o pipefail; mono BouyomiChan.exe "$@" | cat' bash "$@")
