@@ -24,7 +24,7 @@ namespace MISAZO.Utility {
 			public const uint WM_COPYDATA = 0x004a;
 			
 			public struct COPYDATASTRUCT {
-				public int dwData;
+				public IntPtr dwData;
 				public int cbData;
 				public IntPtr lpData;
 				public static int Size = Marshal.SizeOf(typeof(WinAPI.COPYDATASTRUCT));
@@ -141,7 +141,7 @@ namespace MISAZO.Utility {
 				Marshal.Copy(lpData, 0, lpPtrData, lpData.Length);
 
 				WinAPI.COPYDATASTRUCT dws;
-				dws.dwData = 0;
+				dws.dwData = IntPtr.Zero;
 				dws.lpData = lpPtrData;
 				dws.cbData = lpData.Length;
 				IntPtr ptrdws = Marshal.AllocHGlobal(WinAPI.COPYDATASTRUCT.Size);
