@@ -212,7 +212,10 @@ namespace Plugin_Clipboard
 		#endregion
 		private void _Watcher_ClipboardChanged(object sender, EventArgs e)
 		{
-			var text = Clipboard.GetText();
+			string text;
+			// Another program may still hold the clipboard open: that copy is not read.
+			try { text = Clipboard.GetText(); }
+			catch (System.Runtime.InteropServices.ExternalException) { return; }
 			// _PrvText starts as null, so the first copy is never treated as a repeat.
 			if (!_Settings.SkipSame || text != _PrvText) {
 				if (!_Settings.SkipRegexEnable || this.SkipRegex == null || !this.SkipRegex.IsMatch(text)) {

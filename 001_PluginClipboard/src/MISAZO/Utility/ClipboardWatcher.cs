@@ -62,6 +62,7 @@ namespace MISAZO.Utility
 		{
 			// The null check lets Dispose run more than once without calling Release again.
 			if (this._Window != null) {
+				this._Window.Unhook();
 				this._Window.Release();
 				this._Window = null;
 			}
@@ -98,6 +99,9 @@ namespace MISAZO.Utility
 
 			//登録されたかどうか
 			private bool _Assigned;
+
+			// フォームのハンドル作成・破棄に付いて行くハンドラ(Dispose時に外す)
+			private EventHandler _HandleCreated, _HandleDestroyed;
 
 			/// <summary>
 			/// 呼び出し側ウィンドウを「クリップボードビューアチェーン」の先頭に追加します
@@ -171,13 +175,13 @@ namespace MISAZO.Utility
 				this._Watcher = cWatcher;
 
 				//自分をセットする
-				this._Form.HandleCreated += new EventHandler(delegate(object sender, EventArgs e)
+				this._Form.HandleCreated += _HandleCreated = new EventHandler(delegate(object sender, EventArgs e)
 				{
 					Assign();
 				}
 				);
 
-				this._Form.HandleDestroyed += new EventHandler(delegate(object sender, EventArgs e)
+				this._Form.HandleDestroyed += _HandleDestroyed = new EventHandler(delegate(object sender, EventArgs e)
 				{
 					Release();
 				}
@@ -206,6 +210,15 @@ namespace MISAZO.Utility
 					this.AssignHandle(_FormHandle);
 				}
 			}
+			/// <summary>
+			/// フォームのハンドルに付いて行くのをやめる
+			/// </summary>
+			public void Unhook()
+			{
+				this._Form.HandleCreated -= _HandleCreated;
+				this._Form.HandleDestroyed -= _HandleDestroyed;
+			}
+
 			/// <summary>
 			/// ウィンドウメッセージの横取り解除
 			/// </summary>
