@@ -33,8 +33,9 @@ namespace Tests
 
 			Assert.False(ng.Check(new ChatMessage { UserId = "u2", Text = "fine ww" }, out hits));
 			Assert.Null(hits);
-			// comments without a user id are never checked
-			Assert.False(ng.Check(new ChatMessage { Text = "spam" }, out hits));
+			// a comment without a user id is checked for words too
+			Assert.True(ng.Check(new ChatMessage { Text = "spam" }, out hits));
+			Assert.Equal(new[] { "spam" }, hits);
 		}
 
 		[Fact]

@@ -24,66 +24,62 @@ namespace MISAZO.Utility
 			bool ret = false;
 			List<string> h = null;
 
-			// Comments without a user ID are never checked, so tags and words are skipped for them
-			// too.
-			if (cm.UserId != null) {
-				NGId ngid;
+			NGId ngid;
 
-				if (cm.UserId != null && Ids.TryGetValue(cm.UserId, out ngid)) {
-					if (h == null)
-						h = new List<string>();
+			if (cm.UserId != null && Ids.TryGetValue(cm.UserId, out ngid)) {
+				if (h == null)
+					h = new List<string>();
 
-					h.Add("[ID]");
-					ret = true;
-				}
+				h.Add("[ID]");
+				ret = true;
+			}
 
-				if (cm.Mail != null) {
-					foreach (NGTag ngtag in Tags) {
-						// Tags are matched as substrings of the mail field, so a short tag also
-						// matches longer commands containing it.
-						if (cm.Mail.Contains(ngtag.Tag)) {
-							if (h == null)
-								h = new List<string>();
+			if (cm.Mail != null) {
+				foreach (NGTag ngtag in Tags) {
+					// Tags are matched as substrings of the mail field, so a short tag also
+					// matches longer commands containing it.
+					if (cm.Mail.Contains(ngtag.Tag)) {
+						if (h == null)
+							h = new List<string>();
 
-							h.Add("[TAG:" + ngtag.Tag + "]");
-							ret = true;
-						}
+						h.Add("[TAG:" + ngtag.Tag + "]");
+						ret = true;
 					}
 				}
+			}
 
-				if (cm.Text != null) {
-					foreach (NGWord ngword in Words) {
-						if (cm.Text.Contains(ngword.Text)) {
-							if (h == null)
-								h = new List<string>();
+			if (cm.Text != null) {
+				foreach (NGWord ngword in Words) {
+					if (cm.Text.Contains(ngword.Text)) {
+						if (h == null)
+							h = new List<string>();
 
-							h.Add(ngword.Text);
-							ret = true;
-						}
+						h.Add(ngword.Text);
+						ret = true;
 					}
+				}
 
-					// The text is normalised once by StringUtility.Unify and matched against
-					// normalised-list entries, which must already be in that form to match.
-					string ucase = StringUtility.Unify(cm.Text);
-					foreach (NGWordC ngword in WordCs) {
-						if (ucase.Contains(ngword.Text)) {
-							if (h == null)
-								h = new List<string>();
+				// The text is normalised once by StringUtility.Unify and matched against
+				// normalised-list entries, which must already be in that form to match.
+				string ucase = StringUtility.Unify(cm.Text);
+				foreach (NGWordC ngword in WordCs) {
+					if (ucase.Contains(ngword.Text)) {
+						if (h == null)
+							h = new List<string>();
 
-							h.Add(ngword.Text);
-							ret = true;
-						}
+						h.Add(ngword.Text);
+						ret = true;
 					}
+				}
 
-					foreach (NGWordR ngword in WordRs) {
-						if (ngword.Regex .IsMatch( cm.Text)) {
-							if (h == null)
-								h = new List<string>();
+				foreach (NGWordR ngword in WordRs) {
+					if (ngword.Regex .IsMatch( cm.Text)) {
+						if (h == null)
+							h = new List<string>();
 
-							// The pattern text is recorded as the hit instead of the matched text.
-							h.Add(ngword.Regex.ToString());
-							ret = true;
-						}
+						// The pattern text is recorded as the hit instead of the matched text.
+						h.Add(ngword.Regex.ToString());
+						ret = true;
 					}
 				}
 			}
