@@ -52,6 +52,8 @@ namespace TwitterServer
 		private readonly Dictionary<string, string> _ShortUrls = new Dictionary<string, string>();
 		private long _NextStatusId, _NextDmId;
 		private byte[] _BlankPng;
+		/// <summary>Requests whose URL matches are answered 503 (over capacity); null: none.</summary>
+		private volatile Regex _Overload;
 
 		public int Port { get { return _Proxy.Port; } }
 		public ProxyServer Proxy { get { return _Proxy; } }
@@ -318,6 +320,9 @@ namespace TwitterServer
 		private HttpResponse Handle(HttpRequest req)
 		{
 			string host = req.Host.ToLowerInvariant();
+			Regex overload = _Overload;
+			if (overload != null && overload.IsMatch(req.Url))
+				return HttpResponse.Text(503, "text/html; charset=utf-8", "<html><body>Twitter is over capacity.</body></html>");
 			try
 			{
 				if (host == "stream.twitter.com") return Stream(req);
@@ -1038,6 +1043,10 @@ namespace TwitterServer
 								if (a[0] == "follow") _Follows.Add(new KeyValuePair<long, long>(from.Id, to.Id));
 								return from.ScreenName + (a[0] == "follow" ? " follows " : " no longer follows ") + to.ScreenName;
 							}
+						case "overload":
+							if (a.Length < 2) break;
+							_Overload = a[1] == "off" ? null : new Regex(a[1]);
+							return a[1] == "off" ? "answering every request again" : "answering 503 to URLs matching " + a[1];
 						case "users":
 							return string.Join("\n", _Users.Select(u => u.Id + " @" + u.ScreenName + (u.Protected ? " (protected)" : "")));
 						case "recent":
@@ -1047,7 +1056,7 @@ namespace TwitterServer
 				catch (Exception e) when (e is FormatException || e is ArgumentException) { return "error: " + e.Message; }
 			}
 			return "commands: post USER TEXT | postgeo USER LAT,LON TEXT | reply USER STATUS_ID TEXT | retweet USER STATUS_ID | dm FROM TO TEXT | delete STATUS_ID"
-				+ " | follow USER TARGET | unfollow USER TARGET | users | recent | quit";
+				+ " | follow USER TARGET | unfollow USER TARGET | overload URL_REGEX|off | users | recent | quit";
 		}
 
 		private User Who(string name)
