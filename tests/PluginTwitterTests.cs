@@ -1,15 +1,18 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using MISAZO.BouyomiChanApp;
 using MISAZO.Controls;
+using MISAZO.JsonParser;
 using MISAZO.Utility;
 using TwitterClientApp.GUI;
 using TwitterClientApp.Model;
@@ -74,7 +77,7 @@ namespace Tests
 
 		void CloseHost()
 		{
-			Ask("close");
+			WaitFor(() => Ask("close") != null, "the modal windows opened by the test to return");
 			Assert.True(_Thread.Join(20000), "host did not close");
 			AppDomain.Unload(_Host);
 		}
@@ -117,6 +120,37 @@ namespace Tests
 							grid.Invalidated -= count;
 							return grid.Rows.Cast<DataGridViewRow>().Count(r => r.Cells[0].InheritedStyle.Font.Bold) + " " + (drawn > 0);
 						case "treefocus": return form.treeView.Focused.ToString();
+						case "dblclick":	// a left double click on the grid while it has no current row
+							DataGridView rowless = All(form).OfType<DataGridView>().Single();
+							rowless.CurrentCell = null;
+							typeof(Control).GetMethod("OnMouseDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(rowless, new object[] { new MouseEventArgs(MouseButtons.Left, 2, 5, 5, 0) });
+							return (rowless.CurrentRow == null).ToString();
+						case "quickview title":	// a URL expand extension's quick view link, its page title holding '&', followed: the view opens with that title
+							string link = form.CreateQuickViewLinkCommand(200, 100, "Tom & Jerry", "http://example.com/?a=1&b=2");
+							form.ExecuteQuickViewLinkCommand(Regex.Match(link, "cmd://quickbrowser@([^\"]*)").Groups[1].Value);
+							Form titled = Application.OpenForms.OfType<WebBrowserSingle>().Single();
+							titled.Close();
+							return titled.Text;
+						case "zero point":	// the plug-in's settings: the option shown as leaving zero-point tweets unread switched off
+							PropertyDescriptor unread = TypeDescriptor.GetProperties(form.SettingFormData.PBase).Cast<PropertyDescriptor>().Single(d => d.DisplayName == "01)自動既読判定ポイントがゼロの場合に未読のままにする");
+							unread.SetValue(form.SettingFormData.PBase, false);
+							return form.Client.Setting.NotOpenAtZeroPoint + " " + form.Client.Setting.TalkAtZeroPoint;
+						case "popup html":	// the popup's HTML of a status, a DM and a profile change of a user whose name and description hold markup
+							FormTweetRoll pop = Application.OpenForms.OfType<FormTweetRoll>().Single();
+							string eve = "{\"id\":1099,\"screen_name\":\"eve\",\"name\":\"<b>Eve</b>\",\"description\":\"<i>me</i>\"}";
+							OdbStatus said;
+							form.Client.TryAddAndGetStatus(new TwitterStatus((JsonObject)new Parser("{\"id\":39999999002,\"text\":\"hi\",\"user\":" + eve + "}").Top), out said, false, true, true, null);
+							OdbDirectMessage sent;
+							form.Client.TryAddAndGetDirectMessage(new TwitterDirectMessage((JsonObject)new Parser("{\"id\":49999999002,\"text\":\"yo\",\"sender_id\":1099,\"recipient_id\":1001,\"sender\":" + eve
+								+ ",\"recipient\":{\"id\":1001,\"screen_name\":\"misa_test\",\"name\":\"misa\"}}").Top), out sent, true, null);
+							var change = new UserUpdateInformation(form.Client, said.User, UserUpdateInformation.Kind.Description, "<i>me</i>", "<s>you</s>");
+							MethodInfo create = typeof(FormTweetRoll).GetMethod("FormTweetRoll_LateResolveAlertCreating", BindingFlags.NonPublic | BindingFlags.Instance);
+							return string.Join("|", new object[] { said, sent, change }.Select(item =>
+							{
+								var alert = new AlertRollForm.LateResolveAlertCreatingEventArgs(item);
+								create.Invoke(pop, new object[] { pop, alert });
+								return Regex.Matches(alert.Html, "<[bis]>").Count + " " + Regex.Matches(alert.Html, "&lt;[bis]&gt;").Count;
+							}));
 						case "filter":	// the shown list searched ("ツイート検索　現在表示中の一覧") for a word in full-width capitals: the rows lit up
 							ToolStrip bar = All(form).OfType<ToolStrip>().Single(t => t.Name == "toolStrip");
 							bar.Items.OfType<ToolStripComboBox>().Single(c => c.Name == "toolStripComboBoxSearch").Text = "ＲＥＡＤＩＮＧ";
@@ -126,7 +160,7 @@ namespace Tests
 						case "edit public":	// the public timeline's settings opened from the tree's toolbar (a modal dialog: the next ask runs inside it)
 							TreeNode pub = form.FixedNodes[FormTwitter.FixedIds.PublicTL];
 							pub.TreeView.SelectedNode = pub;
-							form.BeginInvoke((MethodInvoker)All(form).OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripButton>()).Single(b => b.Name == "toolStripButtonTreeSetting").PerformClick);
+							Modal(form, All(form).OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripButton>()).Single(b => b.Name == "toolStripButtonTreeSetting").PerformClick);
 							return "opening";
 						case "timer on":	// ... its timer switched on every 120 s, and OK: whether the update timer has the target
 							FormTargetSetting edit = Application.OpenForms.OfType<FormTargetSetting>().SingleOrDefault();
@@ -154,7 +188,21 @@ namespace Tests
 							box.DialogResult = name == "no" ? DialogResult.No : name == "yes" ? DialogResult.Yes : DialogResult.OK;
 							return box.Text;
 						case "signedin": return form.Text + " " + form.Client.Twitter.OAuth.Authorized;
-						case "close": host.Close(); return "closed";
+						case "quick import":	// the first start's quick import, taken for an account that follows over 100 users
+							Modal(form, delegate { using (var quick = new FormSetupImportFollow(form, null, true)) quick.ShowDialog(); });
+							return "opening";
+						case "import rows":	// the import window once done and no box is left open: its rows' results and whether it offers a retry
+							Form imported = Application.OpenForms.OfType<FormSetupImportFollow>().SingleOrDefault();
+							if (imported == null || All(imported).OfType<Button>().Single(b => b.Name == "buttonClose").Text != "閉じる"
+								|| Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "MessageBoxForm")) return null;
+							string rows = string.Join("|", All(imported).OfType<ListView>().Single().Items.Cast<ListViewItem>().Select(i => i.SubItems[0].Text + " " + i.SubItems[2].Text));
+							bool retry = All(imported).OfType<Button>().Single(b => b.Name == "buttonRetry").Visible;
+							imported.Close();
+							return rows + "|retry " + retry;
+						case "close":	// once the modal windows opened here have returned: a close asked inside a modal loop leaves the host running
+							if (_Modals > 0) return null;
+							host.Close();
+							return "closed";
 						case "html":	// the detail view's HTML of a status text (the DOM it goes into does not exist under Mono)
 							string tag, tagId;
 							return form.ConvertToHtml("#weather http://example.com/a?b=1&c=2 & <\n@alice", UrlExpandExtensionView.CurrentTweet, false, null, null, "", out tag, out tagId);
@@ -191,6 +239,13 @@ namespace Tests
 					return null;
 				}));
 			}
+			static int _Modals;
+			/// <summary>Opens a modal window later on the host's UI thread (the next steps run inside its loop).</summary>
+			static void Modal(Control on, MethodInvoker open)
+			{
+				Interlocked.Increment(ref _Modals);
+				on.BeginInvoke((MethodInvoker)delegate { try { open(); } finally { Interlocked.Decrement(ref _Modals); } });
+			}
 			static Control[] All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray(); }
 			void Run() { AppDomain.CurrentDomain.SetData("answer", Answer(_Name)); }
 			public static string Ask(AppDomain domain, string name)
@@ -212,6 +267,8 @@ namespace Tests
 				// under Mono a second UI thread takes the X events the main one waits for: the popup and the quick view run on the host's
 				Assert.Equal("False True", Ask("popup"));
 				Assert.Equal("False True", Ask("quickview"));
+				Assert.Equal("Tom & Jerry", Ask("quickview title"));
+				Assert.Equal("True", Ask("dblclick"));
 				// the plug-in's button on the host's toolbar brings the window back after it was hidden
 				Ask("hide");
 				Assert.Equal("True", Ask("button"));
@@ -225,6 +282,10 @@ namespace Tests
 				Assert.Equal("True", Ask("treefocus"));
 				Assert.Equal("0 True", Ask("markread"));
 				Assert.Equal("Reading the stand-in docs", Ask("filter"));
+				// markup in a user's name or profile shows as text in the popup: no tag of it is left in the HTML
+				Assert.Equal("0 1|0 1|0 3", Ask("popup html"));
+				// the settings option that leaves zero-point tweets unread sets that rule, not the one for reading aloud
+				Assert.Equal("False True", Ask("zero point"));
 			}
 			finally
 			{
@@ -343,6 +404,14 @@ namespace Tests
 			}
 		}
 
+		/// <summary>The import's rows once it is done; its boxes (registering users it fetched nothing for, the end) answered No.</summary>
+		string[] FinishImport()
+		{
+			string rows = null;
+			WaitFor(() => { Ask("no"); return (rows = Ask("import rows")) != null; }, "the import to finish");
+			return rows.Split('|');
+		}
+
 		[Fact]
 		public void FirstStartSetupWithTheFollowImportRunsOnce()
 		{
@@ -355,12 +424,24 @@ namespace Tests
 			StartHost();
 			try
 			{
+				// the service answers "over capacity" to every fetch of a list's statuses
+				_Server.Command("overload /lists/[^/]+/statuses");
 				WaitFor(() => Ask("yes") == "初回起動時のセットアップ", "the follow import question");
-				// the import's window closes itself when done and shows the main window again: that does not start the setup a second time
+				string[] rows = FinishImport();
+				Assert.Contains(rows, r => r.Contains("/"));
+				Assert.All(rows.Where(r => r.Contains("/")), r => Assert.StartsWith("失敗 ", r));
+				Assert.Equal("retry True", rows.Last());
+				// the import's window, closed, shows the main window again: that does not start the setup a second time
 				string box = null;
 				WaitFor(() => (box = Ask("ok")) != null, "the setup's next box");
 				Assert.Equal("完了", box);
 				WaitFor(() => (Ask("plugins") ?? "").Split(',').Contains("Twitter"), "the plug-in's Begin to return");
+				// the quick import (taken for an account that follows over 100 users), the home timeline over capacity: each page failed
+				_Server.Command("overload home_timeline");
+				Ask("quick import");
+				rows = FinishImport();
+				Assert.Equal(Enumerable.Range(1, 16).Select(i => "失敗 タイムライン取得" + i + "回目"), rows.Take(16));
+				Assert.Equal("retry True", rows.Last());
 			}
 			finally
 			{

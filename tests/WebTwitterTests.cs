@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -240,6 +241,48 @@ namespace Tests
 				Assert.True(SpinWait.SpinUntil(() => stream.ReceiveKeepAliveCount > 0, 5000));
 				Assert.Equal(0, stream.ParseError);
 			}
+		}
+			[Fact]
+		public void StreamParsesEachMessageOfOneRead()
+		{
+			// a stream server whose first write carries two statuses
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/1/statuses/filter.json";
+			var served = new ManualResetEvent(false);
+			ThreadPool.QueueUserWorkItem(_ =>
+			{
+				using (TcpClient c = listener.AcceptTcpClient())
+				{
+					var reader = new StreamReader(c.GetStream());
+					while (reader.ReadLine() != "") { }
+					string body = "{\"id\":1,\"text\":\"one\",\"user\":{\"id\":2,\"screen_name\":\"bob\"}}\r\n"
+						+ "{\"id\":3,\"text\":\"two\",\"user\":{\"id\":2,\"screen_name\":\"bob\"}}\r\n";
+					byte[] b = Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nTransfer-Encoding: chunked\r\n\r\n"
+						+ Encoding.UTF8.GetByteCount(body).ToString("x") + "\r\n" + body + "\r\n");
+					c.GetStream().Write(b, 0, b.Length);
+					// the stream ends once the statuses are in
+					served.WaitOne(10000);
+					b = Encoding.ASCII.GetBytes("0\r\n\r\n");
+					c.GetStream().Write(b, 0, b.Length);
+				}
+			});
+			var texts = new List<string>();
+			var ended = new ManualResetEvent(false);
+			var req = (HttpWebRequest)WebRequest.Create(url);
+			req.Proxy = null;
+			using (var stream = new TwitterStreaming(null, req))
+			{
+				stream.TwitterStatusReceived += (s, e) => { lock (texts) texts.Add(e.Status.Text); };
+				stream.TwitterDisconnected += (s, e) => ended.Set();
+				stream.Start(true);
+				Assert.True(SpinWait.SpinUntil(() => { lock (texts) return texts.Count == 2; }, 10000), "statuses: " + string.Join(",", texts));
+				Assert.Equal(new[] { "one", "two" }, texts);
+				Assert.Equal(0, stream.ParseError);
+				served.Set();
+				Assert.True(ended.WaitOne(10000));
+			}
+			listener.Stop();
 		}
 	}
 }

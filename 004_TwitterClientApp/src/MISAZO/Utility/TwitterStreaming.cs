@@ -50,10 +50,11 @@ namespace MISAZO.Utility
 		/// オブジェクトを破棄
 		/// </summary>
 		/// <param name="disposing">trueの場合は明示的な破棄</param>
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		protected virtual void Dispose(bool disposing)
 		{
 			// Dispose can be reached from the keep-alive timer, the read callback, the connect
-			// callback and the caller.
+			// callback and the caller; it is synchronized, so only the first call releases.
 			if (!_Disposed) 
 			{
 				//■ 何回呼ばれても1回しか実行しないこと ■
@@ -174,6 +175,9 @@ namespace MISAZO.Utility
 							waitEvent.Set();
 					}
 				});
+			// The timeout is read first: a connection that fails at once is disposed by the
+			// callback, which clears _Request.
+			int timeout = _Request.Timeout;
 			_Request.BeginGetResponse(callback, null);
 
 
@@ -183,9 +187,9 @@ namespace MISAZO.Utility
 			{
 				// This waits at most the request's own Timeout. If that runs out first, Start
 				// returns with Connected still false, and the connect callback may still complete
-				// later.
-				waitEvent.WaitOne(_Request.Timeout, false);
-				waitEvent.Close();
+				// later and set the event, so it is closed only once set.
+				if (waitEvent.WaitOne(timeout, false))
+					waitEvent.Close();
 				waitEvent = null;
 				_Starting = false;
 			}
@@ -326,12 +330,13 @@ namespace MISAZO.Utility
 
 						// テキストに何かデータがあれば解析開始
 						// 本当はTwitterの仕様のStreamingAPIで考えられない気がするのだが・・・
-						if (text != null)
+						// A read can hold several messages, each ending in "\r\n": each is parsed alone.
+						foreach (string line in (text ?? "").Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
 						{
 							try
 							{
 								// パース実行
-								_JsonParser.Parse(text);
+								_JsonParser.Parse(line);
 								// A top-level value that is not an object leaves jsonTag null. The
 								// exception this causes is caught below and counted as a parse
 								// error.
@@ -392,7 +397,7 @@ namespace MISAZO.Utility
 								{
 									_TwitterStreamingError(this,
 										new TwitterStreamingErrorEventArgs(
-											TwitterStreamingErrorEventArgs.DataParse, text + "\n" + ex.ToString(), null));
+											TwitterStreamingErrorEventArgs.DataParse, line + "\n" + ex.ToString(), null));
 								}
 							}
 						}

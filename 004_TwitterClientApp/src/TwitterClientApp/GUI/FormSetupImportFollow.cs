@@ -270,6 +270,7 @@ namespace TwitterClientApp.GUI
 						bool end = false;
 						for (int i = 1; i <= loopCount; i++)
 						{
+							bool pageFail = false;
 							if (!end)
 							{
 								List<TwitterStatus> timeline = null;
@@ -313,13 +314,17 @@ namespace TwitterClientApp.GUI
 									}
 									maxIdPrev = maxId;
 								}
+								else
+								{
+									bFail = pageFail = true;
+								}
 							}
 
 							//表示更新
 							Base.SmartInvoke(this, delegate()
 							{
 								// i is 1-based, so row i - 1 belongs to this page.
-								shoddyLvis[i - 1].SubItems[0].Text = end ? "成功(スキップ)" : "成功";
+								shoddyLvis[i - 1].SubItems[0].Text = pageFail ? "失敗" : end ? "成功(スキップ)" : "成功";
 							});
 						}
 
@@ -539,8 +544,11 @@ namespace TwitterClientApp.GUI
 									if (retryCount == retryMax)
 									{
 										bFail = true;
-										ListViewItem lvi = listLvis[item];
-										lvi.SubItems[0].Text = "失敗";
+										Base.SmartInvoke(this, delegate()
+										{
+											ListViewItem lvi = listLvis[item];
+											lvi.SubItems[0].Text = "失敗";
+										});
 										Log.Add("リスト取り込み-A", ex.ToString(), LogType.Error);
 									}
 								}
@@ -558,6 +566,8 @@ namespace TwitterClientApp.GUI
 										}
 										catch (Exception ex)
 										{
+											bFail = true;
+											get = null;
 											ListViewItem lviFail = listLvis[item];
 											lviFail.SubItems[0].Text = "失敗";
 											Log.Add("リスト取り込み-B", ex.ToString(), LogType.Error);
@@ -572,8 +582,10 @@ namespace TwitterClientApp.GUI
 									tl.TimerCheckPrev = System.DateTime.Now;
 									tl.TimerCheck = true;
 									vp.UpdateNode();
+									// A list that could not be fetched or taken in keeps its 失敗 row.
 									ListViewItem lvi = listLvis[item];
-									lvi.SubItems[0].Text = "成功";
+									if (get != null)
+										lvi.SubItems[0].Text = "成功";
 								});
 								Thread.Sleep(10);
 							}

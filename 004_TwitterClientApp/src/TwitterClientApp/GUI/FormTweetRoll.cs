@@ -370,6 +370,11 @@ tr.userupdate_tr_new {
                 tsiSearchDB.Dispose();
                 tsiSearchDB = null;
             }
+            if (_IE != null)
+            {
+                _IE.Dispose();
+                _IE = null;
+            }
         }
 
         /// <summary>
@@ -508,7 +513,7 @@ tr.userupdate_tr_new {
             sb.Append("<a href='cmd://showuser2@");
             sb.Append(screenName);
             sb.Append("' title='このユーザーのツイート一覧を表示する'>");
-            sb.Append(name);
+            sb.Append(HttpUtility.HtmlEncode(name));
             sb.Append("</a> ");
             sb.Append("[<a href='http://twitter.com/");
             sb.Append(screenName);
@@ -631,7 +636,7 @@ tr.userupdate_tr_new {
             sb.Append("<a href='cmd://showuser2@");
             sb.Append(screenName);
             sb.Append("' title='このユーザーのツイート一覧を表示する'>");
-            sb.Append(name);
+            sb.Append(HttpUtility.HtmlEncode(name));
             sb.Append("</a> ");
             sb.Append("[<a href='http://twitter.com/");
             sb.Append(screenName);
@@ -716,8 +721,8 @@ tr.userupdate_tr_new {
                     break;
                 default:
                     updateKind = info.UpdateKind.ToString();
-                    propertyPrv = info.PrvValue.ToString();
-                    propertyNew = info.NewValue.ToString();
+                    propertyPrv = HttpUtility.HtmlEncode(info.PrvValue.ToString());
+                    propertyNew = HttpUtility.HtmlEncode(info.NewValue.ToString());
                     break;
             }
 
@@ -732,7 +737,7 @@ tr.userupdate_tr_new {
             html.Append("<a href='cmd://showuser2@");
             html.Append(info.User.ScreenName);
             html.Append("' title='このユーザーのツイート一覧を表示する'>");
-            html.Append(info.User.Name);
+            html.Append(HttpUtility.HtmlEncode(info.User.Name));
             html.Append("</a> [<a href='http://twitter.com/");
             html.Append(info.User.ScreenName);
             html.Append("' target='_blank' title='ブラウザで開く(ユーザページ)'>");

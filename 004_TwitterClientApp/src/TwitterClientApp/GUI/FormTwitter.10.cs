@@ -87,7 +87,7 @@ namespace TwitterClientApp.GUI
 				{
 					Clipboard.SetText( text );
 				}
-				catch( Exception ) { }
+				catch( Exception ex ) { SetMessageB( "クリップボードにコピーできませんでした: " + ex.Message ); }
 			}
 		}
 

@@ -237,11 +237,11 @@ namespace TwitterClientApp.GUI
 
                 [Category("06)自動既読判定・読み上げ判定"), DisplayName("01)自動既読判定ポイントがゼロの場合に未読のままにする")]
                 [Description("自動既読判定のためのポイントの合計値がゼロになった場合に未読のままにするかどうか。")]
-                public bool TalkAtZeroPoint { get { return this._Setting.Client.TalkAtZeroPoint; } set { this._Setting.Client.TalkAtZeroPoint = value; } }
+                public bool NotOpenAtZeroPoint { get { return this._Setting.Client.NotOpenAtZeroPoint; } set { this._Setting.Client.NotOpenAtZeroPoint = value; } }
 
                 [Category("06)自動既読判定・読み上げ判定"), DisplayName("02)読み上げ判定ポイントがゼロの場合に読み上げる")]
                 [Description("読み上げ判定のためのポイントの合計値がゼロになった場合に読み上げるかどうか。")]
-                public bool NotOpenAtZeroPoint { get { return this._Setting.Client.NotOpenAtZeroPoint; } set { this._Setting.Client.NotOpenAtZeroPoint = value; } }
+                public bool TalkAtZeroPoint { get { return this._Setting.Client.TalkAtZeroPoint; } set { this._Setting.Client.TalkAtZeroPoint = value; } }
 
                 [Category("06)自動既読判定・読み上げ判定"), DisplayName("03)フォローしているユーザーに加点")]
                 [Description("フォローしているユーザーのツイートは、自動既読判定・読み上げ判定のポイントを+1する。\n取得対象に登録していないユーザーのみに適用されます。取得対象として登録しているユーザーの場合は取得対象設定で指定したポイントが適用されます。")]

@@ -338,6 +338,7 @@ namespace TwitterClientApp.GUI
 					// returns early and skips the separate UpdateNode call.
 					if( nodeImage != _PrvNodeImage )	// タイアイコン変更時のみ実行
 					{
+						_PrvNodeImage = nodeImage;
 						_Node.ImageIndex = _Node.SelectedImageIndex = (int)nodeImage;
 						return;
 					}
@@ -778,6 +779,9 @@ namespace TwitterClientApp.GUI
 					
 					// Insert時にInvalidOperationExceptionが発生する場合があり
 					// それは既に追加しているツイートを再度追加しようとしたからのようです
+					// グリッドに入らなかった行は辞書からも外す
+					if( row.DataGridView == null )
+						_Form._RowStatusDic.Remove( arg.Status.Id );
 				}
 			}
 

@@ -360,6 +360,7 @@ namespace TwitterClientApp.GUI
                 (_Target as TargetUser).StatusOpened -= new OdbStatusOpenedEventHandler(StatusOpened);
                 (_Target as TargetUser).CheckGetStarted -= new EventHandler(CheckStarted);
                 (_Target as TargetUser).CheckGetFinished -= new EventHandler(CheckFinished);
+                (_Target as TargetUser).ScreenNameDetected -= new EventHandler(ScreenNameDetected);
                 base.Terminate();
             }
             public override void Enter()

@@ -620,7 +620,8 @@ namespace TwitterClientApp.GUI
 									// The node goes above or below the target depending on the
 									// target's vertical midpoint. With Top 40 and Bottom 60, half
 									// is 50: y 45 inserts at the target's index and y 55 inserts
-									// one after it.
+									// one after it; one less when the node comes from above the
+									// target in the same folder, whose index drops on its removal.
 									int y = PointToClient(Control.MousePosition).Y;
 									int half = SelectedNode.Bounds.Top + (SelectedNode.Bounds.Bottom - SelectedNode.Bounds.Top) / 2;
 									if (y < half)
@@ -631,6 +632,8 @@ namespace TwitterClientApp.GUI
 									{	// ドロップ位置が弄ってる場所の下半分だった場合
 										index = SelectedNode.Index + 1;
 									}
+									if (node.Parent == SelectedNode.Parent && node.Index < SelectedNode.Index)
+										index--;
 								}
 								node.Remove();
 								SelectedNode.Parent.Nodes.Insert(index, node);

@@ -448,12 +448,12 @@ namespace TwitterClientApp.GUI
                 {
                     if (expandedUrl == null)
                     {
-                        return func2();
+                        lock (this) return func2();
                     }
                     else
                     {
                         href = expandedUrl;
-                        return func2();
+                        lock (this) return func2();
                     }
                 }
                 else
@@ -487,7 +487,9 @@ namespace TwitterClientApp.GUI
                                     try
                                     {
                                         href = expandedUrl = Owner._Client.ExpandShortUrl(href);
-                                        var anchor = func2();
+                                        // sbAdditional is shared with the links that the UI thread converts meanwhile
+                                        string anchor, additional = null;
+                                        lock (this) { anchor = func2(); if (sbAdditional != null) additional = sbAdditional.ToString(); }
 
                                         using (var ie = IE.GetIE(browser.Document))
                                         {
@@ -505,7 +507,7 @@ namespace TwitterClientApp.GUI
                                                 var at = ie.Document.GetElementById(sAdditionalTagId);
                                                 if (at != null)
                                                 {
-                                                    at.InnerHtml = sbAdditional.ToString();
+                                                    at.InnerHtml = additional;
                                                     Marshal.ReleaseComObject(at.DomElement);
                                                 }
                                             }
@@ -534,7 +536,7 @@ namespace TwitterClientApp.GUI
                     }
                     else
                     {
-                        return func2();
+                        lock (this) return func2();
                     }
                 }
             }

@@ -375,12 +375,12 @@ namespace TwitterClientApp.GUI
 						if (sNode is SettingTreeTarget)
 						{
 							SettingTreeTarget target = (SettingTreeTarget)sNode;
+							if (target.Target == null)
+								throw new InvalidOperationException();
 							target.Target.Initialize(_Client);
 							node = new TreeNode();
 							vNodes.Add(node);
 
-							if (target.Target == null)
-								throw new InvalidOperationException();
 							if (target.Target is TargetUser)
 							{
 								view = new ViewProviderUser(this, node, sNode.Alias, target.Target as TargetUser);

@@ -204,7 +204,8 @@ namespace TwitterClientApp.GUI
             });
 
             // The button stays disabled until the callback turns it back on for Cancel,
-            // EmptyTarget or Exception. On OK it remains disabled.
+            // EmptyTarget or Exception, or the catch below does when starting throws. On OK it
+            // remains disabled.
             _Setting.Streaming = true;
             this.toolStripButtonGrayStreaming.Enabled = false;
             try
@@ -213,6 +214,9 @@ namespace TwitterClientApp.GUI
             }
             catch (Exception exp)
             {
+                _Setting.Streaming = false;
+                this.toolStripButtonGrayStreaming.Enabled = true;
+                this.toolStripButtonGrayStreaming.Gray = true;
                 MessageBox.Show(this, exp.ToString(), "ストリーミング接続失敗");
             }
         }
@@ -463,8 +467,8 @@ namespace TwitterClientApp.GUI
             sb.Append("href=\"cmd://quickbrowser@mode3&");
             sb.Append(width.ToString() + "&");
             sb.Append(height.ToString() + "&");
-            sb.Append(Uri.EscapeUriString(title) + "&");
-            sb.Append(Uri.EscapeUriString(url));
+            sb.Append(Uri.EscapeDataString(title) + "&");
+            sb.Append(Uri.EscapeDataString(url));
 
             sb.Append('"');
 
@@ -508,8 +512,8 @@ namespace TwitterClientApp.GUI
                         break;
 
                     case "mode3":
-                        // The title group excludes '&'. This relies on EscapeUriString in the
-                        // builder; a raw '&' in the title would shift the split into the url.
+                        // The title group excludes '&'. This relies on EscapeDataString in the
+                        // builder, which escapes an '&' in the title.
                         var match2 = Regex.Match(m.Groups[2].Value, @"([0-9]+)&([0-9]+)&([^&]*)&(.*)");
                         if (match2.Success)
                         {

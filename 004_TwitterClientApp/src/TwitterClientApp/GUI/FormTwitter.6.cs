@@ -281,7 +281,7 @@ namespace TwitterClientApp.GUI
                                         if (directMessage == null)
                                         {
                                             Log.Add("キャッシュ異常(DirectMessage)-A", "キャッシュファイルが壊れているようです。", LogType.Error);
-                                            b = false;
+                                            break;
                                         }
                                         else if (!directMessage.Deleted)
                                         {
@@ -455,8 +455,8 @@ namespace TwitterClientApp.GUI
                 int nowViewProviderNum = _NowViewProviderNum;
                 // The view number is captured here because ClearRows and EnterViewProvider both
                 // increment _NowViewProviderNum, so this queued pass returns without touching the
-                // grid if the view changed before it ran.
-                ThreadPool.QueueUserWorkItem(delegate(object state)
+                // grid if the view changed before it ran. It is queued on the grid's own thread.
+                BeginInvoke((MethodInvoker)delegate
                 {
                     if (nowViewProviderNum != _NowViewProviderNum) return;
                     bool visited = false;
@@ -637,17 +637,18 @@ namespace TwitterClientApp.GUI
                                     toolStripButtonGrayLatestPopup.Enabled = true;
                                 });
                             };
-                            _LatestForm.FormClosed += delegate
+                            _LatestForm.FormClosed += delegate(object o, FormClosedEventArgs e)
                             {
                                 this.SmartBeginInvoke(delegate
                                 {
                                     // The popup's settings are saved before _LatestForm is
                                     // cleared, so the next popup can restore them through
-                                    // WriteSetting.
+                                    // WriteSetting. A popup that replaced this one stays.
                                     _Setting.FormLatest = new XssAlertRollForm();
-                                    _Setting.FormLatest.ReadSetting(_LatestForm);
+                                    _Setting.FormLatest.ReadSetting((FormTweetRoll)o);
                                     toolStripButtonGrayLatestPopup.Enabled = true;
-                                    _LatestForm = null;
+                                    if (_LatestForm == o)
+                                        _LatestForm = null;
                                 });
                             };
                             _LatestForm.EndClicked += delegate

@@ -318,8 +318,9 @@ namespace TwitterClientApp.GUI
                                     AddRows(newrows);
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                Log.Add("ローカルキャッシュ検索失敗-C", ex.ToString(), LogType.Error);
                             }
                         });
                     }
@@ -930,7 +931,8 @@ namespace TwitterClientApp.GUI
                 }
                 else if (j >= length)
                 {
-                    j = 0;
+                    // c starts the new line and is counted in it.
+                    j = 1;
                     sb.Append("\r\n");
                 }
                 else

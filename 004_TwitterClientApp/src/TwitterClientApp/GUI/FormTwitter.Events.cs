@@ -55,7 +55,7 @@ namespace TwitterClientApp.GUI
 						else if (item == ToolStripMenuItemAmazonで検索)
 							OpenBrowser(String.Format(
 								@"http://www.amazon.co.jp/exec/obidos/external-search/?mode=blended&tag=YOUR_ASSOCIATE_TAG&field-keywords={0}",
-								Uri.EscapeUriString(searchText)));
+								Uri.EscapeDataString(searchText)));
 						else if (item == ToolStripMenuItem現在表示中の一覧から検索)
 							SearchView(searchText);
 						else if (item == ToolStripMenuItemローカルキャッシュ全体から検索)

@@ -52,7 +52,7 @@ namespace TwitterClientApp.GUI {
     }
 
     private void dataGridView_DoubleClick(object sender, MouseEventArgs e) {
-      if (e.Button == MouseButtons.Left) {
+      if (e.Button == MouseButtons.Left && dataGridView.CurrentRow != null) {
         DgvTagItemStatus tag_status = dataGridView.CurrentRow.Tag as DgvTagItemStatus;
         if (tag_status == null) {
           DgvTagItemDirectMessage tag_dm = dataGridView.CurrentRow.Tag as DgvTagItemDirectMessage;

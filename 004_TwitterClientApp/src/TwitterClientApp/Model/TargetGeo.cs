@@ -98,11 +98,11 @@ namespace TwitterClientApp.Model
 					_GeoId = tc.AllGeo.Add((OdbSearchTreeLongKey<OdbStatus>)list);
 				}
 			}
-			// Registration happens before validation, so a bad area throws with the target already
+			// The area is validated before registration, so a bad area throws with the target not
 			// listed in TargetGeos.
+			UpdateArea();
 			tc.TargetGeos.Add(_GeoId, this);
 			base.Initialize(tc);
-			UpdateArea();
 			_Client.StatusAdded += Client_StatusAdded;
 			// Later area changes are checked the same way; the handler is anonymous and is never
 			// removed in Terminate.

@@ -99,7 +99,8 @@ namespace TwitterClientApp.Model
 			}
 			// Period is Infinite, so the timer fires once; the callback re-arms it after each run.
 			Timer timer = new Timer(new TimerCallback(Callback), target, dueTime, Timeout.Infinite);
-			_Timers.Add(target, timer);
+			// _Timers is also read by the callbacks on pool threads.
+			lock (_Timers) _Timers.Add(target, timer);
 		}
 		//取得対象を登録解除する。
 		public void Remove(Target target)
@@ -107,7 +108,7 @@ namespace TwitterClientApp.Model
 			if (_Timers.ContainsKey(target))
 			{
 				_Timers[target].Dispose();
-				_Timers.Remove(target);
+				lock (_Timers) _Timers.Remove(target);
 			}
 			else
 			{
@@ -224,7 +225,7 @@ namespace TwitterClientApp.Model
 															Thread.Sleep(3000);
 															dat = _NowTarget.CheckGetStart();
 														}
-														catch (WebException we2)
+														catch (Exception we2)
 														{
 															if (CheckGetFailed != null)
 															{
@@ -304,7 +305,7 @@ namespace TwitterClientApp.Model
 											_NowTarget.TimerCheckPrev = DateTime.Now;
 											if (_NowTarget.TimerCheck)
 											{
-												_Timers[_NowTarget].Change(_NowTarget.TimerCheckSpan * 1000, Timeout.Infinite);
+												lock (_Timers) _Timers[_NowTarget].Change(_NowTarget.TimerCheckSpan * 1000, Timeout.Infinite);
 											}
 										}
 										catch(ObjectDisposedException)

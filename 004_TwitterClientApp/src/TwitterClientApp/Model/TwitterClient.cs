@@ -651,6 +651,7 @@ namespace TwitterClientApp.Model
         protected void Dispose(bool disposing)
         {
             if (!_Disposed) {
+                _Disposed = true;
                 //タイマーを停止
                 if (_Timer != null) {
                     _Timer.Dispose();
@@ -1763,7 +1764,7 @@ namespace TwitterClientApp.Model
                     talk = string.Format(_Setting.TalkFormatOther, os.TextEx, screenName, name, string.Empty, string.Empty);
                 }
                 int id = DifferenceModel.Talk.AddTalkTask(talk);
-                _TalkingIds.Add(id, os);
+                lock (_TalkingIds) _TalkingIds.Add(id, os);
             }
             catch (Exception) {
                 //何もしない
@@ -1782,7 +1783,7 @@ namespace TwitterClientApp.Model
                 talk = string.Format(_Setting.TalkFormatDM, od.Text, od.Sender.ScreenName, od.Sender.Name, od.Sender.Location, od.Sender.Description);
             }
             int id = DifferenceModel.Talk.AddTalkTask(talk);
-            _TalkingIds.Add(id, od);
+            lock (_TalkingIds) _TalkingIds.Add(id, od);
         }
 
         public TwitterRateLimit UpdateRateLimitOAuth()
@@ -1893,7 +1894,7 @@ namespace TwitterClientApp.Model
                             res.Close();
                         }
                         //相対URLなら絶対URLに修正
-                        if (!Uri.IsWellFormedUriString(expandedUrl, UriKind.Absolute))
+                        if (!string.IsNullOrEmpty(expandedUrl) && !Uri.IsWellFormedUriString(expandedUrl, UriKind.Absolute))
                         {
                             Uri uri = new Uri(new Uri(beforeUrl), expandedUrl);
                             expandedUrl = uri.AbsoluteUri;
@@ -2274,7 +2275,10 @@ namespace TwitterClientApp.Model
                 }
 
                 object tmp;
-                if (_TalkingIds.TryGetValue(nowTaskId, out tmp)) {
+                bool talking;
+                // _TalkingIds is added to by Talk on the UI thread while this runs on a pool thread.
+                lock (_TalkingIds) talking = _TalkingIds.TryGetValue(nowTaskId, out tmp);
+                if (talking) {
                     if (TalkBegin != null) {
                         _NowTalkingItem = new TalkEventArgs(nowTaskId, tmp);
                         TalkBegin(this, _NowTalkingItem);
@@ -2282,14 +2286,16 @@ namespace TwitterClientApp.Model
                 }
 
                 List<int> removeKeys = new List<int>();
-                foreach (KeyValuePair<int, object> kv in _TalkingIds) {
-                    if (kv.Key > nowTaskId) {
-                        break;
+                lock (_TalkingIds) {
+                    foreach (KeyValuePair<int, object> kv in _TalkingIds) {
+                        if (kv.Key > nowTaskId) {
+                            break;
+                        }
+                        removeKeys.Add(kv.Key);
                     }
-                    removeKeys.Add(kv.Key);
-                }
-                foreach (int key in removeKeys) {
-                    _TalkingIds.Remove(key);
+                    foreach (int key in removeKeys) {
+                        _TalkingIds.Remove(key);
+                    }
                 }
             }
             catch (Exception) {
