@@ -163,7 +163,7 @@ namespace Tests
 			_Client.BeginStreaming(r => result = r);
 			WaitFor(() => result != null, "the stream to connect");
 			Assert.Equal(TwitterClient.BeginStreamingResult.ResultKind.OK, result.Kind);
-			_Client.Streaming.TwitterDeleteReceived += (s, e) =>	// as FormTwitter.8.cs does
+			_Client.Streaming.TwitterDeleteReceived += (s, e) =>	// as FormTwitter.ClientEvents.cs does
 			{
 				OdbStatus gone;
 				if (_Client.StatusDic.TryGetValue(e.Delete.StatusId, out gone)) _Client.RemoveStatus(gone);

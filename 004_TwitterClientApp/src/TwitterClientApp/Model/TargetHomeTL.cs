@@ -24,7 +24,7 @@ namespace TwitterClientApp.Model
 
 		/// <summary>
 		/// 最初の引数はタイマー取得するか(画面の固定ノードは false で作られ、初回取り込みの後で
-		/// ホームTL・自分関連・DMだけ true にされる: FormTwitter.9.cs)
+		/// ホームTL・自分関連・DMだけ true にされる: FormTwitter.FormEvents.cs)
 		/// </summary>
 		public TargetHomeTL(bool timerCheck, int timerCheckSpan, int openPoint, int talkPoint)
 			: base(false, false, timerCheck, timerCheckSpan, openPoint, talkPoint)
