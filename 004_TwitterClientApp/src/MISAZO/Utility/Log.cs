@@ -16,8 +16,6 @@ namespace MISAZO.Utility
 		Information = 0x01,
 		Warning = 0x02,
 		Error = 0x04,
-		ERROR = Error,
-		ERR = Error,
 		Exception = 0x08,
 		FILE = 0x100,
 	}

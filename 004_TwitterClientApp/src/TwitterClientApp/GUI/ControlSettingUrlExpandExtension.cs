@@ -33,7 +33,7 @@ namespace TwitterClientApp.GUI
 			{
 				listBoxExtensions.Items.Add(new Item(ext));
 				try { _Saved[ext] = ext.SerializeSetting(); }
-				catch (Exception ex) { Log.Add("ControlSettingUrlExpandExtension-" + ext.Id, ex.ToString(), LogType.ERROR); }
+				catch (Exception ex) { Log.Add("ControlSettingUrlExpandExtension-" + ext.Id, ex.ToString(), LogType.Error); }
 			}
 			if (listBoxExtensions.Items.Count > 0)
 			{
@@ -75,7 +75,7 @@ namespace TwitterClientApp.GUI
 					}
 					catch (Exception ex)
 					{
-						Log.Add("ControlSettingUrlExpandExtension-" + pair.Key.Id, ex.ToString(), LogType.ERROR);
+						Log.Add("ControlSettingUrlExpandExtension-" + pair.Key.Id, ex.ToString(), LogType.Error);
 					}
 				}
 			}

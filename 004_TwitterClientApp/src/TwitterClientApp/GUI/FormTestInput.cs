@@ -44,7 +44,7 @@ namespace TwitterClientApp.GUI
 			catch (Exception ex)
 			{
 				labelResult.Text = "失敗しました: " + ex.Message;
-				Log.Add("テストデータ入力", ex.ToString(), LogType.ERROR);
+				Log.Add("テストデータ入力", ex.ToString(), LogType.Error);
 			}
 		}
 

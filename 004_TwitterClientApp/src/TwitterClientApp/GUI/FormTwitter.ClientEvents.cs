@@ -30,7 +30,7 @@ namespace TwitterClientApp.GUI
                 }
                 catch (Exception ex)
                 {
-                    Log.Add("ReflectUrlExpandExtensionsSettingToObject-" + ext.Id, ex.ToString(), LogType.ERROR);
+                    Log.Add("ReflectUrlExpandExtensionsSettingToObject-" + ext.Id, ex.ToString(), LogType.Error);
                 }
             }
         }
@@ -62,7 +62,7 @@ namespace TwitterClientApp.GUI
             }
             catch (Exception ex)
             {
-                Log.Add("DB検査" + name, ex.ToString(), LogType.ERROR);
+                Log.Add("DB検査" + name, ex.ToString(), LogType.Error);
                 exception = true;
             }
             // The status text is cleared after the scan even when it failed, because the exception
@@ -101,7 +101,7 @@ namespace TwitterClientApp.GUI
             }
             catch (Exception ex)
             {
-                Log.Add("DB検査" + name, ex.ToString(), LogType.ERROR);
+                Log.Add("DB検査" + name, ex.ToString(), LogType.Error);
                 exception = true;
             }
             Base.SmartBeginInvoke(this, new MethodInvoker(() =>
@@ -176,7 +176,7 @@ namespace TwitterClientApp.GUI
                         }
                         catch (Exception ex)
                         {
-                            Log.Add("SecTimer-A", ex.ToString(), LogType.ERROR);
+                            Log.Add("SecTimer-A", ex.ToString(), LogType.Error);
                         }
                         finally
                         {
@@ -220,7 +220,7 @@ namespace TwitterClientApp.GUI
             }
             catch (Exception ex)
             {
-                Log.Add("Secタイマ", ex.ToString(), LogType.ERROR);
+                Log.Add("Secタイマ", ex.ToString(), LogType.Error);
             }
         }
 

@@ -284,7 +284,7 @@ namespace TwitterClientApp.GUI {
         // Errors are not logged while the grid has no handle or the form is closing, since
         // painting then can fail during teardown.
         if (dataGridView.IsHandleCreated && !_Closing) {
-          Log.Add("dataGridView_CellPainting", ex.ToString(), LogType.ERROR | LogType.FILE);
+          Log.Add("dataGridView_CellPainting", ex.ToString(), LogType.Error | LogType.FILE);
         }
       }
     }
@@ -682,7 +682,7 @@ namespace TwitterClientApp.GUI {
         ToolStripMenuItemBrowserツイート検索ローカルキャッシュ全体.Enabled = enableTextSelection;
         ToolStripMenuItemBrowserツイート検索現在表示中の一覧.Enabled = enableTextSelection;
       } catch (Exception ex) {
-        Log.Add("contextMenuStripBrowser_Opening", ex.ToString(), LogType.ERROR | LogType.FILE);
+        Log.Add("contextMenuStripBrowser_Opening", ex.ToString(), LogType.Error | LogType.FILE);
       }
     }
 

@@ -50,7 +50,7 @@ namespace TwitterClientApp.GUI
 					if (action != null)
 					{
 						try { action(); }
-						catch (Exception ex) { Log.Add("InitHtml", ex.ToString(), LogType.ERROR); }
+						catch (Exception ex) { Log.Add("InitHtml", ex.ToString(), LogType.Error); }
 					}
 				}
 			};

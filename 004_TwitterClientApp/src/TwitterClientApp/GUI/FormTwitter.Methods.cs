@@ -351,7 +351,7 @@ namespace TwitterClientApp.GUI
 						}
 						catch (Exception ex)
 						{
-							Log.Add("内蔵ブラウザで開くURLの判別["+item+"]", ex.ToString(), LogType.ERR);
+							Log.Add("内蔵ブラウザで開くURLの判別["+item+"]", ex.ToString(), LogType.Error);
 						}
 					}
 					break;
@@ -412,7 +412,7 @@ namespace TwitterClientApp.GUI
 				{
 					ThreadExceptionEventHandler ehandle = delegate(object obj, ThreadExceptionEventArgs arg)
 					{
-						Log.Add("QuickView-ハンドルされない例外", arg.Exception.ToString(), LogType.ERR);
+						Log.Add("QuickView-ハンドルされない例外", arg.Exception.ToString(), LogType.Error);
 					};
 					try
 					{

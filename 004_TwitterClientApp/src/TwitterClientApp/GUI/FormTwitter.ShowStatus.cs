@@ -303,7 +303,7 @@ namespace TwitterClientApp.GUI
       }
       catch (Exception ex)
       {
-        Log.Add("ShowStatus", ex.ToString(), LogType.ERROR);
+        Log.Add("ShowStatus", ex.ToString(), LogType.Error);
       }
     }
 
@@ -336,7 +336,7 @@ namespace TwitterClientApp.GUI
         }
         catch (Exception ex)
         {
-          Log.Add("InitHTML", ex.ToString(), LogType.ERROR);
+          Log.Add("InitHTML", ex.ToString(), LogType.Error);
         }
       });
 
@@ -581,17 +581,17 @@ namespace TwitterClientApp.GUI
                   }
                   catch (Exception ex)
                   {
-                    Log.Add("LinkCommandExtension-" + ext.GetType().Name, key + "\n" + ex.ToString(), LogType.ERROR);
+                    Log.Add("LinkCommandExtension-" + ext.GetType().Name, key + "\n" + ex.ToString(), LogType.Error);
                   }
                 }
                 else
                 {
-                  Log.Add("LinkCommandExtension-A", "未登録です:" + key, LogType.ERROR);
+                  Log.Add("LinkCommandExtension-A", "未登録です:" + key, LogType.Error);
                 }
               }
               catch (Exception ex)
               {
-                Log.Add("LinkCommandExtension-B", ex.ToString(), LogType.ERROR);
+                Log.Add("LinkCommandExtension-B", ex.ToString(), LogType.Error);
               }
               break;
 
@@ -679,7 +679,7 @@ namespace TwitterClientApp.GUI
             }
             catch (Exception ex)
             {
-              Log.Add("WebExceptionHandlingInvoke-A", ex.ToString(), LogType.ERROR);
+              Log.Add("WebExceptionHandlingInvoke-A", ex.ToString(), LogType.Error);
             }
             break;
           }
