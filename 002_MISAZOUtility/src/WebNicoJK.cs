@@ -29,9 +29,9 @@ namespace MISAZO.Utility
 			Channels chs = new Channels();
 
 			// Throws if the response has no channels element.
-			foreach (HtmlItem channels in _Parser.Find("channels")[0].Items)
+			foreach (HtmlItem channel in _Parser.Find("channels")[0].Items)
 			{
-				switch (channels.Name) {
+				switch (channel.Name) {
 					// 放送中の番組チャンネル
 					case "user_channel":
 					case "radio_channel":
@@ -42,16 +42,16 @@ namespace MISAZO.Utility
 						// below leaves a partial entry in the list that is not returned.
 						chs.Add(ch);
 						
-						if (channels.Name.Equals("user_channel"))
+						if (channel.Name.Equals("user_channel"))
 							ch.Kind = Channel.ChannelKind.User;
-						else if (channels.Name.Equals("radio_channel"))
+						else if (channel.Name.Equals("radio_channel"))
 							ch.Kind = Channel.ChannelKind.Radio;
-						else if (channels.Name.Equals("event_channel"))
+						else if (channel.Name.Equals("event_channel"))
 							ch.Kind = Channel.ChannelKind.Event;
 						else
 							ch.Kind = Channel.ChannelKind.Tv;
 						
-						foreach (HtmlItem i in channels.Items) {
+						foreach (HtmlItem i in channel.Items) {
 							switch (i.Name) {
 								case "id":
 									// int.Parse throws on non-numeric or empty text, unlike the
