@@ -116,8 +116,7 @@ namespace MISAZO.Utility {
 			_SkypeHWND = IntPtr.Zero;
 			// The broadcast is posted, not sent, so the reply arrives later; our form handle tells
 			// the client where to reply.
-			bool r = WinAPI.PostMessage((IntPtr)WinAPI.HWND_BROADCAST, WinAPI.WM_SKYPECONTROL_DISCOVER, _Owner.Handle, IntPtr.Zero);
-			return r;
+			return WinAPI.PostMessage((IntPtr)WinAPI.HWND_BROADCAST, WinAPI.WM_SKYPECONTROL_DISCOVER, _Owner.Handle, IntPtr.Zero);
 		}
 		
 		public bool Connected {
