@@ -139,18 +139,18 @@ namespace MISAZO.Utility {
 				IntPtr lpPtrData = Marshal.AllocHGlobal(lpData.Length);
 				Marshal.Copy(lpData, 0, lpPtrData, lpData.Length);
 
-				WinAPI.COPYDATASTRUCT dws;
-				dws.dwData = IntPtr.Zero;
-				dws.lpData = lpPtrData;
-				dws.cbData = lpData.Length;
-				IntPtr ptrdws = Marshal.AllocHGlobal(WinAPI.COPYDATASTRUCT.Size);
-				Marshal.StructureToPtr(dws, ptrdws, true);
+				WinAPI.COPYDATASTRUCT cds;
+				cds.dwData = IntPtr.Zero;
+				cds.lpData = lpPtrData;
+				cds.cbData = lpData.Length;
+				IntPtr ptrCds = Marshal.AllocHGlobal(WinAPI.COPYDATASTRUCT.Size);
+				Marshal.StructureToPtr(cds, ptrCds, true);
 
 				// SendMessage blocks until the client handles the data, so both buffers can be
 				// freed right after it returns.
-				IntPtr r = WinAPI.SendMessage(_SkypeHWND, WinAPI.WM_COPYDATA, _Owner.Handle, ptrdws);
+				IntPtr r = WinAPI.SendMessage(_SkypeHWND, WinAPI.WM_COPYDATA, _Owner.Handle, ptrCds);
 				
-				Marshal.FreeHGlobal(ptrdws);
+				Marshal.FreeHGlobal(ptrCds);
 				Marshal.FreeHGlobal(lpPtrData);
 				if(r==IntPtr.Zero) {
 					OnDetached();
