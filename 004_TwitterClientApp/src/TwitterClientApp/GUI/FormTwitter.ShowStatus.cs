@@ -361,7 +361,7 @@ namespace TwitterClientApp.GUI
       Dlg<string, string, string, string> func = (url, title, text2) =>
       {
         if (text2 == url) { text2 = null; }
-        TwitterClient.UrlAddition2 addition = null;
+        TwitterClient.UrlAddition addition = null;
         const int a1 = 20;
         const int ay = a1*2+5;
         if (expandShortenUrl && TwitterClient.IsShortenedUrl(url, out addition) && sbAdditional != null)

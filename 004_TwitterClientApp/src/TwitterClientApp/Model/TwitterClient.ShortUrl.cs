@@ -8,7 +8,7 @@ namespace TwitterClientApp.Model
 		/// <summary>
 		/// 画像サービスの短いURLから分かるサムネイルの情報
 		/// </summary>
-		public class UrlAddition2
+		public class UrlAddition
 		{
 			/// <summary>サービス（ホスト名）</summary>
 			public string Service;
@@ -26,12 +26,12 @@ namespace TwitterClientApp.Model
 		/// </summary>
 		/// <param name="url">URL</param>
 		/// <param name="addition">サムネイルの情報（偽ならnull）</param>
-		public static bool IsShortenedUrl(string url, out UrlAddition2 addition)
+		public static bool IsShortenedUrl(string url, out UrlAddition addition)
 		{
 			Match m = _RegexImageService.Match(url);
 			if (m.Success)
 			{
-				addition = new UrlAddition2();
+				addition = new UrlAddition();
 				addition.Service = m.Groups["service"].Value.ToLower();
 				addition.Id = m.Groups["id"].Value;
 				return true;
@@ -43,7 +43,7 @@ namespace TwitterClientApp.Model
 		/// <summary>
 		/// 画像サービスの短いURLのサムネイル画像のURL（分からなければnull）
 		/// </summary>
-		public static string FixedShortenedUrl(string url, UrlAddition2 addition)
+		public static string FixedShortenedUrl(string url, UrlAddition addition)
 		{
 			if (addition == null)
 				return null;
