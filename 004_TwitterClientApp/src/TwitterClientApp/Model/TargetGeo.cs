@@ -67,10 +67,10 @@ namespace TwitterClientApp.Model
 		}
 
 		/// <summary>
-		/// Despite the name this only validates the area: zero width or height, or more than one
-		/// degree on either side, throws.
+		/// Validates the area: zero width or height, or more than one degree on either side,
+		/// throws.
 		/// </summary>
-		private void UpdateArea()
+		private void ValidateArea()
 		{
 			if (_Area.Width == 0 || _Area.Height == 0)
 			{
@@ -100,7 +100,7 @@ namespace TwitterClientApp.Model
 			}
 			// The area is validated before registration, so a bad area throws with the target not
 			// listed in TargetGeos.
-			UpdateArea();
+			ValidateArea();
 			tc.TargetGeos.Add(_GeoId, this);
 			base.Initialize(tc);
 			_Client.StatusAdded += Client_StatusAdded;
@@ -108,7 +108,7 @@ namespace TwitterClientApp.Model
 			// removed in Terminate.
 			AreaChanged += new EventHandler(delegate(object sender, EventArgs e)
 			{
-				UpdateArea();
+				ValidateArea();
 			});
 		}
 		public override void Terminate()
