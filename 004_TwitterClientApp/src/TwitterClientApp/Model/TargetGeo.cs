@@ -95,7 +95,7 @@ namespace TwitterClientApp.Model
 					// empty.
 					list.Add(long.MinValue, null);
 					list.Add(long.MaxValue, null);
-					_GeoId = tc.AllGeo.Add((OdbSearchTreeLongKey<OdbStatus>)list);
+					_GeoId = tc.AllGeo.Add(list);
 				}
 			}
 			// The area is validated before registration, so a bad area throws with the target not

@@ -2068,7 +2068,7 @@ namespace TwitterClientApp.Model
                 }
             }
             if (arg.OpenPoint < 0 || (arg.OpenPoint == 0 && !_Setting.NotOpenAtZeroPoint)) {
-                if (!((OdbStatus)arg.Status).Opened) {
+                if (!arg.Status.Opened) {
                     OpenStatus(arg.Status);
                 }
             }
@@ -2092,7 +2092,7 @@ namespace TwitterClientApp.Model
             }
             if (arg.OpenPoint < 0 || (arg.OpenPoint == 0 && !_Setting.NotOpenAtZeroPoint))
             {
-                if (!arg.DisableAlert && !((OdbDirectMessage)arg.DirectMessage).Opened)
+                if (!arg.DisableAlert && !arg.DirectMessage.Opened)
                 {
                     OpenDirectMessage(arg.DirectMessage);
                 }
