@@ -198,8 +198,8 @@ namespace TwitterClientApp.Model
 											}
 											else if (_NowTarget is TargetKeyword)
 											{
-												TargetKeyword list = (TargetKeyword)_NowTarget;
-												screenName = list.Keyword;
+												TargetKeyword keyword = (TargetKeyword)_NowTarget;
+												screenName = keyword.Keyword;
 											}
 											try
 											{
