@@ -766,7 +766,6 @@ tr.userupdate_tr_new {
         /// </summary>
         private void Client_UserUpdated(object sender, UserUpdateEventArgs arg)
         {
-            MethodInvoker invoker = null;
             UserUpdateInformation info = arg.Information;
             if (info.IsTargetUser || info.IsFriend)
             {
@@ -777,11 +776,10 @@ tr.userupdate_tr_new {
                     case UserUpdateInformation.Kind.ListedCount: return;
                 }
                 // ここから下はリストビュー制御スレッド
-                Base.SmartBeginInvoke(this, invoker ??
-                    (invoker = delegate
+                Base.SmartBeginInvoke(this, delegate
                     {
                         AddLateResolveAlert(info);
-                    }));
+                    });
             }
         }
         /// <summary>
@@ -789,28 +787,24 @@ tr.userupdate_tr_new {
         /// </summary>
         private void Client_StatusAddedAfter(object sender, OdbStatusAddedEventArgs arg)
         {
-            MethodInvoker invoker = null;
             if ((!arg.Status.Opened) && !arg.DisableAlert)
-                Base.SmartBeginInvoke(this, invoker ??
-                    (invoker = delegate
+                Base.SmartBeginInvoke(this, delegate
                     {
                         if (!_ShownItems.ContainsKey(arg.Status) && !_DelayItems.Contains(arg.Status))
                             AddLateResolveAlert(arg.Status);
-                    }));
+                    });
         }
         /// <summary>
         /// ダイレクトメッセージを追加
         /// </summary>
         private void Client_DirectMessageAddedAfter(object sender, OdbDirectMessageAddedEventArgs arg)
         {
-            MethodInvoker invoker = null;
             if ((!arg.DirectMessage.Opened) && !arg.DisableAlert)
-                Base.SmartBeginInvoke(this, invoker ??
-                    (invoker = delegate
+                Base.SmartBeginInvoke(this, delegate
                     {
                         if (!_ShownItems.ContainsKey(arg.DirectMessage) && !_DelayItems.Contains(arg.DirectMessage))
                             AddLateResolveAlert(arg.DirectMessage);
-                    }));
+                    });
         }
 
         /// <summary>
@@ -910,11 +904,10 @@ tr.userupdate_tr_new {
         /// </summary>
         private void FormTweetRoll_webBrowserLog_BeforeNavigate(object sender, DWebBrowserEvents2_BeforeNavigate2Event e)
         {
-            MethodInvoker invoker = null;
             if (e.pDisp == webBrowserLog.Browser.Application)
             {
                 e.cancel = true;
-                _Owner.BeginInvoke(invoker ?? (invoker = delegate
+                _Owner.BeginInvoke(new MethodInvoker(delegate
                 {
                     _Owner.BeforeNavigateAction(e, webBrowserLog.Browser);
                 }));
@@ -1047,16 +1040,15 @@ tr.userupdate_tr_new {
         /// </summary>
         private void tsiSearchAmazon_Click(object sender, EventArgs e)
         {
-            MethodInvoker invoker = null;
             string text = _NowWebSelectionLine;
             if (text != null)
             {
-                Base.SmartBeginInvoke(_Owner, invoker ?? (invoker = delegate
+                Base.SmartBeginInvoke(_Owner, delegate
                 {
                     _Owner.toolStripComboBoxSearch.Text = text;
                     _Owner.ToolStripMenuItemAmazonで検索.PerformClick();
                     _Owner.toolStripSplitButtonSearch.PerformButtonClick();
-                }));
+                });
             }
         }
         /// <summary>
@@ -1064,8 +1056,7 @@ tr.userupdate_tr_new {
         /// </summary>
         private void tsiSearchGoogle_Click(object sender, EventArgs e)
         {
-            MethodInvoker invoker = null;
-            Base.SmartBeginInvoke(_Owner, invoker ?? (invoker = delegate
+            Base.SmartBeginInvoke(_Owner, delegate
             {
                 string text = _NowWebSelectionLine;
                 if (text != null)
@@ -1082,24 +1073,23 @@ tr.userupdate_tr_new {
                         _Owner.OpenBrowserSearch(link);
                     }
                 }
-            }));
+            });
         }
         /// <summary>
         /// ツイート検索-Twitter
         /// </summary>
         private void tsiSearchTwitter_Click(object sender, EventArgs e)
         {
-            MethodInvoker invoker = null;
             string text = _NowWebSelectionLine;
             if (text != null)
             {
-                Base.SmartBeginInvoke(_Owner, invoker ?? (invoker = delegate
+                Base.SmartBeginInvoke(_Owner, delegate
                 {
                     _Owner.ActivateEx();
                     _Owner.toolStripComboBoxSearch.Text = text;
                     _Owner.ToolStripMenuItemTwitterで検索.PerformClick();
                     _Owner.toolStripSplitButtonSearch.PerformButtonClick();
-                }));
+                });
             }
         }
         /// <summary>
@@ -1107,17 +1097,16 @@ tr.userupdate_tr_new {
         /// </summary>
         private void tsiSearchDB_Click(object sender, EventArgs e)
         {
-            MethodInvoker invoker = null;
             string text = _NowWebSelectionLine;
             if (text != null)
             {
-                Base.SmartBeginInvoke(_Owner, invoker ?? (invoker = delegate
+                Base.SmartBeginInvoke(_Owner, delegate
                 {
                     _Owner.ActivateEx();
                     _Owner.toolStripComboBoxSearch.Text = text;
                     _Owner.ToolStripMenuItemローカルキャッシュ全体から検索.PerformClick();
                     _Owner.toolStripSplitButtonSearch.PerformButtonClick();
-                }));
+                });
             }
         }
         /// <summary>

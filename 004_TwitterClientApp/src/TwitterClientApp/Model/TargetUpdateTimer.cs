@@ -182,7 +182,6 @@ namespace TwitterClientApp.Model
 								{
 									if (_Disposed == false)
 									{
-										DlgVoid<Target, object> invokeAction = null;
 										{
 											string screenName = null;
 											object dat = null;
@@ -271,7 +270,7 @@ namespace TwitterClientApp.Model
 												// The network fetch stays on this thread; the update
 												// itself is posted to the UI thread through the
 												// control.
-												_InvokeControl.SmartBeginInvoke(invokeAction = invokeAction ?? new DlgVoid<Target, object>(
+												_InvokeControl.SmartBeginInvoke(new DlgVoid<Target, object>(
 													delegate(Target tgt, object dt)
 													{
 														try
