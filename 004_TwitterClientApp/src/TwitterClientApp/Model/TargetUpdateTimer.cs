@@ -183,22 +183,22 @@ namespace TwitterClientApp.Model
 									if (_Disposed == false)
 									{
 										{
-											string screenName = null;
+											string targetName = null;
 											object dat = null;
 											if (_NowTarget is TargetUser)
 											{
 												TargetUser user = (TargetUser)_NowTarget;
-												screenName = user.ScreenName;
+												targetName = user.ScreenName;
 											}
 											else if (_NowTarget is TargetList)
 											{
 												TargetList list = (TargetList)_NowTarget;
-												screenName = list.ListId;
+												targetName = list.ListId;
 											}
 											else if (_NowTarget is TargetKeyword)
 											{
 												TargetKeyword keyword = (TargetKeyword)_NowTarget;
-												screenName = keyword.Keyword;
+												targetName = keyword.Keyword;
 											}
 											try
 											{
@@ -286,7 +286,7 @@ namespace TwitterClientApp.Model
 														}
 														catch (Exception ex2)
 														{
-															Log.Add("自動更新で例外発生-GUI:" + screenName, ex2.ToString(), LogType.Error);
+															Log.Add("自動更新で例外発生-GUI:" + targetName, ex2.ToString(), LogType.Error);
 														}
 														finally
 														{
