@@ -577,7 +577,7 @@ tr.userupdate_tr_new {
         /// <summary>
         /// TABLEエレメントであるDirectMessageを作成して返す
         /// </summary>
-        private string CreateTableTag(OdbDirectMessage os, AxWebBrowser browser, HashSetEx<string> existUrls)
+        private string CreateTableTag(OdbDirectMessage od, AxWebBrowser browser, HashSetEx<string> existUrls)
         {
             StringBuilder sb = new StringBuilder();
 
@@ -586,13 +586,13 @@ tr.userupdate_tr_new {
             string screenName;
             OdbUser user;
 
-            if (os.Sender.Id == _Owner._Client.UserId)
+            if (od.Sender.Id == _Owner._Client.UserId)
             {
-                user = os.Recipient;
+                user = od.Recipient;
             }
             else
             {
-                user = os.Sender;
+                user = od.Sender;
             }
 
             image = user.ProfileImageUrl;
@@ -619,7 +619,7 @@ tr.userupdate_tr_new {
 
             sb.AppendLine("<td rowspan=2 colspan=2 valign=top>");
             sb.Append("<a href='cmd://focusdm@");
-            sb.Append(os.Id);
+            sb.Append(od.Id);
             sb.Append("' title='このツイートの詳細をメイン画面で表示する'>");
             if (_Owner._Setting.ShowProfileImage)
             {
@@ -646,12 +646,12 @@ tr.userupdate_tr_new {
             sb.Append("</td>");
             sb.Append("<td><font color=#0000FF><p>");
             DateTime now = DateTime.Now;
-            if (now.Date == os.CreatedAt.Date)
-                sb.Append(os.CreatedAt.ToString("HH:mm"));
-            else if (now.Year == os.CreatedAt.Year)
-                sb.Append(os.CreatedAt.ToString("MM/dd HH:mm"));
+            if (now.Date == od.CreatedAt.Date)
+                sb.Append(od.CreatedAt.ToString("HH:mm"));
+            else if (now.Year == od.CreatedAt.Year)
+                sb.Append(od.CreatedAt.ToString("MM/dd HH:mm"));
             else
-                sb.Append(os.CreatedAt.ToString("yyyy/MM/dd HH:mm"));
+                sb.Append(od.CreatedAt.ToString("yyyy/MM/dd HH:mm"));
             sb.Append("</p></font></td>");
             sb.Append("<td align=right><font color=#0000FF>");
             sb.Append("DM");
@@ -663,14 +663,14 @@ tr.userupdate_tr_new {
             string additionalTagId = null;
 
             sb.Append("<tr><td colspan=3 width=100%>");
-            if (os.Deleted)
+            if (od.Deleted)
             {
                 sb.Append("<strong style='color:red;'>[DELETED]</strong><del>");
                 sb.Append("</del>");
             }
             else
             {
-                sb.Append(_Owner.ConvertToHtml(os.Text, UrlExpandExtensionView.PopupTweet, _Owner._Setting.ExpandShortenUrlOnPopup, browser, existUrls, additionalInformation, out additionalInformation, out additionalTagId));
+                sb.Append(_Owner.ConvertToHtml(od.Text, UrlExpandExtensionView.PopupTweet, _Owner._Setting.ExpandShortenUrlOnPopup, browser, existUrls, additionalInformation, out additionalInformation, out additionalTagId));
             }
             sb.Append("</td></tr>");
             if (additionalInformation != null)

@@ -1295,16 +1295,16 @@ namespace TwitterClientApp.Model
         }
 
         //ローカルになければ作成、XMLの内容を更新
-        public bool TryAddAndGetDirectMessage(TwitterDirectMessage ts, out OdbDirectMessage os, bool disableAlert, TargetDM target)
+        public bool TryAddAndGetDirectMessage(TwitterDirectMessage td, out OdbDirectMessage od, bool disableAlert, TargetDM target)
         {
-            if (_Setting.BlackListUsers.Contains(ts.Sender.ScreenName))
+            if (_Setting.BlackListUsers.Contains(td.Sender.ScreenName))
             {
-                os = null;
+                od = null;
                 return false;
             }
             OdbDirectMessage oRet = null;
             bool bAdd = false;
-            bool bRet = _DirectMessageDic.GetOrAdd(ts.Id,
+            bool bRet = _DirectMessageDic.GetOrAdd(td.Id,
             delegate(ref OdbDirectMessage odbDirectMessage)
             {
                 oRet = odbDirectMessage;
@@ -1312,7 +1312,7 @@ namespace TwitterClientApp.Model
             delegate()
             {
                 bAdd = true;
-                oRet = new OdbDirectMessage(ts, this);
+                oRet = new OdbDirectMessage(td, this);
                 _AllDM.Add(oRet.CreatedAt.ToBinary(), oRet);
                 _DBInfo.DirectMessageCount++;
                 return oRet;
@@ -1336,7 +1336,7 @@ namespace TwitterClientApp.Model
                 }
                 DirectMessageAddedAction(arg);
             }
-            os = oRet;
+            od = oRet;
             return bRet;
         }
 
