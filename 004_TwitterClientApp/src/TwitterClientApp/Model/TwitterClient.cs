@@ -2274,13 +2274,13 @@ namespace TwitterClientApp.Model
                     }
                 }
 
-                object tmp;
+                object talkItem;
                 bool talking;
                 // _TalkingIds is added to by Talk on the UI thread while this runs on a pool thread.
-                lock (_TalkingIds) talking = _TalkingIds.TryGetValue(nowTaskId, out tmp);
+                lock (_TalkingIds) talking = _TalkingIds.TryGetValue(nowTaskId, out talkItem);
                 if (talking) {
                     if (TalkBegin != null) {
-                        _NowTalkingItem = new TalkEventArgs(nowTaskId, tmp);
+                        _NowTalkingItem = new TalkEventArgs(nowTaskId, talkItem);
                         TalkBegin(this, _NowTalkingItem);
                     }
                 }
