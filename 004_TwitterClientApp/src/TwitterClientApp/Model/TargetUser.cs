@@ -244,10 +244,10 @@ namespace TwitterClientApp.Model
 			}
 			this._Client.StatusAdded += new OdbStatusAddedEventHandler(this.Client_StatusAdded);
 
-			OdbUser mine;
-			if (string.IsNullOrEmpty(this._ScreenName) && this._Client.UserDic.TryGetValue(this._UserId, out mine))
+			OdbUser user;
+			if (string.IsNullOrEmpty(this._ScreenName) && this._Client.UserDic.TryGetValue(this._UserId, out user))
 			{
-				this._ScreenName = mine.ScreenName;
+				this._ScreenName = user.ScreenName;
 				if (this.ScreenNameDetected != null) this.ScreenNameDetected(this, EventArgs.Empty);
 			}
 		}
