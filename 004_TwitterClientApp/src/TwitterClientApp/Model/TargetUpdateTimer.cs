@@ -182,24 +182,23 @@ namespace TwitterClientApp.Model
 								{
 									if (_Disposed == false)
 									{
-										DlgVoid<Target, object> invokeAction = null;
 										{
-											string screenName = null;
+											string targetName = null;
 											object dat = null;
 											if (_NowTarget is TargetUser)
 											{
 												TargetUser user = (TargetUser)_NowTarget;
-												screenName = user.ScreenName;
+												targetName = user.ScreenName;
 											}
 											else if (_NowTarget is TargetList)
 											{
 												TargetList list = (TargetList)_NowTarget;
-												screenName = list.ListId;
+												targetName = list.ListId;
 											}
 											else if (_NowTarget is TargetKeyword)
 											{
-												TargetKeyword list = (TargetKeyword)_NowTarget;
-												screenName = list.Keyword;
+												TargetKeyword keyword = (TargetKeyword)_NowTarget;
+												targetName = keyword.Keyword;
 											}
 											try
 											{
@@ -271,7 +270,7 @@ namespace TwitterClientApp.Model
 												// The network fetch stays on this thread; the update
 												// itself is posted to the UI thread through the
 												// control.
-												_InvokeControl.SmartBeginInvoke(invokeAction = invokeAction ?? new DlgVoid<Target, object>(
+												_InvokeControl.SmartBeginInvoke(new DlgVoid<Target, object>(
 													delegate(Target tgt, object dt)
 													{
 														try
@@ -287,7 +286,7 @@ namespace TwitterClientApp.Model
 														}
 														catch (Exception ex2)
 														{
-															Log.Add("自動更新で例外発生-GUI:" + screenName, ex2.ToString(), LogType.Error);
+															Log.Add("自動更新で例外発生-GUI:" + targetName, ex2.ToString(), LogType.Error);
 														}
 														finally
 														{

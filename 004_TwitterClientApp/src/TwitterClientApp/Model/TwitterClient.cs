@@ -1295,16 +1295,16 @@ namespace TwitterClientApp.Model
         }
 
         //ローカルになければ作成、XMLの内容を更新
-        public bool TryAddAndGetDirectMessage(TwitterDirectMessage ts, out OdbDirectMessage os, bool disableAlert, TargetDM target)
+        public bool TryAddAndGetDirectMessage(TwitterDirectMessage td, out OdbDirectMessage od, bool disableAlert, TargetDM target)
         {
-            if (_Setting.BlackListUsers.Contains(ts.Sender.ScreenName))
+            if (_Setting.BlackListUsers.Contains(td.Sender.ScreenName))
             {
-                os = null;
+                od = null;
                 return false;
             }
             OdbDirectMessage oRet = null;
             bool bAdd = false;
-            bool bRet = _DirectMessageDic.GetOrAdd(ts.Id,
+            bool bRet = _DirectMessageDic.GetOrAdd(td.Id,
             delegate(ref OdbDirectMessage odbDirectMessage)
             {
                 oRet = odbDirectMessage;
@@ -1312,7 +1312,7 @@ namespace TwitterClientApp.Model
             delegate()
             {
                 bAdd = true;
-                oRet = new OdbDirectMessage(ts, this);
+                oRet = new OdbDirectMessage(td, this);
                 _AllDM.Add(oRet.CreatedAt.ToBinary(), oRet);
                 _DBInfo.DirectMessageCount++;
                 return oRet;
@@ -1336,7 +1336,7 @@ namespace TwitterClientApp.Model
                 }
                 DirectMessageAddedAction(arg);
             }
-            os = oRet;
+            od = oRet;
             return bRet;
         }
 
@@ -2068,7 +2068,7 @@ namespace TwitterClientApp.Model
                 }
             }
             if (arg.OpenPoint < 0 || (arg.OpenPoint == 0 && !_Setting.NotOpenAtZeroPoint)) {
-                if (!((OdbStatus)arg.Status).Opened) {
+                if (!arg.Status.Opened) {
                     OpenStatus(arg.Status);
                 }
             }
@@ -2092,7 +2092,7 @@ namespace TwitterClientApp.Model
             }
             if (arg.OpenPoint < 0 || (arg.OpenPoint == 0 && !_Setting.NotOpenAtZeroPoint))
             {
-                if (!arg.DisableAlert && !((OdbDirectMessage)arg.DirectMessage).Opened)
+                if (!arg.DisableAlert && !arg.DirectMessage.Opened)
                 {
                     OpenDirectMessage(arg.DirectMessage);
                 }
@@ -2274,13 +2274,13 @@ namespace TwitterClientApp.Model
                     }
                 }
 
-                object tmp;
+                object talkItem;
                 bool talking;
                 // _TalkingIds is added to by Talk on the UI thread while this runs on a pool thread.
-                lock (_TalkingIds) talking = _TalkingIds.TryGetValue(nowTaskId, out tmp);
+                lock (_TalkingIds) talking = _TalkingIds.TryGetValue(nowTaskId, out talkItem);
                 if (talking) {
                     if (TalkBegin != null) {
-                        _NowTalkingItem = new TalkEventArgs(nowTaskId, tmp);
+                        _NowTalkingItem = new TalkEventArgs(nowTaskId, talkItem);
                         TalkBegin(this, _NowTalkingItem);
                     }
                 }
