@@ -567,15 +567,15 @@ namespace TwitterClientApp.GUI
                         // 上
                         for (int i = 1; i < toolStripSplitButtonSearch.DropDownItems.Count; ++i)
                         {
-                            ToolStripItem item2 = toolStripSplitButtonSearch.DropDownItems[i];
-                            if (item2 == toolStripSplitButtonSearch.Tag)
+                            ToolStripItem dropDownItem = toolStripSplitButtonSearch.DropDownItems[i];
+                            if (dropDownItem == toolStripSplitButtonSearch.Tag)
                             {
                                 for (int j = i - 1; j >= 0; --j)
                                 {
-                                    ToolStripItem item3 = toolStripSplitButtonSearch.DropDownItems[j];
-                                    if (!(item3 is ToolStripSeparator))
+                                    ToolStripItem neighbour = toolStripSplitButtonSearch.DropDownItems[j];
+                                    if (!(neighbour is ToolStripSeparator))
                                     {
-                                        item = item3;
+                                        item = neighbour;
                                         break;
                                     }
                                 }
@@ -587,15 +587,15 @@ namespace TwitterClientApp.GUI
                         // 下
                         for (int i = 0; i < toolStripSplitButtonSearch.DropDownItems.Count - 1; ++i)
                         {
-                            ToolStripItem item2 = toolStripSplitButtonSearch.DropDownItems[i];
-                            if (item2 == toolStripSplitButtonSearch.Tag)
+                            ToolStripItem dropDownItem = toolStripSplitButtonSearch.DropDownItems[i];
+                            if (dropDownItem == toolStripSplitButtonSearch.Tag)
                             {
                                 for (int j = i + 1; j < toolStripSplitButtonSearch.DropDownItems.Count; ++j)
                                 {
-                                    ToolStripItem item3 = toolStripSplitButtonSearch.DropDownItems[j];
-                                    if (!(item3 is ToolStripSeparator))
+                                    ToolStripItem neighbour = toolStripSplitButtonSearch.DropDownItems[j];
+                                    if (!(neighbour is ToolStripSeparator))
                                     {
-                                        item = item3;
+                                        item = neighbour;
                                         break;
                                     }
                                 }
