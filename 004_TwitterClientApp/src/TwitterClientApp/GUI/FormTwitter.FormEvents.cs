@@ -303,7 +303,7 @@ namespace TwitterClientApp.GUI
                     }
 
                     // タイマーを有効にせずに、初回のチェックを行う
-                    List<Cls4<ViewProviderTarget, bool, int, int>> action = new List<Cls4<ViewProviderTarget, bool, int, int>>();
+                    List<Cls4<ViewProviderTarget, bool, int, int>> savedStates = new List<Cls4<ViewProviderTarget, bool, int, int>>();
                     foreach (TreeNode tn2 in news)
                     {
                         try
@@ -314,11 +314,11 @@ namespace TwitterClientApp.GUI
                             {
                                 DlgVoidVoid proc2 = null;
 
-                                action.Add(new Cls4<ViewProviderTarget, bool, int, int>(vp, vp.Target.TimerCheck, vp.Target.OpenPoint, vp.Target.TalkPoint));
+                                savedStates.Add(new Cls4<ViewProviderTarget, bool, int, int>(vp, vp.Target.TimerCheck, vp.Target.OpenPoint, vp.Target.TalkPoint));
 
                                 // With both points at -1000 the first fetch loads existing items
                                 // without opening them or reading them aloud. The real values are
-                                // saved in action just above and put back after the loop.
+                                // saved in savedStates just above and put back after the loop.
                                 vp.Target.OpenPoint = -1000;
                                 vp.Target.TalkPoint = -1000;
                                 vp.Target.AdvancedMode = true;
@@ -359,8 +359,8 @@ namespace TwitterClientApp.GUI
                     }
                     // Runs only after every first-run fetch has finished, so no target is left
                     // with the -1000 points or AdvancedMode on. A target whose fetch threw is
-                    // still restored here, because it was added to action before the fetch.
-                    foreach (Cls4<ViewProviderTarget, bool, int, int> cls4 in action)
+                    // still restored here, because it was added to savedStates before the fetch.
+                    foreach (Cls4<ViewProviderTarget, bool, int, int> cls4 in savedStates)
                     {
                         cls4.Item1.Target.OpenPoint = cls4.Item3;
                         cls4.Item1.Target.TalkPoint = cls4.Item4;
