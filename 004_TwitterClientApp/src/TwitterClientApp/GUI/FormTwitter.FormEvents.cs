@@ -981,17 +981,17 @@ namespace TwitterClientApp.GUI
                 // これって必要？
                 if (dgr.Selected)
                 {
-                    DgvTagItemStatus tis1 = ti as DgvTagItemStatus;
-                    if (tis1 != null)
+                    DgvTagItemStatus tagStatus = ti as DgvTagItemStatus;
+                    if (tagStatus != null)
                     {
-                        ShowStatus(tis1.OdbStatus, true);
+                        ShowStatus(tagStatus.OdbStatus, true);
                     }
                     else
                     {
-                        DgvTagItemDirectMessage tis2 = ti as DgvTagItemDirectMessage;
-                        if (tis2 != null)
+                        DgvTagItemDirectMessage tagDm = ti as DgvTagItemDirectMessage;
+                        if (tagDm != null)
                         {
-                            ShowDirectMessage(tis2.OdbDirectMessage, true);
+                            ShowDirectMessage(tagDm.OdbDirectMessage, true);
                         }
                     }
                 }
