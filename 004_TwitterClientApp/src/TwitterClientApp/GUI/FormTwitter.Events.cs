@@ -315,9 +315,9 @@ namespace TwitterClientApp.GUI
 		{
 			// Keep a local copy so the whole reload, including the finally block, works on one
 			// provider even if _NowViewProvider changes during the web call.
-			ViewProvider tmp = _NowViewProvider;
+			ViewProvider vp = _NowViewProvider;
 
-			if (tmp != null)
+			if (vp != null)
 			{
 				try
 				{
@@ -326,13 +326,13 @@ namespace TwitterClientApp.GUI
 
 					// getData stays null when the call fails, so a failed fetch skips CheckUpdate
 					// and the scroll below.
-					this.WebExceptionHandlingInvoke(this, "手動更新", null, null, null, delegate() {getData = tmp.CheckGet();});
+					this.WebExceptionHandlingInvoke(this, "手動更新", null, null, null, delegate() {getData = vp.CheckGet();});
 
 					if (getData != null)
 					{
 						try
 						{
-							tmp.CheckUpdate(
+							vp.CheckUpdate(
 								getData,
 								_Setting.Client.DisableManualReloadAlert ^ (ModifierKeys & Keys.Shift) != Keys.None);
 
@@ -360,7 +360,7 @@ namespace TwitterClientApp.GUI
 				{
 					// Re-enable the button only if the view did not change during the reload; if
 					// the user switched views meanwhile, the new view's state owns the button.
-					if (tmp == _NowViewProvider)
+					if (vp == _NowViewProvider)
 						toolStripButtonViewReload.Enabled = true;
 				}
 			}
