@@ -780,7 +780,7 @@ namespace TwitterClientApp.GUI
 			if (dataGridView.SelectedRows.Count > 1)
 			{
 				StringBuilder sb = new StringBuilder();
-				List<string> dummy = new List<string>();
+				List<string> names = new List<string>();
 
 				// SelectedRows are copied and reversed so the names come out in the opposite order
 				// to the selection collection.
@@ -799,9 +799,9 @@ namespace TwitterClientApp.GUI
 						string name = GetScreenName(item.OdbStatus);
 						// Each screen name appears only once, even when several selected posts
 						// share an author.
-						if (!dummy.Contains(name))
+						if (!names.Contains(name))
 						{
-							dummy.Add(name);
+							names.Add(name);
 							sb.Append("@" + name + " ");
 						}
 					}
