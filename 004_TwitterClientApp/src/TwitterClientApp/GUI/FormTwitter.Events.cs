@@ -918,10 +918,10 @@ namespace TwitterClientApp.GUI
 				}
 				else
 				{
-					DgvTagItemDirectMessage item2 = r.Tag as DgvTagItemDirectMessage;
-					if (item2 != null)
+					DgvTagItemDirectMessage dmItem = r.Tag as DgvTagItemDirectMessage;
+					if (dmItem != null)
 					{
-						_Client.RemoveDirectMessage(item2.OdbDirectMessage);
+						_Client.RemoveDirectMessage(dmItem.OdbDirectMessage);
 						removeRows.Add(r);
 					}
 				}
