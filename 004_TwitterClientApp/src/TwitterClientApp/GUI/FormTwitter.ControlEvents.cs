@@ -582,14 +582,14 @@ namespace TwitterClientApp.GUI {
           uScreenName = user.ScreenName;
         }
 
-        bool raF = _Client.Setting.Friends.Contains(user.Id);
-        bool raFs = _Client.Setting.Followers.Contains(user.Id);
+        bool isFriend = _Client.Setting.Friends.Contains(user.Id);
+        bool isFollower = _Client.Setting.Followers.Contains(user.Id);
         String friend;
-        if (raF && raFs) {
+        if (isFriend && isFollower) {
           friend = " - 相互フォロー";
-        } else if (raF) {
+        } else if (isFriend) {
           friend = " - フォローしてる";
-        } else if (raFs) {
+        } else if (isFollower) {
           friend = " - フォローされてる";
         } else {
           friend = "";
@@ -600,12 +600,12 @@ namespace TwitterClientApp.GUI {
         ToolStripMenuItem返事を書くQT.Enabled = selectMulti ? false : selectSingle;
         // A direct-message reply is offered only for a single status whose author follows the
         // signed-in user.
-        ToolStripMenuItem返事を書くダイレクトメッセージ.Enabled = (selectMulti || !selectSingle) ? false : raFs;
+        ToolStripMenuItem返事を書くダイレクトメッセージ.Enabled = (selectMulti || !selectSingle) ? false : isFollower;
         ToolStripMenuItem返事を書く選択した全ユーザ宛.Enabled = selectMulti;
         ToolStripMenuItemリツイートする.Enabled = selectMulti ? false : selectSingle;
         ToolStripMenuItemお気に入りに登録する.Enabled = !selectMulti && selectSingle && !_NowContextMenuOdbStatus.Favorited;
 
-        ToolStripMenuItemこのユーザーをフォローする.Text = raF ? "このユーザーのフォローを解除する" : "このユーザーをフォローする";
+        ToolStripMenuItemこのユーザーをフォローする.Text = isFriend ? "このユーザーのフォローを解除する" : "このユーザーをフォローする";
         ToolStripMenuItemこのユーザーをフォローする.Enabled = !selectMulti && !isShortUserData;
         ToolStripMenuItemこのユーザーを取得対象に登録する.Enabled = !selectMulti && (NowShowTempViewProvider || !_Client.TargetUsers.ContainsKey(user.Id));
         ToolStripMenuItemこのユーザーをブラックリストに登録する.Enabled = !selectMulti && !_Setting.Client.BlackListUsers.Contains(user.ScreenName);
