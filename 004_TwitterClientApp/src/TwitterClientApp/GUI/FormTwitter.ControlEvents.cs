@@ -193,7 +193,7 @@ namespace TwitterClientApp.GUI {
                         _ImageDownloadStack.Push(url);
                         // At most three workers run at once. If all slots are busy, threadNum
                         // stays int.MinValue and a running worker pops this URL later.
-                        for (int i = 0; i < 3; i++) {
+                        for (int i = 0; i < _ImageDownloadThreadCount; i++) {
                           if (!_ImageDownloadThreads[i]) {
                             _ImageDownloadThreads[i] = true;
                             threadNum = i;
