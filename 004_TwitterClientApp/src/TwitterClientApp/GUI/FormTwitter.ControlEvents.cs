@@ -234,14 +234,13 @@ namespace TwitterClientApp.GUI {
                             }
                           } else {
                             lock (_ImageDownloadRows) {
-                              MethodInvoker act = null;
                               List<int> rows;
                               if (_ImageDownloadRows.TryGetValue(getUrl, out rows)) {
                                 // The entry is removed before the repaint is queued. The repaint
                                 // then finds the image in the cache instead of queueing the URL
                                 // again.
                                 _ImageDownloadRows.Remove(getUrl);
-                                this.SmartBeginInvoke(act ?? (act = delegate() {
+                                this.SmartBeginInvoke(delegate() {
                                   // Checked again on the UI thread, because the view may have
                                   // changed between the download and this callback.
                                   if (viewNum == _NowViewProviderNum) {
@@ -249,7 +248,7 @@ namespace TwitterClientApp.GUI {
                                       dataGridView.UpdateCellValue((int)Columns.画像, rowIndex);
                                     }
                                   }
-                                }));
+                                });
                               }
                             }
                           }
@@ -294,10 +293,9 @@ namespace TwitterClientApp.GUI {
       // BeginInvoke runs the handler after this event has returned.
       if (e.pDisp == ((AxWebBrowser)webBrowser.Browser).Application) {
         e.cancel = true;
-        MethodInvoker act0 = null;
-        this.BeginInvoke(act0 ?? (act0 = delegate() {
+        this.BeginInvoke((MethodInvoker)delegate() {
           BeforeNavigateAction(e, webBrowser.Browser);
-        }));
+        });
       }
     }
 
