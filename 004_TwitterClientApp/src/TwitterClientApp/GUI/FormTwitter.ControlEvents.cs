@@ -367,7 +367,7 @@ namespace TwitterClientApp.GUI {
     private void webBrowser_Browser_StatusTextChange(object sender, DWebBrowserEvents2_StatusTextChangeEvent e) {
       // Puts the expanded URL into the title of every link whose text is the short URL. Each DOM
       // element is released after use.
-      DlgVoid<String, String> func = delegate(String prvUrl, String newUrl) {
+      DlgVoid<String, String> setLinkTitles = delegate(String prvUrl, String newUrl) {
         try {
           if (!prvUrl.Equals(newUrl)) {
             foreach (HtmlElement a in _IE.Document.Links) {
@@ -390,7 +390,7 @@ namespace TwitterClientApp.GUI {
             url = Uri.UnescapeDataString(txt);
           } else {
             url = Uri.UnescapeDataString(url);
-            func(txt, url);
+            setLinkTitles(txt, url);
           }
           SetMessageB(url);
         } else {
@@ -401,7 +401,7 @@ namespace TwitterClientApp.GUI {
                 String getUrl = Uri.UnescapeDataString(_Client.ExpandShortUrl(txt));
                 this.SmartBeginInvoke(delegate() {
                   this.SetMessageB(getUrl);
-                  func(txt, getUrl);
+                  setLinkTitles(txt, getUrl);
                 });
               } catch (Exception) {
               } finally {
