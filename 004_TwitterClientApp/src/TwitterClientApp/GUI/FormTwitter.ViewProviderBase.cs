@@ -1135,9 +1135,8 @@ namespace TwitterClientApp.GUI
 
 			public override System.Windows.Forms.Form CreateSettingForm()
 			{
-				FormTargetSetting form = new FormTargetSetting( _Form,
+				return new FormTargetSetting( _Form,
 					new ControlTargetSetting( this, "未読すべて", "未読のツイートが全て抽出されます。" ) );
-				return form;
 			}
 		}
 
@@ -1195,9 +1194,8 @@ namespace TwitterClientApp.GUI
 
 			public override System.Windows.Forms.Form CreateSettingForm()
 			{
-				FormTargetSetting form = new FormTargetSetting( _Form,
+				return new FormTargetSetting( _Form,
 					new ControlTargetSetting( this, "自分関連すべて", "自分に関連するツイートが全て抽出されます。\r\nタイマーにより定期的にMentionsを取得できます。" ) );
-				return form;
 			}
 		}
 	}

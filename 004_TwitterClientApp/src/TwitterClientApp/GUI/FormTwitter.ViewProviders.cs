@@ -69,8 +69,7 @@ namespace TwitterClientApp.GUI
             }
             public override Form CreateSettingForm()
             {
-                FormTargetSetting dlg = new FormTargetSetting(_Form, new ControlTargetSetting(this, "ホームタイムライン", "ホームタイムラインのツイートが抽出されます。\r\nタイマーにより定期的にホームタイムラインを取得できます。"));
-                return dlg;
+                return new FormTargetSetting(_Form, new ControlTargetSetting(this, "ホームタイムライン", "ホームタイムラインのツイートが抽出されます。\r\nタイマーにより定期的にホームタイムラインを取得できます。"));
             }
             private void CheckStarted(object sender, EventArgs e)
             {
@@ -133,8 +132,7 @@ namespace TwitterClientApp.GUI
             }
             public override Form CreateSettingForm()
             {
-                FormTargetSetting dlg = new FormTargetSetting(_Form, new ControlTargetSetting(this, "パブリックタイムライン", "パブリックタイムラインのツイートが抽出されます。\r\nタイマーにより定期的にパブリックタイムラインを取得できます。\r\n※最新のツイートがランダムに取得されます。"));
-                return dlg;
+                return new FormTargetSetting(_Form, new ControlTargetSetting(this, "パブリックタイムライン", "パブリックタイムラインのツイートが抽出されます。\r\nタイマーにより定期的にパブリックタイムラインを取得できます。\r\n※最新のツイートがランダムに取得されます。"));
             }
             private void CheckStarted(object sender, EventArgs e)
             {
@@ -195,8 +193,7 @@ namespace TwitterClientApp.GUI
             }
             public override Form CreateSettingForm()
             {
-                FormTargetSetting dlg = new FormTargetSetting(_Form, new ControlTargetSetting(this, "受信したDM", "受信したダイレクトメッセージが抽出されます。\r\nタイマーにより定期的に取得できます。"));
-                return dlg;
+                return new FormTargetSetting(_Form, new ControlTargetSetting(this, "受信したDM", "受信したダイレクトメッセージが抽出されます。\r\nタイマーにより定期的に取得できます。"));
             }
             private void CheckStarted(object sender, EventArgs e)
             {
@@ -258,8 +255,7 @@ namespace TwitterClientApp.GUI
             }
             public override Form CreateSettingForm()
             {
-                FormTargetSetting dlg = new FormTargetSetting(_Form, new ControlTargetSetting(this, "送信したDM", "送信したダイレクトメッセージが抽出されます。\r\nタイマーにより定期的に取得できます。"));
-                return dlg;
+                return new FormTargetSetting(_Form, new ControlTargetSetting(this, "送信したDM", "送信したダイレクトメッセージが抽出されます。\r\nタイマーにより定期的に取得できます。"));
             }
             private void CheckStarted(object sender, EventArgs e)
             {
@@ -319,8 +315,7 @@ namespace TwitterClientApp.GUI
             }
             public override Form CreateSettingForm()
             {
-                FormTargetSetting dlg = new FormTargetSetting(_Form, new ControlTargetSettingList(this));
-                return dlg;
+                return new FormTargetSetting(_Form, new ControlTargetSettingList(this));
             }
             private void CheckStarted(object sender, EventArgs e)
             {
@@ -386,8 +381,7 @@ namespace TwitterClientApp.GUI
             }
             public override Form CreateSettingForm()
             {
-                FormTargetSetting dlg = new FormTargetSetting(_Form, new ControlTargetSettingUser(this));
-                return dlg;
+                return new FormTargetSetting(_Form, new ControlTargetSettingUser(this));
             }
             private void CheckStarted(object sender, EventArgs e)
             {
@@ -594,8 +588,7 @@ namespace TwitterClientApp.GUI
             }
             public override Form CreateSettingForm()
             {
-                FormTargetSetting dlg = new FormTargetSetting(_Form, new ControlTargetSettingKeyword(this));
-                return dlg;
+                return new FormTargetSetting(_Form, new ControlTargetSettingKeyword(this));
             }
             private void CheckStarted(object sender, EventArgs e)
             {
@@ -652,8 +645,7 @@ namespace TwitterClientApp.GUI
             }
             public override Form CreateSettingForm()
             {
-                FormTargetSetting dlg = new FormTargetSetting(_Form, new ControlTargetSettingGeo(this));
-                return dlg;
+                return new FormTargetSetting(_Form, new ControlTargetSettingGeo(this));
             }
             private void CheckStarted(object sender, EventArgs e)
             {
@@ -737,8 +729,7 @@ namespace TwitterClientApp.GUI
             /// </summary>
             public override Form CreateSettingForm()
             {
-                FormCollectionSetting dlg = new FormCollectionSetting(_Form, this);
-                return dlg;
+                return new FormCollectionSetting(_Form, this);
             }
         }
         /// <summary>
