@@ -829,10 +829,10 @@ namespace TwitterClientApp.GUI
 					long[] notReadIds = new long[NotReadIds.Count];
 					NotReadIds.CopyTo( notReadIds, 0 );
 
-					foreach( long statusId in notReadIds )
+					foreach( long directMessageId in notReadIds )
 					{
 						OdbDirectMessage directMessage;
-						if( _Client.DirectMessageDic.TryGetValue( statusId, out directMessage ) )
+						if( _Client.DirectMessageDic.TryGetValue( directMessageId, out directMessage ) )
 							_Client.OpenDirectMessage( directMessage );
 					}
 
