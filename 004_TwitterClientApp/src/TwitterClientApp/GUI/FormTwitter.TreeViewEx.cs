@@ -44,8 +44,8 @@ namespace TwitterClientApp.GUI
 				}
 				else
 				{
-					screenName = HttpUtility.HtmlDecode(OdbStatus.User.Name);
-					name = OdbStatus.User.ScreenName;
+					name = HttpUtility.HtmlDecode(OdbStatus.User.Name);
+					screenName = OdbStatus.User.ScreenName;
 				}
 				string attrib;
 				if (OdbStatus.FullInformation)
@@ -133,8 +133,8 @@ namespace TwitterClientApp.GUI
 				row.CreateCells(form.dataGridView,
 					OdbStatus.CreatedAt.ToString("MM/dd\nHH:mm"),	// 0:日時
 					null,
-					screenName,										// 2:名前
-					name,											// 3:ユーザ名
+					name,											// 2:名前
+					screenName,										// 3:ユーザ名
 					text,											// 4:TEXT
 					source,											// 5:send from
 					attrib);										// 6:タイプ
@@ -144,8 +144,8 @@ namespace TwitterClientApp.GUI
 				// unified form or matches are missed.
 				if (form._SearchViewText != null)
 				{	// 検索する場合は色を変える
-					if (StringUtility.Unify(name).Contains(form._SearchViewText) ||
-						StringUtility.Unify(screenName).Contains(form._SearchViewText) ||
+					if (StringUtility.Unify(screenName).Contains(form._SearchViewText) ||
+						StringUtility.Unify(name).Contains(form._SearchViewText) ||
 						StringUtility.Unify(text).Contains(form._SearchViewText) ||
 						StringUtility.Unify(source).Contains(form._SearchViewText) ||
 						StringUtility.Unify(attrib).Contains(form._SearchViewText))
@@ -191,14 +191,14 @@ namespace TwitterClientApp.GUI
 				// If the user is neither sender nor recipient, the names and attrib stay null.
 				if (form._Client.UserId == OdbDirectMessage.Sender.Id)
 				{
-					name = OdbDirectMessage.Recipient.ScreenName;
-					screenName = HttpUtility.HtmlDecode(OdbDirectMessage.Recipient.Name);
+					screenName = OdbDirectMessage.Recipient.ScreenName;
+					name = HttpUtility.HtmlDecode(OdbDirectMessage.Recipient.Name);
 					attrib = "送信";
 				}
 				else if (form._Client.UserId == OdbDirectMessage.Recipient.Id)
 				{
-					name = OdbDirectMessage.Sender.ScreenName;
-					screenName = HttpUtility.HtmlDecode(OdbDirectMessage.Sender.Name);
+					screenName = OdbDirectMessage.Sender.ScreenName;
+					name = HttpUtility.HtmlDecode(OdbDirectMessage.Sender.Name);
 					attrib = "受信";
 				}
 				if (form.Client.NowTalkingItem != null)
@@ -211,8 +211,8 @@ namespace TwitterClientApp.GUI
 				row.CreateCells(form.dataGridView,
 					OdbDirectMessage.CreatedAt.ToString("MM/dd\nHH:mm"),	// 0:日時
 					null,
-					screenName,												// 2:名前
-					name,													// 3:ユーザ名
+					name,													// 2:名前
+					screenName,												// 3:ユーザ名
 					text,													// 4:TEXT
 					attrib,													// 5:send from
 					source);												// 6:タイプ
@@ -220,8 +220,8 @@ namespace TwitterClientApp.GUI
 				row.Tag = this;
 				if (form._SearchViewText != null)
 				{	// 検索する場合は色を変える
-					if (StringUtility.Unify(name).Contains(form._SearchViewText) ||
-						StringUtility.Unify(screenName).Contains(form._SearchViewText) ||
+					if (StringUtility.Unify(screenName).Contains(form._SearchViewText) ||
+						StringUtility.Unify(name).Contains(form._SearchViewText) ||
 						StringUtility.Unify(text).Contains(form._SearchViewText) ||
 						StringUtility.Unify(attrib).Contains(form._SearchViewText) ||
 						StringUtility.Unify(source).Contains(form._SearchViewText))
