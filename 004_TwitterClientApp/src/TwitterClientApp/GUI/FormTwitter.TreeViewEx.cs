@@ -519,10 +519,10 @@ namespace TwitterClientApp.GUI
 					_FontBoldUL = new Font(Font, FontStyle.Bold | FontStyle.Underline);
 					// Big fonts are 1.15 times the base size, so 9pt becomes 10.35pt. Their dy of
 					// 2 instead of 3 accounts for the taller text.
-					_FontBig = new Font(Font.FontFamily, (float)Font.Size * 1.15f, FontStyle.Regular);
-					_FontBigUL = new Font(Font.FontFamily, (float)Font.Size * 1.15f, FontStyle.Underline);
-					_FontBigBold = new Font(Font.FontFamily, (float)Font.Size * 1.15f, FontStyle.Bold);
-					_FontBigBoldUL = new Font(Font.FontFamily, (float)Font.Size * 1.15f, FontStyle.Bold | FontStyle.Underline);
+					_FontBig = new Font(Font.FontFamily, Font.Size * 1.15f, FontStyle.Regular);
+					_FontBigUL = new Font(Font.FontFamily, Font.Size * 1.15f, FontStyle.Underline);
+					_FontBigBold = new Font(Font.FontFamily, Font.Size * 1.15f, FontStyle.Bold);
+					_FontBigBoldUL = new Font(Font.FontFamily, Font.Size * 1.15f, FontStyle.Bold | FontStyle.Underline);
 					_ImageDownloader = new TaskThreadEx(_Owner);
 				}
 				base.OnHandleCreated(e);
