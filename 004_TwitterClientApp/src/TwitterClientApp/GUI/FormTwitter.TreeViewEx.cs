@@ -673,12 +673,12 @@ namespace TwitterClientApp.GUI
 				{
 					TreeNode itemDrag = e.Data.GetData(typeof(TreeNode)) as TreeNode;
 					TreeNode itemDrop = GetNodeAt(PointToClient(new Point(e.X, e.Y)));
-					TvTagItem tag1 = itemDrag != null ? itemDrag.Tag as TvTagItem : null;
-					TvTagItem tag2 = itemDrop != null ? itemDrop.Tag as TvTagItem : null;
+					TvTagItem dragTag = itemDrag != null ? itemDrag.Tag as TvTagItem : null;
+					TvTagItem dropTag = itemDrop != null ? itemDrop.Tag as TvTagItem : null;
 					effect = DragDropEffects.None;
-					if (tag1 != null && tag2 != null && itemDrag != null && itemDrop != null && itemDrop != itemDrag && tag1.Dragable && tag2.Dragable)
+					if (dragTag != null && dropTag != null && itemDrag != null && itemDrop != null && itemDrop != itemDrag && dragTag.Dragable && dropTag.Dragable)
 					{
-						if (tag1.ViewProvider is ViewProviderCollection)	// フィルター設定の場合
+						if (dragTag.ViewProvider is ViewProviderCollection)	// フィルター設定の場合
 						{
 							// The drop must share the same root as the dragged node. It must not
 							// be a descendant of the dragged node, which would put a node inside
@@ -690,7 +690,7 @@ namespace TwitterClientApp.GUI
 									SelectedNode = itemDrop;
 							}
 						}
-						else if (tag1.ViewProvider is ViewProviderTarget)	// フォロー設定の場合
+						else if (dragTag.ViewProvider is ViewProviderTarget)	// フォロー設定の場合
 						{
 							if (IsSameCategoryNode(itemDrag, itemDrop) && !IsChildNode(itemDrag, itemDrop))
 							{
