@@ -396,13 +396,7 @@ namespace TwitterClientApp.GUI
         #endregion
 
         private static readonly System.Text.RegularExpressions.Regex _RegexConvertHtml = new System.Text.RegularExpressions.Regex(
-            @"(?:(?<Url1_Protocol>[a-zA-Z]*)://(?<Url1_Path>[-+a-zA-Z0-9.,/*%&?#$@!'()=~_;]+))|" +
-            @"(?:(?<Url2_Domain>[-+a-zA-Z0-9.,/*%&?#$@!'()=~_;]+)\.(?<Url2_TLD>com|net|info|jp|uk|tw|cn|to|nu)(?<Url2_Path>/[-+a-zA-Z0-9.,/*%&?#$@!'()=~_;]+))|" +
-            @"(?:(?<ScreenName_PrvChr>[^a-zA-Z0-9_]|^)@(?<ScreenName_Id>[a-zA-Z0-9_]+))|" +
-            @"(?:(?<HashTag_PrvChr>[^a-zA-Z0-9_]|^)#(?<HashTag_Id>[a-zA-Z0-9_]+))|" +
-            @"(?:(?<CrLf>\r\n|\r|\n))|" +
-            @"(?:(?<Through>(&lt;)|(&gt;)|(&amp;)|(&quot;)))|" +
-            @"(?:(?<Escape>[&<>"" \t]))", System.Text.RegularExpressions.RegexOptions.Compiled);
+            _HtmlConvertAll, System.Text.RegularExpressions.RegexOptions.Compiled);
 
         internal static readonly System.Text.RegularExpressions.Regex _RegexTag = new System.Text.RegularExpressions.Regex("<[^>]*>", System.Text.RegularExpressions.RegexOptions.Compiled);
         internal static readonly System.Text.RegularExpressions.Regex _RegexUrl = new System.Text.RegularExpressions.Regex("(?:http|https|ftp)://[-+a-zA-Z0-9.,/*%&?#$@!'()=~_;]+", System.Text.RegularExpressions.RegexOptions.Compiled);
