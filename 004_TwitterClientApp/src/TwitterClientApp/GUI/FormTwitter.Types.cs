@@ -550,71 +550,71 @@ namespace TwitterClientApp.GUI
 
             public string ConvertMatch(Match m)
             {
-                var gur1 = m.Groups["Url1_Path"];
-                if (gur1.Success)
+                var url1Path = m.Groups["Url1_Path"];
+                if (url1Path.Success)
                 {
-                    var gp1 = m.Groups["Url1_Protocol"].Value;
-                    var p21 = gur1.Value;
-                    switch (gp1)
+                    var protocol = m.Groups["Url1_Protocol"].Value;
+                    var path = url1Path.Value;
+                    switch (protocol)
                     {
                         case "":
                         case "p":
                         case "tp":
                         case "ttp":
-                            gp1 = "http";
+                            protocol = "http";
                             break;
                         case "ps":
                         case "tps":
                         case "ttps":
-                            gp1 = "https";
+                            protocol = "https";
                             break;
                     }
-                    return func(gp1 + "://" + p21, m.Value);
+                    return func(protocol + "://" + path, m.Value);
                 }
 
-                var gur2 = m.Groups["Url2_Path"];
-                if (gur2.Success)
+                var url2Path = m.Groups["Url2_Path"];
+                if (url2Path.Success)
                 {
-                    var p2 = m.Value;
-                    return func("http://" + p2, p2);
+                    var url = m.Value;
+                    return func("http://" + url, url);
                 }
 
-                var gsi = m.Groups["ScreenName_Id"];
-                if (gsi.Success)
+                var screenNameId = m.Groups["ScreenName_Id"];
+                if (screenNameId.Success)
                 {
-                    var gp = _RegexConvertHtml.Replace(m.Groups["ScreenName_PrvChr"].Value, ConvertMatch);
-                    var p2 = gsi.Value;
+                    var prefix = _RegexConvertHtml.Replace(m.Groups["ScreenName_PrvChr"].Value, ConvertMatch);
+                    var screenName = screenNameId.Value;
 
-                    return gp + "<a class=\"name_link\" href=\"cmd://showuser2a@" + p2 + "\">@" + p2 + "</a>";
+                    return prefix + "<a class=\"name_link\" href=\"cmd://showuser2a@" + screenName + "\">@" + screenName + "</a>";
                 }
 
-                var ghi = m.Groups["HashTag_Id"];
-                if (ghi.Success)
+                var hashTagId = m.Groups["HashTag_Id"];
+                if (hashTagId.Success)
                 {
-                    var gp = _RegexConvertHtml.Replace(m.Groups["HashTag_PrvChr"].Value, ConvertMatch);
-                    var p2 = ghi.Value;
+                    var prefix = _RegexConvertHtml.Replace(m.Groups["HashTag_PrvChr"].Value, ConvertMatch);
+                    var hashTag = hashTagId.Value;
 
-                    return gp + "<a class=\"hash_link\" href=\"cmd://searchhashtag@" + p2 + "\">#" + p2 + "</a>";
+                    return prefix + "<a class=\"hash_link\" href=\"cmd://searchhashtag@" + hashTag + "\">#" + hashTag + "</a>";
                 }
 
-                var gch = m.Groups["CrLf"];
-                if (gch.Success)
+                var crLf = m.Groups["CrLf"];
+                if (crLf.Success)
                 {
                     countCrLf++;
                     return "<br>";
                 }
 
-                var gtr = m.Groups["Through"];
-                if (gtr.Success)
+                var through = m.Groups["Through"];
+                if (through.Success)
                 {
-                    return gtr.Value;
+                    return through.Value;
                 }
 
-                var ges = m.Groups["Escape"];
-                if (ges.Success)
+                var escape = m.Groups["Escape"];
+                if (escape.Success)
                 {
-                    var p2 = ges.Value;
-                    switch (p2)
+                    var ch = escape.Value;
+                    switch (ch)
                     {
                         case "&": return "&amp;";
                         case "<": return "&lt;";
