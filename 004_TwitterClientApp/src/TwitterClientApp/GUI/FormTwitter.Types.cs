@@ -354,7 +354,7 @@ namespace TwitterClientApp.GUI
                 string expandedUrl = null;
 
                 //Dlg化
-                var func2 = new Dlg<string>(() =>
+                var createAnchorTag = new Dlg<string>(() =>
                 {
                     string anchorId = null;
                     string anchorTag = null;
@@ -448,12 +448,12 @@ namespace TwitterClientApp.GUI
                 {
                     if (expandedUrl == null)
                     {
-                        lock (this) return func2();
+                        lock (this) return createAnchorTag();
                     }
                     else
                     {
                         href = expandedUrl;
-                        lock (this) return func2();
+                        lock (this) return createAnchorTag();
                     }
                 }
                 else
@@ -489,7 +489,7 @@ namespace TwitterClientApp.GUI
                                         href = expandedUrl = Owner._Client.ExpandShortUrl(href);
                                         // sbAdditional is shared with the links that the UI thread converts meanwhile
                                         string anchor, additional = null;
-                                        lock (this) { anchor = func2(); if (sbAdditional != null) additional = sbAdditional.ToString(); }
+                                        lock (this) { anchor = createAnchorTag(); if (sbAdditional != null) additional = sbAdditional.ToString(); }
 
                                         using (var ie = IE.GetIE(browser.Document))
                                         {
@@ -536,7 +536,7 @@ namespace TwitterClientApp.GUI
                     }
                     else
                     {
-                        lock (this) return func2();
+                        lock (this) return createAnchorTag();
                     }
                 }
             }
