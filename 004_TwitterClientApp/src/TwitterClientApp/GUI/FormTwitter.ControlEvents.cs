@@ -291,7 +291,7 @@ namespace TwitterClientApp.GUI {
     private void webBrowser_BeforeNavigate(object sender, DWebBrowserEvents2_BeforeNavigate2Event e) {
       // Only top-level navigations are cancelled and rerouted; frame navigations go through.
       // BeginInvoke runs the handler after this event has returned.
-      if (e.pDisp == ((AxWebBrowser)webBrowser.Browser).Application) {
+      if (e.pDisp == webBrowser.Browser.Application) {
         e.cancel = true;
         this.BeginInvoke((MethodInvoker)delegate() {
           BeforeNavigateAction(e, webBrowser.Browser);

@@ -441,7 +441,7 @@ namespace TwitterClientApp.GUI
 		private void ToolStripMenuItemツイート詳細ビューのHTMLを取得_Click( object sender, EventArgs e )
 		{
 			// The IE wrapper is disposed when the block ends, whether or not anything was copied.
-			using( IE ie = IE.GetIE( ( (AxWebBrowser)this.webBrowser.Browser ).Document ) )
+			using( IE ie = IE.GetIE( this.webBrowser.Browser.Document ) )
 			{
 				if( ie.Document != null )
 				{
