@@ -37,28 +37,28 @@ namespace TwitterClientApp.GUI
                         this._FormTwitter.Client.Twitter.OAuth.ReadTimeout = this.Client.ReadTimeout;
                         this._FormTwitter.Client.Twitter.OAuth.WriteTimeout = this.Client.WriteTimeout;
                     }
-                    bool bok = true;
+                    bool accountGiven = true;
                     if (this.BitLyAccountUser == null)
-                        bok = false;
+                        accountGiven = false;
                     else
                     {
                         string decrypt = Obfuscater.DecryptToString(this.BitLyAccountUser, TwitterClient._KeyString);
                         if (string.IsNullOrEmpty(decrypt))
-                            bok = false;
+                            accountGiven = false;
                         else
                             this._FormTwitter._BitLyAccountUser = decrypt;
                     }
                     if (this.BitLyAccountKey == null)
-                        bok = false;
+                        accountGiven = false;
                     else
                     {
                         string decrypt = Obfuscater.DecryptToString(this.BitLyAccountKey, TwitterClient._KeyString);
                         if (string.IsNullOrEmpty(decrypt))
-                            bok = false;
+                            accountGiven = false;
                         else
                             this._FormTwitter._BitLyAccountKey = decrypt;
                     }
-                    if (!bok)
+                    if (!accountGiven)
                     {
                         this._FormTwitter._BitLyAccountUser = Obfuscater.DecryptToString("BITLY_DEFAULT_USER_PLACEHOLDER", TwitterClient._KeyString);
                         this._FormTwitter._BitLyAccountKey = Obfuscater.DecryptToString("BITLY_DEFAULT_KEY_PLACEHOLDER",TwitterClient._KeyString);
