@@ -193,7 +193,7 @@ namespace TwitterClientApp.GUI {
                         _ImageDownloadStack.Push(url);
                         // At most three workers run at once. If all slots are busy, threadNum
                         // stays int.MinValue and a running worker pops this URL later.
-                        for (int i = 0; i < 3; i++) {
+                        for (int i = 0; i < _ImageDownloadThreadCount; i++) {
                           if (!_ImageDownloadThreads[i]) {
                             _ImageDownloadThreads[i] = true;
                             threadNum = i;
@@ -234,14 +234,13 @@ namespace TwitterClientApp.GUI {
                             }
                           } else {
                             lock (_ImageDownloadRows) {
-                              MethodInvoker act = null;
                               List<int> rows;
                               if (_ImageDownloadRows.TryGetValue(getUrl, out rows)) {
                                 // The entry is removed before the repaint is queued. The repaint
                                 // then finds the image in the cache instead of queueing the URL
                                 // again.
                                 _ImageDownloadRows.Remove(getUrl);
-                                this.SmartBeginInvoke(act ?? (act = delegate() {
+                                this.SmartBeginInvoke(delegate() {
                                   // Checked again on the UI thread, because the view may have
                                   // changed between the download and this callback.
                                   if (viewNum == _NowViewProviderNum) {
@@ -249,7 +248,7 @@ namespace TwitterClientApp.GUI {
                                       dataGridView.UpdateCellValue((int)Columns.画像, rowIndex);
                                     }
                                   }
-                                }));
+                                });
                               }
                             }
                           }
@@ -292,12 +291,11 @@ namespace TwitterClientApp.GUI {
     private void webBrowser_BeforeNavigate(object sender, DWebBrowserEvents2_BeforeNavigate2Event e) {
       // Only top-level navigations are cancelled and rerouted; frame navigations go through.
       // BeginInvoke runs the handler after this event has returned.
-      if (e.pDisp == ((AxWebBrowser)webBrowser.Browser).Application) {
+      if (e.pDisp == webBrowser.Browser.Application) {
         e.cancel = true;
-        MethodInvoker act0 = null;
-        this.BeginInvoke(act0 ?? (act0 = delegate() {
+        this.BeginInvoke((MethodInvoker)delegate() {
           BeforeNavigateAction(e, webBrowser.Browser);
-        }));
+        });
       }
     }
 
@@ -369,7 +367,7 @@ namespace TwitterClientApp.GUI {
     private void webBrowser_Browser_StatusTextChange(object sender, DWebBrowserEvents2_StatusTextChangeEvent e) {
       // Puts the expanded URL into the title of every link whose text is the short URL. Each DOM
       // element is released after use.
-      DlgVoid<String, String> func = delegate(String prvUrl, String newUrl) {
+      DlgVoid<String, String> setLinkTitles = delegate(String prvUrl, String newUrl) {
         try {
           if (!prvUrl.Equals(newUrl)) {
             foreach (HtmlElement a in _IE.Document.Links) {
@@ -392,7 +390,7 @@ namespace TwitterClientApp.GUI {
             url = Uri.UnescapeDataString(txt);
           } else {
             url = Uri.UnescapeDataString(url);
-            func(txt, url);
+            setLinkTitles(txt, url);
           }
           SetMessageB(url);
         } else {
@@ -403,7 +401,7 @@ namespace TwitterClientApp.GUI {
                 String getUrl = Uri.UnescapeDataString(_Client.ExpandShortUrl(txt));
                 this.SmartBeginInvoke(delegate() {
                   this.SetMessageB(getUrl);
-                  func(txt, getUrl);
+                  setLinkTitles(txt, getUrl);
                 });
               } catch (Exception) {
               } finally {
@@ -582,14 +580,14 @@ namespace TwitterClientApp.GUI {
           uScreenName = user.ScreenName;
         }
 
-        bool raF = _Client.Setting.Friends.Contains(user.Id);
-        bool raFs = _Client.Setting.Followers.Contains(user.Id);
+        bool isFriend = _Client.Setting.Friends.Contains(user.Id);
+        bool isFollower = _Client.Setting.Followers.Contains(user.Id);
         String friend;
-        if (raF && raFs) {
+        if (isFriend && isFollower) {
           friend = " - 相互フォロー";
-        } else if (raF) {
+        } else if (isFriend) {
           friend = " - フォローしてる";
-        } else if (raFs) {
+        } else if (isFollower) {
           friend = " - フォローされてる";
         } else {
           friend = "";
@@ -600,12 +598,12 @@ namespace TwitterClientApp.GUI {
         ToolStripMenuItem返事を書くQT.Enabled = selectMulti ? false : selectSingle;
         // A direct-message reply is offered only for a single status whose author follows the
         // signed-in user.
-        ToolStripMenuItem返事を書くダイレクトメッセージ.Enabled = (selectMulti || !selectSingle) ? false : raFs;
+        ToolStripMenuItem返事を書くダイレクトメッセージ.Enabled = (selectMulti || !selectSingle) ? false : isFollower;
         ToolStripMenuItem返事を書く選択した全ユーザ宛.Enabled = selectMulti;
         ToolStripMenuItemリツイートする.Enabled = selectMulti ? false : selectSingle;
         ToolStripMenuItemお気に入りに登録する.Enabled = !selectMulti && selectSingle && !_NowContextMenuOdbStatus.Favorited;
 
-        ToolStripMenuItemこのユーザーをフォローする.Text = raF ? "このユーザーのフォローを解除する" : "このユーザーをフォローする";
+        ToolStripMenuItemこのユーザーをフォローする.Text = isFriend ? "このユーザーのフォローを解除する" : "このユーザーをフォローする";
         ToolStripMenuItemこのユーザーをフォローする.Enabled = !selectMulti && !isShortUserData;
         ToolStripMenuItemこのユーザーを取得対象に登録する.Enabled = !selectMulti && (NowShowTempViewProvider || !_Client.TargetUsers.ContainsKey(user.Id));
         ToolStripMenuItemこのユーザーをブラックリストに登録する.Enabled = !selectMulti && !_Setting.Client.BlackListUsers.Contains(user.ScreenName);

@@ -303,7 +303,7 @@ namespace TwitterClientApp.GUI
                     }
 
                     // タイマーを有効にせずに、初回のチェックを行う
-                    List<Cls4<ViewProviderTarget, bool, int, int>> action = new List<Cls4<ViewProviderTarget, bool, int, int>>();
+                    List<Cls4<ViewProviderTarget, bool, int, int>> savedStates = new List<Cls4<ViewProviderTarget, bool, int, int>>();
                     foreach (TreeNode tn2 in news)
                     {
                         try
@@ -314,11 +314,11 @@ namespace TwitterClientApp.GUI
                             {
                                 DlgVoidVoid proc2 = null;
 
-                                action.Add(new Cls4<ViewProviderTarget, bool, int, int>(vp, vp.Target.TimerCheck, vp.Target.OpenPoint, vp.Target.TalkPoint));
+                                savedStates.Add(new Cls4<ViewProviderTarget, bool, int, int>(vp, vp.Target.TimerCheck, vp.Target.OpenPoint, vp.Target.TalkPoint));
 
                                 // With both points at -1000 the first fetch loads existing items
                                 // without opening them or reading them aloud. The real values are
-                                // saved in action just above and put back after the loop.
+                                // saved in savedStates just above and put back after the loop.
                                 vp.Target.OpenPoint = -1000;
                                 vp.Target.TalkPoint = -1000;
                                 vp.Target.AdvancedMode = true;
@@ -359,8 +359,8 @@ namespace TwitterClientApp.GUI
                     }
                     // Runs only after every first-run fetch has finished, so no target is left
                     // with the -1000 points or AdvancedMode on. A target whose fetch threw is
-                    // still restored here, because it was added to action before the fetch.
-                    foreach (Cls4<ViewProviderTarget, bool, int, int> cls4 in action)
+                    // still restored here, because it was added to savedStates before the fetch.
+                    foreach (Cls4<ViewProviderTarget, bool, int, int> cls4 in savedStates)
                     {
                         cls4.Item1.Target.OpenPoint = cls4.Item3;
                         cls4.Item1.Target.TalkPoint = cls4.Item4;
@@ -567,15 +567,15 @@ namespace TwitterClientApp.GUI
                         // 上
                         for (int i = 1; i < toolStripSplitButtonSearch.DropDownItems.Count; ++i)
                         {
-                            ToolStripItem item2 = toolStripSplitButtonSearch.DropDownItems[i];
-                            if (item2 == toolStripSplitButtonSearch.Tag)
+                            ToolStripItem dropDownItem = toolStripSplitButtonSearch.DropDownItems[i];
+                            if (dropDownItem == toolStripSplitButtonSearch.Tag)
                             {
                                 for (int j = i - 1; j >= 0; --j)
                                 {
-                                    ToolStripItem item3 = toolStripSplitButtonSearch.DropDownItems[j];
-                                    if (!(item3 is ToolStripSeparator))
+                                    ToolStripItem neighbour = toolStripSplitButtonSearch.DropDownItems[j];
+                                    if (!(neighbour is ToolStripSeparator))
                                     {
-                                        item = item3;
+                                        item = neighbour;
                                         break;
                                     }
                                 }
@@ -587,15 +587,15 @@ namespace TwitterClientApp.GUI
                         // 下
                         for (int i = 0; i < toolStripSplitButtonSearch.DropDownItems.Count - 1; ++i)
                         {
-                            ToolStripItem item2 = toolStripSplitButtonSearch.DropDownItems[i];
-                            if (item2 == toolStripSplitButtonSearch.Tag)
+                            ToolStripItem dropDownItem = toolStripSplitButtonSearch.DropDownItems[i];
+                            if (dropDownItem == toolStripSplitButtonSearch.Tag)
                             {
                                 for (int j = i + 1; j < toolStripSplitButtonSearch.DropDownItems.Count; ++j)
                                 {
-                                    ToolStripItem item3 = toolStripSplitButtonSearch.DropDownItems[j];
-                                    if (!(item3 is ToolStripSeparator))
+                                    ToolStripItem neighbour = toolStripSplitButtonSearch.DropDownItems[j];
+                                    if (!(neighbour is ToolStripSeparator))
                                     {
-                                        item = item3;
+                                        item = neighbour;
                                         break;
                                     }
                                 }
@@ -981,17 +981,17 @@ namespace TwitterClientApp.GUI
                 // これって必要？
                 if (dgr.Selected)
                 {
-                    DgvTagItemStatus tis1 = ti as DgvTagItemStatus;
-                    if (tis1 != null)
+                    DgvTagItemStatus tagStatus = ti as DgvTagItemStatus;
+                    if (tagStatus != null)
                     {
-                        ShowStatus(tis1.OdbStatus, true);
+                        ShowStatus(tagStatus.OdbStatus, true);
                     }
                     else
                     {
-                        DgvTagItemDirectMessage tis2 = ti as DgvTagItemDirectMessage;
-                        if (tis2 != null)
+                        DgvTagItemDirectMessage tagDm = ti as DgvTagItemDirectMessage;
+                        if (tagDm != null)
                         {
-                            ShowDirectMessage(tis2.OdbDirectMessage, true);
+                            ShowDirectMessage(tagDm.OdbDirectMessage, true);
                         }
                     }
                 }

@@ -44,8 +44,8 @@ namespace TwitterClientApp.GUI
 				}
 				else
 				{
-					screenName = HttpUtility.HtmlDecode(OdbStatus.User.Name);
-					name = OdbStatus.User.ScreenName;
+					name = HttpUtility.HtmlDecode(OdbStatus.User.Name);
+					screenName = OdbStatus.User.ScreenName;
 				}
 				string attrib;
 				if (OdbStatus.FullInformation)
@@ -133,8 +133,8 @@ namespace TwitterClientApp.GUI
 				row.CreateCells(form.dataGridView,
 					OdbStatus.CreatedAt.ToString("MM/dd\nHH:mm"),	// 0:日時
 					null,
-					screenName,										// 2:名前
-					name,											// 3:ユーザ名
+					name,											// 2:名前
+					screenName,										// 3:ユーザ名
 					text,											// 4:TEXT
 					source,											// 5:send from
 					attrib);										// 6:タイプ
@@ -144,8 +144,8 @@ namespace TwitterClientApp.GUI
 				// unified form or matches are missed.
 				if (form._SearchViewText != null)
 				{	// 検索する場合は色を変える
-					if (StringUtility.Unify(name).Contains(form._SearchViewText) ||
-						StringUtility.Unify(screenName).Contains(form._SearchViewText) ||
+					if (StringUtility.Unify(screenName).Contains(form._SearchViewText) ||
+						StringUtility.Unify(name).Contains(form._SearchViewText) ||
 						StringUtility.Unify(text).Contains(form._SearchViewText) ||
 						StringUtility.Unify(source).Contains(form._SearchViewText) ||
 						StringUtility.Unify(attrib).Contains(form._SearchViewText))
@@ -191,14 +191,14 @@ namespace TwitterClientApp.GUI
 				// If the user is neither sender nor recipient, the names and attrib stay null.
 				if (form._Client.UserId == OdbDirectMessage.Sender.Id)
 				{
-					name = OdbDirectMessage.Recipient.ScreenName;
-					screenName = HttpUtility.HtmlDecode(OdbDirectMessage.Recipient.Name);
+					screenName = OdbDirectMessage.Recipient.ScreenName;
+					name = HttpUtility.HtmlDecode(OdbDirectMessage.Recipient.Name);
 					attrib = "送信";
 				}
 				else if (form._Client.UserId == OdbDirectMessage.Recipient.Id)
 				{
-					name = OdbDirectMessage.Sender.ScreenName;
-					screenName = HttpUtility.HtmlDecode(OdbDirectMessage.Sender.Name);
+					screenName = OdbDirectMessage.Sender.ScreenName;
+					name = HttpUtility.HtmlDecode(OdbDirectMessage.Sender.Name);
 					attrib = "受信";
 				}
 				if (form.Client.NowTalkingItem != null)
@@ -211,8 +211,8 @@ namespace TwitterClientApp.GUI
 				row.CreateCells(form.dataGridView,
 					OdbDirectMessage.CreatedAt.ToString("MM/dd\nHH:mm"),	// 0:日時
 					null,
-					screenName,												// 2:名前
-					name,													// 3:ユーザ名
+					name,													// 2:名前
+					screenName,												// 3:ユーザ名
 					text,													// 4:TEXT
 					attrib,													// 5:send from
 					source);												// 6:タイプ
@@ -220,8 +220,8 @@ namespace TwitterClientApp.GUI
 				row.Tag = this;
 				if (form._SearchViewText != null)
 				{	// 検索する場合は色を変える
-					if (StringUtility.Unify(name).Contains(form._SearchViewText) ||
-						StringUtility.Unify(screenName).Contains(form._SearchViewText) ||
+					if (StringUtility.Unify(screenName).Contains(form._SearchViewText) ||
+						StringUtility.Unify(name).Contains(form._SearchViewText) ||
 						StringUtility.Unify(text).Contains(form._SearchViewText) ||
 						StringUtility.Unify(attrib).Contains(form._SearchViewText) ||
 						StringUtility.Unify(source).Contains(form._SearchViewText))
@@ -519,10 +519,10 @@ namespace TwitterClientApp.GUI
 					_FontBoldUL = new Font(Font, FontStyle.Bold | FontStyle.Underline);
 					// Big fonts are 1.15 times the base size, so 9pt becomes 10.35pt. Their dy of
 					// 2 instead of 3 accounts for the taller text.
-					_FontBig = new Font(Font.FontFamily, (float)Font.Size * 1.15f, FontStyle.Regular);
-					_FontBigUL = new Font(Font.FontFamily, (float)Font.Size * 1.15f, FontStyle.Underline);
-					_FontBigBold = new Font(Font.FontFamily, (float)Font.Size * 1.15f, FontStyle.Bold);
-					_FontBigBoldUL = new Font(Font.FontFamily, (float)Font.Size * 1.15f, FontStyle.Bold | FontStyle.Underline);
+					_FontBig = new Font(Font.FontFamily, Font.Size * 1.15f, FontStyle.Regular);
+					_FontBigUL = new Font(Font.FontFamily, Font.Size * 1.15f, FontStyle.Underline);
+					_FontBigBold = new Font(Font.FontFamily, Font.Size * 1.15f, FontStyle.Bold);
+					_FontBigBoldUL = new Font(Font.FontFamily, Font.Size * 1.15f, FontStyle.Bold | FontStyle.Underline);
 					_ImageDownloader = new TaskThreadEx(_Owner);
 				}
 				base.OnHandleCreated(e);
@@ -673,12 +673,12 @@ namespace TwitterClientApp.GUI
 				{
 					TreeNode itemDrag = e.Data.GetData(typeof(TreeNode)) as TreeNode;
 					TreeNode itemDrop = GetNodeAt(PointToClient(new Point(e.X, e.Y)));
-					TvTagItem tag1 = itemDrag != null ? itemDrag.Tag as TvTagItem : null;
-					TvTagItem tag2 = itemDrop != null ? itemDrop.Tag as TvTagItem : null;
+					TvTagItem dragTag = itemDrag != null ? itemDrag.Tag as TvTagItem : null;
+					TvTagItem dropTag = itemDrop != null ? itemDrop.Tag as TvTagItem : null;
 					effect = DragDropEffects.None;
-					if (tag1 != null && tag2 != null && itemDrag != null && itemDrop != null && itemDrop != itemDrag && tag1.Dragable && tag2.Dragable)
+					if (dragTag != null && dropTag != null && itemDrag != null && itemDrop != null && itemDrop != itemDrag && dragTag.Dragable && dropTag.Dragable)
 					{
-						if (tag1.ViewProvider is ViewProviderCollection)	// フィルター設定の場合
+						if (dragTag.ViewProvider is ViewProviderCollection)	// フィルター設定の場合
 						{
 							// The drop must share the same root as the dragged node. It must not
 							// be a descendant of the dragged node, which would put a node inside
@@ -690,7 +690,7 @@ namespace TwitterClientApp.GUI
 									SelectedNode = itemDrop;
 							}
 						}
-						else if (tag1.ViewProvider is ViewProviderTarget)	// フォロー設定の場合
+						else if (dragTag.ViewProvider is ViewProviderTarget)	// フォロー設定の場合
 						{
 							if (IsSameCategoryNode(itemDrag, itemDrop) && !IsChildNode(itemDrag, itemDrop))
 							{

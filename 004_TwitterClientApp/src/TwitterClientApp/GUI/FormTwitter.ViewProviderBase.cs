@@ -829,10 +829,10 @@ namespace TwitterClientApp.GUI
 					long[] notReadIds = new long[NotReadIds.Count];
 					NotReadIds.CopyTo( notReadIds, 0 );
 
-					foreach( long statusId in notReadIds )
+					foreach( long directMessageId in notReadIds )
 					{
 						OdbDirectMessage directMessage;
-						if( _Client.DirectMessageDic.TryGetValue( statusId, out directMessage ) )
+						if( _Client.DirectMessageDic.TryGetValue( directMessageId, out directMessage ) )
 							_Client.OpenDirectMessage( directMessage );
 					}
 
@@ -1135,9 +1135,8 @@ namespace TwitterClientApp.GUI
 
 			public override System.Windows.Forms.Form CreateSettingForm()
 			{
-				FormTargetSetting form = new FormTargetSetting( _Form,
+				return new FormTargetSetting( _Form,
 					new ControlTargetSetting( this, "未読すべて", "未読のツイートが全て抽出されます。" ) );
-				return form;
 			}
 		}
 
@@ -1195,9 +1194,8 @@ namespace TwitterClientApp.GUI
 
 			public override System.Windows.Forms.Form CreateSettingForm()
 			{
-				FormTargetSetting form = new FormTargetSetting( _Form,
+				return new FormTargetSetting( _Form,
 					new ControlTargetSetting( this, "自分関連すべて", "自分に関連するツイートが全て抽出されます。\r\nタイマーにより定期的にMentionsを取得できます。" ) );
-				return form;
 			}
 		}
 	}
