@@ -643,9 +643,9 @@ namespace TwitterClientApp.GUI
             // counter steps once per second.
             _SecTimer = new System.Threading.Timer(new TimerCallback(SecTimerCallback), null, 1000, 1000);
 
-            if (gn != null)
+            if (_FormLoadComplete != null)
             {
-                gn(this, EventArgs.Empty);
+                _FormLoadComplete(this, EventArgs.Empty);
             }
         }
     }

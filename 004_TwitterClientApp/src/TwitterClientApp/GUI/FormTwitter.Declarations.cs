@@ -44,11 +44,11 @@ namespace TwitterClientApp.GUI
             // Handlers are combined into a separate delegate field instead of a compiler-generated
             // event field, so the event fires only where the form invokes that field. Adding the
             // same handler twice makes it run twice per invocation.
-            add { this.gn += value; }
+            add { this._FormLoadComplete += value; }
             // Removing takes off the last matching subscription; removing a handler that was never
             // added leaves the list unchanged and throws nothing. Once every handler is removed
             // the field becomes null again.
-            remove { this.gn -= value; }
+            remove { this._FormLoadComplete -= value; }
         }
         #endregion
     }

@@ -17,9 +17,6 @@ namespace TwitterClientApp.GUI
 {
 	public sealed partial class FormTwitter : Form
 	{
-		/// <summary>FormLoadCompleteのハンドラ</summary>
-		private EventHandler gn;
-
 		#region 詳細ビュー(HTML)
 
 		/// <summary>

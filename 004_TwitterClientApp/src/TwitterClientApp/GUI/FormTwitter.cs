@@ -562,7 +562,7 @@ img.rt_img {
         private Mutex _MutexTwitter;
 
         //
-        private EventHandler _EventHandler;
+        private EventHandler _FormLoadComplete;
 
         #endregion
 
