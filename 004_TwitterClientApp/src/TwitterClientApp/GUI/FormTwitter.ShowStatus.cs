@@ -612,9 +612,9 @@ namespace TwitterClientApp.GUI
 
     internal bool WebExceptionHandlingInvoke(Form form, string title, string forbidden, string notFound, string unauthorized, DlgVoidVoid action)
     {
-      bool b1 = !string.IsNullOrEmpty(title);
+      bool hasTitle = !string.IsNullOrEmpty(title);
 
-      if (b1)
+      if (hasTitle)
       {
         this.SmartBeginInvoke((MethodInvoker)(() => { SetMessageB(title); }));
       }
@@ -695,7 +695,7 @@ namespace TwitterClientApp.GUI
       }
 
       //読込完了
-      if (b1)
+      if (hasTitle)
       {
         this.SmartBeginInvoke((MethodInvoker)(() => { SetMessageB(null); }));
       }
