@@ -209,7 +209,7 @@ namespace TwitterClientApp.GUI
                         // A short pause before the first title and progress updates go to the wait
                         // box.
                         Thread.Sleep(250);
-                        var text2 = StringUtility.Unify(text);
+                        var unifiedText = StringUtility.Unify(text);
                         // The progress total comes from the stored counts and is fixed before the
                         // scan. Example: with 1500 statuses, 300 messages and 200 users, cntall is
                         // 2000. After 512 statuses the bar shows 512*100/2000 = 25.
@@ -225,7 +225,7 @@ namespace TwitterClientApp.GUI
                         while (enum1.MoveNext() && !cancel)
                         {
                             var item = enum1.Current;
-                            if (StringUtility.Unify(item.Value.Text).Contains(text2))
+                            if (StringUtility.Unify(item.Value.Text).Contains(unifiedText))
                             {
                                 idList1.Add(item.Value.Id);
                             }
@@ -246,7 +246,7 @@ namespace TwitterClientApp.GUI
                         while (enum2.MoveNext() && !cancel)
                         {
                             var item = enum2.Current;
-                            if (StringUtility.Unify(item.Value.Text).Contains(text2))
+                            if (StringUtility.Unify(item.Value.Text).Contains(unifiedText))
                             {
                                 idList2.Add(item.Value.Id);
                             }
@@ -265,10 +265,10 @@ namespace TwitterClientApp.GUI
                         while (enum3.MoveNext() && !cancel)
                         {
                             var item = enum3.Current;
-                            if (StringUtility.Unify(item.Value.Description).Contains(text2) ||
-                                StringUtility.Unify(item.Value.Name).Contains(text2) ||
-                                StringUtility.Unify(item.Value.ScreenName).Contains(text2) ||
-                                StringUtility.Unify(item.Value.Url).Contains(text2))
+                            if (StringUtility.Unify(item.Value.Description).Contains(unifiedText) ||
+                                StringUtility.Unify(item.Value.Name).Contains(unifiedText) ||
+                                StringUtility.Unify(item.Value.ScreenName).Contains(unifiedText) ||
+                                StringUtility.Unify(item.Value.Url).Contains(unifiedText))
                             {
                                 idList3.Add(item.Value.Id);
                             }
