@@ -358,44 +358,44 @@ namespace TwitterClientApp.GUI
         sAdditionalTagId = "urladd" + Interlocked.Increment(ref _ParallelDelayTagId);
       }
 
-      Dlg<string, string, string, string> func = (url, title, text2) =>
+      Dlg<string, string, string, string> func = (url, title, linkText) =>
       {
-        if (text2 == url) { text2 = null; }
+        if (linkText == url) { linkText = null; }
         TwitterClient.UrlAddition2 addition = null;
-        const int a1 = 20;
-        const int ay = a1*2+5;
+        const int imageSize = 20;
+        const int wideImageWidth = imageSize*2+5;
         if (expandShortenUrl && TwitterClient.IsShortenedUrl(url, out addition) && sbAdditional != null)
         {
-          text2 = url;
+          linkText = url;
           url = TwitterClient.FixedShortenedUrl(url, addition);
           if(url==null){url="";}
-          string template = @"<img id='{0}' alt='loading' style='border:solid 1px red;' width='" + a1 + "' height='"+a1+"'"
+          string template = @"<img id='{0}' alt='loading' style='border:solid 1px red;' width='" + imageSize + "' height='"+imageSize+"'"
             + @" src='data:image/gif;base64,R0lGODlhFAAUAIAAAP///21t/CH/C05FVFNDQVBFMi4wAwEAAAAh/hpDcmVhdGVkIHdpdGggYWpheGxvYWQuaW5mbwAh+QQJCgABACwAAAAAFAAUAAAChoSPqct9AJyMWnLCpoyyqj6cVwEaYZqkmppsKnptp3qOjMEabvFbuP03v8+J9HáizKfIy+jokhAJ+Ji4AjugolkYt4Kxt7sVSzqcTNk4nkGj5/MbrepAnXI5HV2DJcfy/oAEpoX0g0Pkl6ColrjSMzXZ2AjkGBSoqVkJmqm5gJnYWVlZ+TlJ6ilpmroqmgrT+Xq6+EcomputayuWatSWr+nl7mSn7+BRraeZrPCqDDIAAA7' />"
-            + @" <img style='border:solid 1px red' width='" + ay + "' height='" + a1 + "' src='{1}' />&nbsp;";
+            + @" <img style='border:solid 1px red' width='" + wideImageWidth + "' height='" + imageSize + "' src='{1}' />&nbsp;";
           string additional = string.Format(template, sAdditionalTagId, url);
           sbAdditional.AppendLine(additional);
         }
         if (Uri.IsWellFormedUriString(url, UriKind.Absolute))
         {
-          if (text2 != null) { text2 = "<!--" + text2 + "-->"; } else { text2 = ""; }
-          return "<a href='" + url + "' target='_blank' title='" + title + "'>" + text2 + url + "</a>";
+          if (linkText != null) { linkText = "<!--" + linkText + "-->"; } else { linkText = ""; }
+          return "<a href='" + url + "' target='_blank' title='" + title + "'>" + linkText + url + "</a>";
         }
         else
         {
           if (existUrls != null) { existUrls.Add(url); }
           Uri tmpUri = new Uri(new Uri("http://twitter.com/"), url);
-          if (text2 != null)
+          if (linkText != null)
           {
-            if (text2.Length >= 0x29)
-              text2 = text2.Substring(0, 40) + "..";
-            if (11 < text2.Length && text2.Substring(0, 9) == "Not Found")
-              text2 = "存在しないページです.." + text2.Substring(9);
-            if (47 < text2.Length && text2.Substring(0, 45) == "Sorry, but we couldn't find the page you requested")
-              text2 = "存在しないページです.." + text2.Substring(45);
-            if (text2 == "")
-              text2 = null;
+            if (linkText.Length >= 0x29)
+              linkText = linkText.Substring(0, 40) + "..";
+            if (11 < linkText.Length && linkText.Substring(0, 9) == "Not Found")
+              linkText = "存在しないページです.." + linkText.Substring(9);
+            if (47 < linkText.Length && linkText.Substring(0, 45) == "Sorry, but we couldn't find the page you requested")
+              linkText = "存在しないページです.." + linkText.Substring(45);
+            if (linkText == "")
+              linkText = null;
           }
-          if (text2 != null) { text2 = ":" + text2; } else { text2 = ""; }
+          if (linkText != null) { linkText = ":" + linkText; } else { linkText = ""; }
           //外部画像対応
           if (TwitterClient.IsShortenUrl(url) && sbAdditional != null)
           {
@@ -420,7 +420,7 @@ namespace TwitterClientApp.GUI
               sbAdditional.AppendLine(additional);
           }
 
-          return "<a href='" + tmpUri.ToString() + "' target='_blank'>" + url + text2 + "</a>";
+          return "<a href='" + tmpUri.ToString() + "' target='_blank'>" + url + linkText + "</a>";
         }
       };
 
