@@ -386,7 +386,7 @@ namespace TwitterClientApp.GUI
           Uri tmpUri = new Uri(new Uri("http://twitter.com/"), url);
           if (linkText != null)
           {
-            if (linkText.Length >= 0x29)
+            if (linkText.Length >= 41)
               linkText = linkText.Substring(0, 40) + "..";
             if (11 < linkText.Length && linkText.Substring(0, 9) == "Not Found")
               linkText = "存在しないページです.." + linkText.Substring(9);
