@@ -346,12 +346,12 @@ namespace TwitterClientApp.GUI
         /// <summary>
         /// コンテキストメニューを表示します
         /// </summary>
-        /// <param name="userId"></param>
-        private void OpenMenu(long userId)
+        /// <param name="statusId"></param>
+        private void OpenMenu(long statusId)
         {
             OdbStatus os;
             // The argument is looked up in StatusDic. A miss does nothing.
-            if (_Client.StatusDic.TryGetValue(userId, out os))
+            if (_Client.StatusDic.TryGetValue(statusId, out os))
             {
                 _NowWebStatus = os;
                 // The counter changes on every open, so each context menu open counts as a new
