@@ -670,20 +670,20 @@ namespace TwitterClientApp.GUI
                 {
                     //URLを短くする
 
-                    string dm = null;
+                    string domain = null;
                     switch (_Setting.ShortenUrlService)
                     {
                         case FormTwitterSetting.ShortenUrlServiceEnum.BitLy:
-                            dm = "bit.ly";
+                            domain = "bit.ly";
                             break;
                         case FormTwitterSetting.ShortenUrlServiceEnum.Jmp:
-                            dm = "j.mp";
+                            domain = "j.mp";
                             break;
                     }
 
-                    if (dm != null)
+                    if (domain != null)
                     {
-                        string u = string.Format(@"http://api.{0}/v3/shorten?login={1}&apiKey={2}&longUrl={3}&format=json", dm, _BitLyAccountUser, _BitLyAccountKey, Uri.EscapeDataString(url));
+                        string u = string.Format(@"http://api.{0}/v3/shorten?login={1}&apiKey={2}&longUrl={3}&format=json", domain, _BitLyAccountUser, _BitLyAccountKey, Uri.EscapeDataString(url));
 
                         HttpWebRequest request = WebRequest.Create(u) as HttpWebRequest;
                         request.UserAgent = TwitterClientApp.Plugin.Common.UserAgent;
