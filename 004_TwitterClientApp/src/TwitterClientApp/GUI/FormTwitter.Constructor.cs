@@ -480,9 +480,9 @@ namespace TwitterClientApp.GUI
 				// 全取得内容→未読すべて
 				TargetAll target_All = new TargetAll(0, 0);
 				TreeNode node_All = new TreeNode();
-				ViewProvider view_TL_Home = new ViewProviderAll(this, node_All, "未読すべて", target_All);
+				ViewProvider view_All = new ViewProviderAll(this, node_All, "未読すべて", target_All);
 				target_All.Initialize(_Client);
-				view_TL_Home.UpdateNode();
+				view_All.UpdateNode();
 				_TopicNodes[TopicIds.All].Nodes.Add(node_All);
 				_TopicNodes[TopicIds.All].Expand();
 			}
