@@ -51,7 +51,7 @@ namespace TwitterClientApp.GUI
 		#region 画像ダウンロード
 
 		// 画像ダウンロード用スレッドが実行中か
-		bool[] _ImageDownloadThreads = new bool[3];
+		bool[] _ImageDownloadThreads = new bool[_ImageDownloadThreadCount];
 
 		// 画像のダウンロードに失敗したリスト
 		HashSetEx<string> _ImageDownloadFails = new HashSetEx<string>();
