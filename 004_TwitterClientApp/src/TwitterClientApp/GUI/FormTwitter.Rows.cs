@@ -432,7 +432,7 @@ namespace TwitterClientApp.GUI
                             // SizeFited marks a row already refreshed, so later passes skip it.
                             if (!tag.SizeFited)
                             {
-                                dataGridView.UpdateCellValue(4, row.Index);
+                                dataGridView.UpdateCellValue((int)Columns.本文, row.Index);
                                 tag.SizeFited = true;
                             }
                         }
@@ -468,7 +468,7 @@ namespace TwitterClientApp.GUI
                         {
                             if (!tag.SizeFited)
                             {
-                                dataGridView.UpdateCellValue(4, row.Index);
+                                dataGridView.UpdateCellValue((int)Columns.本文, row.Index);
                                 tag.SizeFited = true;
                             }
                         }
