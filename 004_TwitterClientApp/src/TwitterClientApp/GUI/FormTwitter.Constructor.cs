@@ -478,7 +478,7 @@ namespace TwitterClientApp.GUI
 			if (!_FixedNodes.ContainsKey(FixedIds.AllNotRead))
 			{
 				// 全取得内容→未読すべて
-				TargetAll target_All = new TargetAll(0, 0);
+				TargetAll target_All = new TargetAll(TargetAll.DefaultOpenPointValue, TargetAll.DefaultTalkPointValue);
 				TreeNode node_All = new TreeNode();
 				ViewProvider view_All = new ViewProviderAll(this, node_All, "未読すべて", target_All);
 				target_All.Initialize(_Client);
@@ -490,7 +490,7 @@ namespace TwitterClientApp.GUI
 			if (!_FixedNodes.ContainsKey(FixedIds.AllAboutMe))
 			{
 				// 全取得内容→自分関連すべて
-				TargetMe target_AboutMe = new TargetMe(false, 90, 99, 99);
+				TargetMe target_AboutMe = new TargetMe(false, 90, TargetMe.DefaultOpenPointValue, TargetMe.DefaultTalkPointValue);
 				TreeNode node_AboutMe = new TreeNode();
 				ViewProvider view_AboutMe = new ViewProviderMe(this, node_AboutMe, "自分関連すべて", target_AboutMe);
 				target_AboutMe.Initialize(_Client);
