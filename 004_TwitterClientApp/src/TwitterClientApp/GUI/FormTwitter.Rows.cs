@@ -32,24 +32,24 @@ namespace TwitterClientApp.GUI
                         {
                             using (cursor)
                             {
-                                bool b;
+                                bool hasEntry;
                                 if (dateTime == long.MaxValue)
                                 {
-                                    b = cursor.MovePrev();
+                                    hasEntry = cursor.MovePrev();
                                     // Keys of long.MinValue and long.MaxValue are treated as the
                                     // ends of the tree, never as entries. Starting from
                                     // long.MaxValue steps back once onto the newest real entry,
                                     // and reaching the MinValue key means the tree holds no
                                     // entries.
-                                    if (b && cursor.Current.Key == long.MinValue) b = false;
+                                    if (hasEntry && cursor.Current.Key == long.MinValue) hasEntry = false;
                                 }
                                 else if (dateTime == long.MinValue)
                                 {
-                                    b = cursor.MoveNext();
-                                    if (b && cursor.Current.Key == long.MaxValue) b = false;
+                                    hasEntry = cursor.MoveNext();
+                                    if (hasEntry && cursor.Current.Key == long.MaxValue) hasEntry = false;
                                 }
-                                else b = true;
-                                if (b)
+                                else hasEntry = true;
+                                if (hasEntry)
                                 {
                                     int rowsCount = 0;
                                     int count = 0;//コードリーダー対策
@@ -89,16 +89,16 @@ namespace TwitterClientApp.GUI
                                                 rowsCount++;
                                             }
                                         }
-                                        b = next ? cursor.MoveNext() : cursor.MovePrev();
-                                        if (b)
+                                        hasEntry = next ? cursor.MoveNext() : cursor.MovePrev();
+                                        if (hasEntry)
                                         {
                                             if (next && cursor.Current.Key == long.MaxValue || !next && cursor.Current.Key == long.MinValue)
                                             {
-                                                b = false;
+                                                hasEntry = false;
                                             }
                                         }
                                     }
-                                    while (b && rowsCount < _RowsMax);
+                                    while (hasEntry && rowsCount < _RowsMax);
                                 }
                             }
                         }
@@ -165,7 +165,7 @@ namespace TwitterClientApp.GUI
                     // at or before dateTime. That entry is included in the page in either
                     // direction. If no entry qualifies, the result is empty.
                     int i = list.Length;
-                    bool b = false;
+                    bool found = false;
                     while (--i >= 0)
                     {
                         OdbDirectMessage directMessage;
@@ -173,12 +173,12 @@ namespace TwitterClientApp.GUI
                         {
                             if (directMessage.CreatedAt.ToBinary() <= dateTime)
                             {
-                                b = true;
+                                found = true;
                                 break;
                             }
                         }
                     }
-                    if (b)
+                    if (found)
                     {
                         if (next)
                         {
@@ -259,19 +259,19 @@ namespace TwitterClientApp.GUI
                         {
                             using (cursor)
                             {
-                                bool b;
+                                bool hasEntry;
                                 if (dateTime == long.MaxValue)
                                 {
-                                    b = cursor.MovePrev();
-                                    if (b && cursor.Current.Key == long.MinValue) b = false;
+                                    hasEntry = cursor.MovePrev();
+                                    if (hasEntry && cursor.Current.Key == long.MinValue) hasEntry = false;
                                 }
                                 else if (dateTime == long.MinValue)
                                 {
-                                    b = cursor.MoveNext();
-                                    if (b && cursor.Current.Key == long.MaxValue) b = false;
+                                    hasEntry = cursor.MoveNext();
+                                    if (hasEntry && cursor.Current.Key == long.MaxValue) hasEntry = false;
                                 }
-                                else b = true;
-                                if (b)
+                                else hasEntry = true;
+                                if (hasEntry)
                                 {
                                     int rowsCount = 0;
                                     int count = 0;//コードリーダー対策
@@ -304,16 +304,16 @@ namespace TwitterClientApp.GUI
                                             }
 
                                         }
-                                        b = next ? cursor.MoveNext() : cursor.MovePrev();
-                                        if (b)
+                                        hasEntry = next ? cursor.MoveNext() : cursor.MovePrev();
+                                        if (hasEntry)
                                         {
                                             if (next && cursor.Current.Key == long.MaxValue || !next && cursor.Current.Key == long.MinValue)
                                             {
-                                                b = false;
+                                                hasEntry = false;
                                             }
                                         }
                                     }
-                                    while (b && rowsCount < _RowsMax);
+                                    while (hasEntry && rowsCount < _RowsMax);
                                 }
                             }
                         }
