@@ -728,21 +728,21 @@ namespace TwitterClientApp.GUI
                 List<DataGridViewRow> retList = new List<DataGridViewRow>();
                 if (list != null)
                 {
-                    foreach (var item1 in list)
+                    foreach (var statusId in list)
                     {
-                        OdbStatus item2;
-                        if (_Client.StatusDic.TryGetValue(item1, out item2))
+                        OdbStatus status;
+                        if (_Client.StatusDic.TryGetValue(statusId, out status))
                         {
-                            if (!item2.Deleted || ToolStripMenuItem削除フラグ付きツイートも一覧に表示.Checked)
+                            if (!status.Deleted || ToolStripMenuItem削除フラグ付きツイートも一覧に表示.Checked)
                             {
-                                var tag = new DgvTagItemStatus(item2);
+                                var tag = new DgvTagItemStatus(status);
                                 var row = tag.CreateRow(this);
                                 try
                                 {
                                     // _RowStatusDic refuses a status id that already has a row.
                                     // The swallowed exception drops that duplicate, so it is
                                     // neither added nor counted toward _RowsMax.
-                                    _RowStatusDic.Add(item2.Id, row);
+                                    _RowStatusDic.Add(status.Id, row);
                                     retList.Add(row);
                                 }
                                 catch (Exception)
