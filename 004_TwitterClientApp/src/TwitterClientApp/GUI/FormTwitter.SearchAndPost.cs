@@ -68,17 +68,17 @@ namespace TwitterClientApp.GUI
                     var cn = _NowViewProviderNum;
                     try
                     {
-                        object dummy = null;
+                        object getData = null;
 
-                        // WebExceptionHandlingInvoke reports network errors itself. dummy stays
+                        // WebExceptionHandlingInvoke reports network errors itself. getData stays
                         // null when CheckGet fails or returns nothing, and then no update happens.
                         WebExceptionHandlingInvoke(this, "キーワード検索", null, null, null, () =>
                         {
-                            dummy = vpnew.CheckGet();
+                            getData = vpnew.CheckGet();
                         });
 
                         //ダウンロード完了を待たずにView切り替えが発生したらやめる
-                        if (dummy != null)
+                        if (getData != null)
                         {
                             try
                             {
@@ -88,7 +88,7 @@ namespace TwitterClientApp.GUI
                                     {//ここからの例外はCheckGet由来でないやつ
                                         // Holding Shift inverts the DisableManualReloadAlert
                                         // setting for this one reload.
-                                        vpnew.CheckUpdate(dummy, _Setting.Client.DisableManualReloadAlert != ((ModifierKeys & Keys.Shift) != 0));
+                                        vpnew.CheckUpdate(getData, _Setting.Client.DisableManualReloadAlert != ((ModifierKeys & Keys.Shift) != 0));
                                     }
                                     catch (Exception ex)
                                     {
