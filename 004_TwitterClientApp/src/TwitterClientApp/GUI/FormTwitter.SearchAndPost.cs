@@ -39,8 +39,8 @@ namespace TwitterClientApp.GUI
                     {
                         // Only keyword views are reused, and only when their search query equals
                         // the text exactly. The language is not part of the match.
-                        var ok = item as ViewProviderKeyword;
-                        if (ok != null && ((TargetKeyword)ok.Target).SearchQuery == text)
+                        var keywordView = item as ViewProviderKeyword;
+                        if (keywordView != null && ((TargetKeyword)keywordView.Target).SearchQuery == text)
                             return true;
                         else
                             return false;
@@ -65,7 +65,7 @@ namespace TwitterClientApp.GUI
                     // Remember which view is current. If the user switches views while the
                     // download is running, the result is dropped instead of being drawn into the
                     // wrong view.
-                    var cn = _NowViewProviderNum;
+                    var nowViewProviderNum = _NowViewProviderNum;
                     try
                     {
                         object getData = null;
@@ -82,7 +82,7 @@ namespace TwitterClientApp.GUI
                         {
                             try
                             {
-                                if (cn == _NowViewProviderNum)
+                                if (nowViewProviderNum == _NowViewProviderNum)
                                 {
                                     try
                                     {//ここからの例外はCheckGet由来でないやつ
