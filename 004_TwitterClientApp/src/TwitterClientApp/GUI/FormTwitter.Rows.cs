@@ -615,7 +615,7 @@ namespace TwitterClientApp.GUI
                 bool mono = Type.GetType("Mono.Runtime") != null;
                 ThreadStart run = delegate()
                 {
-                    ThreadExceptionEventHandler tehobj = delegate(object o, ThreadExceptionEventArgs e)
+                    ThreadExceptionEventHandler threadExceptionHandler = delegate(object o, ThreadExceptionEventArgs e)
                     {
                         Log.Add("FormTweetRoll-ハンドルされない例外", e.Exception.ToString(), LogType.Error);
                     };
@@ -623,7 +623,7 @@ namespace TwitterClientApp.GUI
                     {
                         // The handler is added just for the life of this loop and removed in
                         // finally, so unhandled exceptions in the popup are logged.
-                        Application.ThreadException += tehobj;
+                        Application.ThreadException += threadExceptionHandler;
                         if (!mono)
                             Thread.CurrentThread.IsBackground = true;
                         _LatestForm = new FormTweetRoll(this, "新着ツイート通知");
@@ -683,7 +683,7 @@ namespace TwitterClientApp.GUI
 
                     finally
                     {
-                        Application.ThreadException -= tehobj;
+                        Application.ThreadException -= threadExceptionHandler;
                     }
                 };
                 Thread thread = new Thread(run);
