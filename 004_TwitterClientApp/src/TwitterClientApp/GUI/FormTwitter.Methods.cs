@@ -421,12 +421,12 @@ namespace TwitterClientApp.GUI
 						// logged instead of being unhandled.
 						Application.ThreadException += ehandle;
 
-						BeforeNavigate2EventHandler BNA = null;
+						BeforeNavigate2EventHandler beforeNewWindow = null;
 						using (WebBrowserSingle frm = createWebBrowser())
 						{
-							if (BNA == null)
+							if (beforeNewWindow == null)
 							{
-								BNA = delegate(object sender, AxSHDocVw.DWebBrowserEvents2_BeforeNavigate2Event e)
+								beforeNewWindow = delegate(object sender, AxSHDocVw.DWebBrowserEvents2_BeforeNavigate2Event e)
 								{
 									// Every new-window request is cancelled here and handed to the
 									// main form's thread, because this handler runs on the quick
@@ -443,13 +443,13 @@ namespace TwitterClientApp.GUI
 							}
 							try
 							{
-								frm.Browser.BeforeNewWindow += BNA;
+								frm.Browser.BeforeNewWindow += beforeNewWindow;
 								frm.Icon = IconUtility.FromImage(Properties.Resources.ImgMonitor, 16, 16);
 								Application.Run(frm);
 							}
 							finally
 							{
-								frm.Browser.BeforeNewWindow -= BNA;
+								frm.Browser.BeforeNewWindow -= beforeNewWindow;
 							}
 						}
 					}
