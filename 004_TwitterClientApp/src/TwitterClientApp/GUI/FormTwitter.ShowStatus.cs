@@ -478,9 +478,9 @@ namespace TwitterClientApp.GUI
           string command = m.Groups[1].Value;
           string value = m.Groups[2].Value;
           if (value.Length > 0 && value[value.Length - 1] == '/') { value = value.Substring(0, value.Length - 1); }
-          using (var ie2 = MISAZO.IEController.IE.GetIE(browser.Document))
+          using (var ie = MISAZO.IEController.IE.GetIE(browser.Document))
           {
-            var element = ie2.Document.ActiveElement;
+            var element = ie.Document.ActiveElement;
             value = value + element.GetAttribute("hrefadd");
             Marshal.ReleaseComObject(element.DomElement);
           }
