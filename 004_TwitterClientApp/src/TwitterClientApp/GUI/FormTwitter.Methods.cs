@@ -506,7 +506,7 @@ namespace TwitterClientApp.GUI
 				Base.SmartBeginInvoke
 				(
 					this._LatestForm,
-					(MethodInvoker)delegate()
+					delegate()
 					{
 						// The window only pops up when it is mostly faded out; an already visible
 						// window is left as it is.

@@ -616,7 +616,7 @@ namespace TwitterClientApp.GUI
 
       if (hasTitle)
       {
-        this.SmartBeginInvoke((MethodInvoker)(() => { SetMessageB(title); }));
+        this.SmartBeginInvoke(() => { SetMessageB(title); });
       }
       bool ret = false;
 
@@ -697,7 +697,7 @@ namespace TwitterClientApp.GUI
       //読込完了
       if (hasTitle)
       {
-        this.SmartBeginInvoke((MethodInvoker)(() => { SetMessageB(null); }));
+        this.SmartBeginInvoke(() => { SetMessageB(null); });
       }
 
       return ret;
