@@ -51,7 +51,7 @@ namespace TwitterClientApp.GUI
 		#region 画像ダウンロード
 
 		// 画像ダウンロード用スレッドが実行中か
-		bool[] _ImageDownloadThreads = new bool[3];
+		bool[] _ImageDownloadThreads = new bool[_ImageDownloadThreadCount];
 
 		// 画像のダウンロードに失敗したリスト
 		HashSetEx<string> _ImageDownloadFails = new HashSetEx<string>();
@@ -478,11 +478,11 @@ namespace TwitterClientApp.GUI
 			if (!_FixedNodes.ContainsKey(FixedIds.AllNotRead))
 			{
 				// 全取得内容→未読すべて
-				TargetAll target_All = new TargetAll(0, 0);
+				TargetAll target_All = new TargetAll(TargetAll.DefaultOpenPointValue, TargetAll.DefaultTalkPointValue);
 				TreeNode node_All = new TreeNode();
-				ViewProvider view_TL_Home = new ViewProviderAll(this, node_All, "未読すべて", target_All);
+				ViewProvider view_All = new ViewProviderAll(this, node_All, "未読すべて", target_All);
 				target_All.Initialize(_Client);
-				view_TL_Home.UpdateNode();
+				view_All.UpdateNode();
 				_TopicNodes[TopicIds.All].Nodes.Add(node_All);
 				_TopicNodes[TopicIds.All].Expand();
 			}
@@ -490,7 +490,7 @@ namespace TwitterClientApp.GUI
 			if (!_FixedNodes.ContainsKey(FixedIds.AllAboutMe))
 			{
 				// 全取得内容→自分関連すべて
-				TargetMe target_AboutMe = new TargetMe(false, 90, 99, 99);
+				TargetMe target_AboutMe = new TargetMe(false, 90, TargetMe.DefaultOpenPointValue, TargetMe.DefaultTalkPointValue);
 				TreeNode node_AboutMe = new TreeNode();
 				ViewProvider view_AboutMe = new ViewProviderMe(this, node_AboutMe, "自分関連すべて", target_AboutMe);
 				target_AboutMe.Initialize(_Client);

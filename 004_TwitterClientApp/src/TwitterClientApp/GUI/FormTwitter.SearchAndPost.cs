@@ -39,8 +39,8 @@ namespace TwitterClientApp.GUI
                     {
                         // Only keyword views are reused, and only when their search query equals
                         // the text exactly. The language is not part of the match.
-                        var ok = item as ViewProviderKeyword;
-                        if (ok != null && ((TargetKeyword)ok.Target).SearchQuery == text)
+                        var keywordView = item as ViewProviderKeyword;
+                        if (keywordView != null && ((TargetKeyword)keywordView.Target).SearchQuery == text)
                             return true;
                         else
                             return false;
@@ -65,30 +65,30 @@ namespace TwitterClientApp.GUI
                     // Remember which view is current. If the user switches views while the
                     // download is running, the result is dropped instead of being drawn into the
                     // wrong view.
-                    var cn = _NowViewProviderNum;
+                    var nowViewProviderNum = _NowViewProviderNum;
                     try
                     {
-                        object dummy = null;
+                        object getData = null;
 
-                        // WebExceptionHandlingInvoke reports network errors itself. dummy stays
+                        // WebExceptionHandlingInvoke reports network errors itself. getData stays
                         // null when CheckGet fails or returns nothing, and then no update happens.
                         WebExceptionHandlingInvoke(this, "キーワード検索", null, null, null, () =>
                         {
-                            dummy = vpnew.CheckGet();
+                            getData = vpnew.CheckGet();
                         });
 
                         //ダウンロード完了を待たずにView切り替えが発生したらやめる
-                        if (dummy != null)
+                        if (getData != null)
                         {
                             try
                             {
-                                if (cn == _NowViewProviderNum)
+                                if (nowViewProviderNum == _NowViewProviderNum)
                                 {
                                     try
                                     {//ここからの例外はCheckGet由来でないやつ
                                         // Holding Shift inverts the DisableManualReloadAlert
                                         // setting for this one reload.
-                                        vpnew.CheckUpdate(dummy, _Setting.Client.DisableManualReloadAlert != ((ModifierKeys & Keys.Shift) != 0));
+                                        vpnew.CheckUpdate(getData, _Setting.Client.DisableManualReloadAlert != ((ModifierKeys & Keys.Shift) != 0));
                                     }
                                     catch (Exception ex)
                                     {
@@ -209,7 +209,7 @@ namespace TwitterClientApp.GUI
                         // A short pause before the first title and progress updates go to the wait
                         // box.
                         Thread.Sleep(250);
-                        var text2 = StringUtility.Unify(text);
+                        var unifiedText = StringUtility.Unify(text);
                         // The progress total comes from the stored counts and is fixed before the
                         // scan. Example: with 1500 statuses, 300 messages and 200 users, cntall is
                         // 2000. After 512 statuses the bar shows 512*100/2000 = 25.
@@ -225,7 +225,7 @@ namespace TwitterClientApp.GUI
                         while (enum1.MoveNext() && !cancel)
                         {
                             var item = enum1.Current;
-                            if (StringUtility.Unify(item.Value.Text).Contains(text2))
+                            if (StringUtility.Unify(item.Value.Text).Contains(unifiedText))
                             {
                                 idList1.Add(item.Value.Id);
                             }
@@ -246,7 +246,7 @@ namespace TwitterClientApp.GUI
                         while (enum2.MoveNext() && !cancel)
                         {
                             var item = enum2.Current;
-                            if (StringUtility.Unify(item.Value.Text).Contains(text2))
+                            if (StringUtility.Unify(item.Value.Text).Contains(unifiedText))
                             {
                                 idList2.Add(item.Value.Id);
                             }
@@ -265,10 +265,10 @@ namespace TwitterClientApp.GUI
                         while (enum3.MoveNext() && !cancel)
                         {
                             var item = enum3.Current;
-                            if (StringUtility.Unify(item.Value.Description).Contains(text2) ||
-                                StringUtility.Unify(item.Value.Name).Contains(text2) ||
-                                StringUtility.Unify(item.Value.ScreenName).Contains(text2) ||
-                                StringUtility.Unify(item.Value.Url).Contains(text2))
+                            if (StringUtility.Unify(item.Value.Description).Contains(unifiedText) ||
+                                StringUtility.Unify(item.Value.Name).Contains(unifiedText) ||
+                                StringUtility.Unify(item.Value.ScreenName).Contains(unifiedText) ||
+                                StringUtility.Unify(item.Value.Url).Contains(unifiedText))
                             {
                                 idList3.Add(item.Value.Id);
                             }
@@ -346,12 +346,12 @@ namespace TwitterClientApp.GUI
         /// <summary>
         /// コンテキストメニューを表示します
         /// </summary>
-        /// <param name="userId"></param>
-        private void OpenMenu(long userId)
+        /// <param name="statusId"></param>
+        private void OpenMenu(long statusId)
         {
             OdbStatus os;
             // The argument is looked up in StatusDic. A miss does nothing.
-            if (_Client.StatusDic.TryGetValue(userId, out os))
+            if (_Client.StatusDic.TryGetValue(statusId, out os))
             {
                 _NowWebStatus = os;
                 // The counter changes on every open, so each context menu open counts as a new

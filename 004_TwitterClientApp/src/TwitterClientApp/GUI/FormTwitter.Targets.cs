@@ -670,20 +670,20 @@ namespace TwitterClientApp.GUI
                 {
                     //URLを短くする
 
-                    string dm = null;
+                    string domain = null;
                     switch (_Setting.ShortenUrlService)
                     {
                         case FormTwitterSetting.ShortenUrlServiceEnum.BitLy:
-                            dm = "bit.ly";
+                            domain = "bit.ly";
                             break;
                         case FormTwitterSetting.ShortenUrlServiceEnum.Jmp:
-                            dm = "j.mp";
+                            domain = "j.mp";
                             break;
                     }
 
-                    if (dm != null)
+                    if (domain != null)
                     {
-                        string u = string.Format(@"http://api.{0}/v3/shorten?login={1}&apiKey={2}&longUrl={3}&format=json", dm, _BitLyAccountUser, _BitLyAccountKey, Uri.EscapeDataString(url));
+                        string u = string.Format(@"http://api.{0}/v3/shorten?login={1}&apiKey={2}&longUrl={3}&format=json", domain, _BitLyAccountUser, _BitLyAccountKey, Uri.EscapeDataString(url));
 
                         HttpWebRequest request = WebRequest.Create(u) as HttpWebRequest;
                         request.UserAgent = TwitterClientApp.Plugin.Common.UserAgent;
@@ -728,21 +728,21 @@ namespace TwitterClientApp.GUI
                 List<DataGridViewRow> retList = new List<DataGridViewRow>();
                 if (list != null)
                 {
-                    foreach (var item1 in list)
+                    foreach (var statusId in list)
                     {
-                        OdbStatus item2;
-                        if (_Client.StatusDic.TryGetValue(item1, out item2))
+                        OdbStatus status;
+                        if (_Client.StatusDic.TryGetValue(statusId, out status))
                         {
-                            if (!item2.Deleted || ToolStripMenuItem削除フラグ付きツイートも一覧に表示.Checked)
+                            if (!status.Deleted || ToolStripMenuItem削除フラグ付きツイートも一覧に表示.Checked)
                             {
-                                var tag = new DgvTagItemStatus(item2);
+                                var tag = new DgvTagItemStatus(status);
                                 var row = tag.CreateRow(this);
                                 try
                                 {
                                     // _RowStatusDic refuses a status id that already has a row.
                                     // The swallowed exception drops that duplicate, so it is
                                     // neither added nor counted toward _RowsMax.
-                                    _RowStatusDic.Add(item2.Id, row);
+                                    _RowStatusDic.Add(status.Id, row);
                                     retList.Add(row);
                                 }
                                 catch (Exception)
