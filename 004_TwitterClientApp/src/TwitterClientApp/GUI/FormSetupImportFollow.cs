@@ -393,7 +393,7 @@ namespace TwitterClientApp.GUI
 									tu.TimerCheck = false;
 									// Streaming is enabled for new targets until the running count
 									// reaches 5000, continuing from the count taken at the start.
-									tu.StreamingCheck = (streamingCount < 5000);
+									tu.StreamingCheck = (streamingCount < WebTwitter.STREAMING_FOLLOW_MAX);
 									kvp.Value.UpdateNode();
 									streamingCount++;
 								});
@@ -468,7 +468,7 @@ namespace TwitterClientApp.GUI
 									tu.TimerCheck = false;
 									// Same streaming cap as in quick mode, applied per user in
 									// fetch order.
-									tu.StreamingCheck = (streamingCount < 5000);
+									tu.StreamingCheck = (streamingCount < WebTwitter.STREAMING_FOLLOW_MAX);
 									v.UpdateNode();
 									streamingCount++;
 
@@ -614,7 +614,7 @@ namespace TwitterClientApp.GUI
 							{
 								if (!this._Owner.Client.TargetUsers.ContainsKey(friendId))
 								{
-									followViews.Add(friendId, this._Owner.AddTargetUser(false, string.Format("ID[{0}]", friendId), friendId, (streamingCount < 5000), false, 3600, TargetUser.DefaultOpenPointValue, TargetUser.DefaultTalkPointValue, TargetUser.DefaultOpenPointUnknownValue, TargetUser.DefaultTalkPointUnknownValue, TargetUser.DefaultOpenPointReplyValue, TargetUser.DefaultTalkPointReplyValue));
+									followViews.Add(friendId, this._Owner.AddTargetUser(false, string.Format("ID[{0}]", friendId), friendId, (streamingCount < WebTwitter.STREAMING_FOLLOW_MAX), false, 3600, TargetUser.DefaultOpenPointValue, TargetUser.DefaultTalkPointValue, TargetUser.DefaultOpenPointUnknownValue, TargetUser.DefaultTalkPointUnknownValue, TargetUser.DefaultOpenPointReplyValue, TargetUser.DefaultTalkPointReplyValue));
 									streamingCount++;
 								}
 							}
